@@ -8,17 +8,8 @@
  * and restores so that a preview refresh does not count as an edit. MIDI output is opened whenever
  * an input device opens and closed once the last input closes.
  */
-using CDTU.Utilities;
-using EpControls;
-using Magic.Forms.PiP;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using NAudio.Wasapi;
-using NDILibDotNet2.Helper;
-using NestDrop.Plugins;
-using NestDrop._VL_Copy_.Resources;
-using NestDrop.MIDI;
-using NestDrop.Plugins.HAP;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NewTek.NDI;

@@ -21,7 +21,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using static NestDrop.Nest;
-using static NestDrop.Projectm;
 
 namespace MilkDropUI
 {

@@ -20,11 +20,9 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 
 
-using Breece.MidiAttack.WPF.Controls;
 
 using Nest;
 
-using MilkDrop2.Helpers;
 using System.Xml.XPath;
 
 namespace MilkDropUI {

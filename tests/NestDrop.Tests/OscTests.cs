@@ -4,7 +4,7 @@ using System.Reflection;
 using Rug.Osc;
 using Xunit;
 
-namespace NestDrop.Tests
+namespace Tests
 {
     /// <summary>
     /// Nest.OSC's Start methods name MessageBox (WPF), which cannot be compiled here, so the test

@@ -1,7 +1,7 @@
 using Nest;
 using Xunit;
 
-namespace NestDrop.Tests
+namespace Tests
 {
     public class UtilsTests
     {
