@@ -1,4 +1,4 @@
-using Nest.Utils;
+using static Nest.Utils;
 using Rug.Osc;
 using System;
 using System.Collections;
@@ -28,6 +28,7 @@ namespace MilkDropUI
 		/// NDISPRITE count as sprites in DetachPreset and UpdatePresetQueue.
 		/// </summary>
 		private const int NONE = 0, PRESET = 1, SPRITE = 2, TEXT = 3, MIDI = 4, SETTING = 5, DECK_SETTINGS = 6, TRASH = 7, SPOUTSPRITE = 12, NDISPRITE = 22;
+		public enum WindowType { Trash = TRASH }
 
 		/// <summary>
 		/// Display title. _OscTitle holds the same text with OSC-reserved characters turned into
@@ -1362,7 +1363,7 @@ namespace MilkDropUI
 				PresetButton PreviewButton = new PresetButton(Path, ++_MaxId, Type, _MainWindow);
 				PreviewButton.FavWindow = this;
 				if (Type == SPRITE) PreviewButton.DefaultOverlay = true;
-				PreviewButton.ShowPreviewAsync();
+				PreviewButton.ShowPreviewAsync(true);
 				PreviewButton.ShowName(_MainWindow.ShowName);
 				Presets.Add(PreviewButton);
 			}
@@ -1422,7 +1423,7 @@ namespace MilkDropUI
 						PresetButton PreviewButton = new PresetButton(s, ++_MaxId, Type, _MainWindow);
 						if (Type == SPRITE) PreviewButton.DefaultOverlay = true;
 						PreviewButton.FavWindow = this;
-						PreviewButton.ShowPreviewAsync();
+						PreviewButton.ShowPreviewAsync(true);
                         PreviewButton.ShowName(_MainWindow.ShowName);
 						Presets.Insert(idx, PreviewButton);
 						FolderContent.Insert(idx, s);
@@ -1611,7 +1612,7 @@ namespace MilkDropUI
 			Presets.Add(NewPreset);
 			if (NewPreset.Id > _MaxId) _MaxId = NewPreset.Id;
 			NewPreset.FavWindow = this;
-			if (Update) NewPreset.ShowPreviewAsync();
+			if (Update) NewPreset.ShowPreviewAsync(true);
 			return NewPreset;
 		}
 

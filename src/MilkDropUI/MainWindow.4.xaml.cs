@@ -568,14 +568,14 @@ namespace MilkDropUI
                 if (bc!.Color.A > 0)
                 {
                     button.Background = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
-                    string uriStr = "pack://application:,,,/SelveVan;component/image/FavoriteSmall" + n + ".png";
+                    string uriStr = "pack://application:,,,/NestDrop;component/image/FavoriteSmall" + n + ".png";
                     FavButtonImage[n].Source = new ImageSourceConverter().ConvertFromString(uriStr) as ImageSource;
                     FavFilter[n].Active = false;
                 }
                 else
                 {
                     button.Background = button.BorderBrush;
-                    string uriStr = "pack://application:,,,/SelveVan;component/image/FavoriteSmallNeg.png";
+                    string uriStr = "pack://application:,,,/NestDrop;component/image/FavoriteSmallNeg.png";
                     FavButtonImage[n].Source = new ImageSourceConverter().ConvertFromString(uriStr) as ImageSource;
                     FavFilter[n].Active = true;
                 }
@@ -606,7 +606,7 @@ namespace MilkDropUI
 
                 // The negative icon is loaded once and the same ImageSource is given to all five
                 // images.
-                string uriStr = "pack://application:,,,/SelveVan;component/image/FavoriteSmallNeg.png";
+                string uriStr = "pack://application:,,,/NestDrop;component/image/FavoriteSmallNeg.png";
                 FavButtonImage[1].Source = new ImageSourceConverter().ConvertFromString(uriStr) as ImageSource;
                 for (int n = 2; n <= 5; n++)
                 {
@@ -630,7 +630,7 @@ namespace MilkDropUI
 
                 for (int n = 1; n <= 5; n++)
                 {
-                    string uriStr = "pack://application:,,,/SelveVan;component/image/FavoriteSmall" + n + ".png";
+                    string uriStr = "pack://application:,,,/NestDrop;component/image/FavoriteSmall" + n + ".png";
                     FavButtonImage[n].Source = new ImageSourceConverter().ConvertFromString(uriStr) as ImageSource;
                 }
             }

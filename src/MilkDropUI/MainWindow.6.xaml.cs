@@ -592,7 +592,7 @@ namespace MilkDropUI
                 }
                 if (FavWin.Type == 5)
                 {
-                    return FavWin.PlayNext();
+                    return FavWin.PlayNext(-1);
                 }
             }
             return null;

@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NewTek.NDI;
 using Rug.Osc;
+using static Nest.Utils;
 using SharpSpout;
 using System;
 using System.Buffers.Text;
@@ -716,7 +717,7 @@ namespace MilkDropUI
                 e.Handled = true;
                 // Only one floating editor is kept open; a new one replaces any earlier one.
                 FloatEditor?.Close();
-                FloatEditor = new FloatingEditor((Label)sender, Beat.ToString(), true, true);
+                FloatEditor = new FloatingEditor((Label)sender, Beat.ToString(), FloatingEditor.FormatType.DigitPos);
                 FloatEditor.ProcessCompleted += EditLabelClosing;
             }
         }
@@ -734,7 +735,7 @@ namespace MilkDropUI
             {
                 e.Handled = true;
                 FloatEditor?.Close();
-                FloatEditor = new FloatingEditor((Label)sender, Math.Round(bpm).ToString(), true, true);
+                FloatEditor = new FloatingEditor((Label)sender, Math.Round(bpm).ToString(), FloatingEditor.FormatType.DigitPos);
                 FloatEditor.ProcessCompleted += EditLabelClosing;
             }
         }

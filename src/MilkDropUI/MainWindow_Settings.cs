@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
-using MDV = MilkDropUI.miscUtility;
 using System.Xml;
 
 namespace MilkDropUI

@@ -1,5 +1,6 @@
 /*
- * Holds a clock flag constant and a favorite's active state and color.
+ * Holds a clock flag constant, a favorite's active state and color, and WaitCursor, which shows
+ * the WPF wait cursor for the lifetime of a using block.
  */
 using System.Windows.Media;
 
@@ -14,5 +15,29 @@ namespace MilkDropUI
     {
         public bool Active;
         public System.Windows.Media.Color f;
+    }
+
+    /// <summary>
+    /// Sets Mouse.OverrideCursor to the wait cursor on construction and puts back the override
+    /// that was in place before on Dispose, so nested uses restore correctly.
+    /// </summary>
+    public sealed class WaitCursor : System.IDisposable
+    {
+        private readonly System.Windows.Input.Cursor _previous;
+        private bool _disposed;
+
+        public WaitCursor()
+        {
+            _previous = System.Windows.Input.Mouse.OverrideCursor;
+            System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+        }
+
+        public void Dispose()
+        {
+            if (_disposed)
+                return;
+            _disposed = true;
+            System.Windows.Input.Mouse.OverrideCursor = _previous;
+        }
     }
 }

@@ -56,6 +56,14 @@ namespace MilkDropUI
 		private const int SPOUTSPRITE		= 12;
 		private const int NDISPRITE			= 22;
 		/// <summary>
+		/// Tile types by what the setup file writer tells apart: MD2 tiles (image sprites) carry an
+		/// overlay default, slideshow tiles (captured settings) and trash entries carry no comments.
+		/// </summary>
+		public static class PresetType
+		{
+			public const int MD2 = SPRITE, SLIDESHOW = SETTING, TRASH = PresetButton.TRASH;
+		}
+		/// <summary>
 		/// Each constructor sets this before Init runs, because Init picks the child elements and
 		/// the wheel handler from it. Assigning Type later does not rebuild the tile.
 		/// </summary>

@@ -90,7 +90,7 @@ namespace MilkDropUI {
             // decoding.
             MidiOutput.SendMsg(Msg.wMsg, Msg.dwParam1, Msg.dwParam2);
             // Only MIM_DATA messages are decoded; anything else returns false after the echo.
-            if (Msg.wMsg != Midi.MIM_DATA) { return false; }
+            if (Msg.wMsg != Midi.InputPort.MIM_DATA) { return false; }
             // Status is the high nibble of the status byte held in the low byte of dwParam1: 0x9
             // for note on, 0xB for controller, 0xD for channel pressure.
             stMidiTask task = new stMidiTask
@@ -1098,7 +1098,7 @@ namespace MilkDropUI {
             // The timer is stopped first, then every packet queued by the Osc receiver is parsed.
             // An exception in one packet is swallowed so the remaining packets still run.
             OscTimer.Stop();
-            List<Rug.Osc.OscPacket> R = Osc.Messages();
+            Rug.Osc.OscPacket[] R = Osc.Messages();
             foreach (Rug.Osc.OscPacket P in R)
             {
                 try {

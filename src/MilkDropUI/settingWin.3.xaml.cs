@@ -235,7 +235,7 @@ namespace MilkDropUI
         {
             Button bt = (Button)sender;
             string sname = bt.Name.Replace("bt", "s");
-            Object p = VisualTreeHelper.GetParent(bt);
+            DependencyObject p = VisualTreeHelper.GetParent(bt);
             Slider sl = FindChild<Slider>(p, sname);
             if (sl != null)
             {

@@ -364,7 +364,7 @@ namespace Nest
 
 
         /// <summary>
-        /// Stands in for a TextBlock while it is edited: it takes the block's place and layout and
+        /// Stands in for a TextBlock or Label while it is edited: it takes the block's place and layout and
         /// hides it, and on commit or cancel it shows the block again and removes itself.
         /// </summary>
         public class FloatingEditor : TextBox
@@ -383,11 +383,11 @@ namespace Nest
             }
 
             /// <summary>
-            /// Raised on commit only, never on cancel, with the target TextBlock as sender and null
+            /// Raised on commit only, never on cancel, with the target element as sender and null
             /// arguments.
             /// </summary>
             public event EventHandler ProcessCompleted;
-            private readonly TextBlock _target;
+            private readonly FrameworkElement _target;
             /// <summary>
             /// Kept so that Escape can restore the text the editor opened with.
             /// </summary>
@@ -400,7 +400,7 @@ namespace Nest
             private bool RightClicked = false;
             private FormatType _Type = FormatType.Text;
 
-            public FloatingEditor(TextBlock target, string InitText, FormatType Type, double FrameRate = 60)
+            public FloatingEditor(FrameworkElement target, string InitText, FormatType Type, double FrameRate = 60)
             {
                 _target = target;
                 _Type = Type;
@@ -414,10 +414,10 @@ namespace Nest
                 Margin = _target.Margin;
                 _InitText = InitText;
                 Text = InitText;
-                TextAlignment = _target.TextAlignment;
                 FlowDirection = _target.FlowDirection;
                 VerticalAlignment = _target.VerticalAlignment;
-                Padding = _target.Padding;
+                if (_target is TextBlock block) { TextAlignment = block.TextAlignment; Padding = block.Padding; }
+                else if (_target is Control control) Padding = control.Padding;
                 SelectAll();
 
                 // In a Grid the editor takes the block's row and column; in any other Panel it is
