@@ -72,9 +72,14 @@ namespace MilkDropUI
         public cDeckInfo[] Decks = new cDeckInfo[5];
         public int NbDecks = 4;
         public int ProMode;
-        public bool SetupChanged, InitDone, Manual, random, ShowName = true, AnimateZoom = true, AutoSave, CacheEnable = true, LoadPreview = true;
-        public bool LogHistory, QueueMagnet = true, QueueTopMost, RedBlue3D, ResyncOnPreset, OpenSettingsAtStart, SpoutFirst, AutochangeInstant = true;
-        public bool SettingWindowOnTop, bNDIEnable, IsPreviewCapturing, LivePreviewEnable;
+        public bool SetupChanged, InitDone, Manual, random, ShowName = true, AnimateZoom = true, AutoSave, LoadPreview = true;
+        public bool LogHistory, RedBlue3D, ResyncOnPreset, OpenSettingsAtStart, SpoutFirst, AutochangeInstant = true;
+        public bool SettingWindowOnTop, IsPreviewCapturing, LivePreviewEnable;
+        /// <summary>Properties, since the settings window's check boxes bind to them.</summary>
+        public bool CacheEnable { get; set; } = true;
+        public bool QueueMagnet { get; set; } = true;
+        public bool QueueTopMost { get; set; }
+        public bool bNDIEnable { get; set; }
         public double PreviewZoomSize = 2, HardCutThreshold = 64;
         public int LivePreviewID = -1;
         public string CurrentSettingFileName = "", NDIExtraIP = "", NDIGroups = "";
@@ -93,7 +98,10 @@ namespace MilkDropUI
         public double bpm = 120, bpmTap, bpmMidi, BpmSpeedReference = 120, BpmCntOffset;
         public int Beat = 16, BpmCnt, BpmCntTotal, InactivityTick, AbletonPeers = -1;
         private List<long> TapTimes = [];
-        public bool BpmAbleton, BpmUseMidi, BpmModulateSpeed, bAbletonMaster, slTimerThresTouched;
+        public bool BpmUseMidi, slTimerThresTouched;
+        public bool BpmAbleton { get; set; }
+        public bool BpmModulateSpeed { get; set; }
+        public bool bAbletonMaster { get; set; }
         public AbletonLink Alink;
         private readonly SolidColorBrush ColorBpmAbleton = new(Color.FromRgb(0, 96, 128)), ColorBpmAuto = new(Color.FromRgb(32, 32, 32)),
             ColorBpmMIDI = new(Color.FromRgb(96, 0, 96)), ColorBpmManual = new(Color.FromRgb(96, 64, 0));

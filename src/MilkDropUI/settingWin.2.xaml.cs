@@ -48,6 +48,7 @@ namespace MilkDropUI {
             // Must be assigned before the checkbox DataContext lines below, which read this field;
             // in the other order those controls would get a null DataContext.
             _MainWindow = MainWindow;
+            BuildLayout();
             // Caps the window at the height of a maximised window on the primary screen, so a tall
             // settings panel cannot grow past the visible work area.
             this.MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;
@@ -367,6 +368,9 @@ namespace MilkDropUI {
 
                     // show / hide panels & bar
                     _MainWindow.Decks[nCurrDeck].RestorePanelVisibility();
+                    // Loaded comes after btnSettings_Click has filled the window, so the deck shows
+                    // its values here, once its controls are registered.
+                    _MainWindow.Decks[nCurrDeck].UpdateAllControls();
                 }
             }
 

@@ -152,8 +152,8 @@ namespace MilkDropUI
         internal Slider sSaturationDeck1 = new Slider(), sSaturationDeck2 = new Slider(), sSaturationDeck3 = new Slider(), sSaturationDeck4 = new Slider();
         internal Button btSaturationDeck1 = new Button(), btSaturationDeck2 = new Button(), btSaturationDeck3 = new Button(), btSaturationDeck4 = new Button();
         /// <summary>
-        /// Luma-key range sliders, like the chroma-key and strobe-span ones, receive no
-        /// subscriptions here; only their reset buttons are wired.
+        /// Luma-key and chroma-key range sliders share the sLumaKey range handlers, which tell them
+        /// apart by name; the strobe-span ones have their own. A right-click resets each one.
         /// </summary>
         internal MyRangeSlider sLumaKeyDeck1 = new MyRangeSlider(), sLumaKeyDeck2 = new MyRangeSlider(), sLumaKeyDeck3 = new MyRangeSlider(), sLumaKeyDeck4 = new MyRangeSlider();
         internal Button btLumaKeyDeck1 = new Button(), btLumaKeyDeck2 = new Button(), btLumaKeyDeck3 = new Button(), btLumaKeyDeck4 = new Button();
@@ -348,7 +348,7 @@ namespace MilkDropUI
             SettingWindow.Loaded += SettingWindow_Loaded;
             SettingWindow.KeyUp += SettingWindow_KeyUp;
 
-            TextBlock titleText = new TextBlock();
+            titleText = new TextBlock();
             titleText.MouseLeftButtonDown += TextBlock_MouseLeftButtonDown;
 
             bTop.Click += btnTop_Click;
@@ -384,6 +384,7 @@ namespace MilkDropUI
             {
                 Hyperlink hotKeyLink = new Hyperlink();
                 hotKeyLink.RequestNavigate += HotKey_RequestNavigate;
+                hotKeyLinks.Add(hotKeyLink);
             }
 
             foreach (Border settingPanel in new[] {
@@ -485,11 +486,25 @@ namespace MilkDropUI
                 lbStrobeColorDeck1, lbStrobeColorDeck2, lbStrobeColorDeck3, lbStrobeColorDeck4 })
                 colorLabel.MouseLeftButtonDown += lbStrobeColor_MouseLeftButtonDown;
 
-            btOverlaySpritesDeck1.Click += btOverlaySprites_Click;
-            btOverlaySpritesDeck3.Click += btOverlaySprites_Click;
-            btOverlaySpritesDeck4.Click += btOverlaySprites_Click;
             foreach (CheckBox overlayBox in new[] { btOverlaySpritesDeck1, btOverlaySpritesDeck2, btOverlaySpritesDeck3, btOverlaySpritesDeck4 })
+            {
+                overlayBox.Click += btOverlaySprites_Click;
                 overlayBox.Drop += ResetButton_Drop;
+            }
+            foreach (MyRangeSlider rangeSlider in new[] {
+                sLumaKeyDeck1, sLumaKeyDeck2, sLumaKeyDeck3, sLumaKeyDeck4,
+                sChromaKeyDeck1, sChromaKeyDeck2, sChromaKeyDeck3, sChromaKeyDeck4 })
+            {
+                rangeSlider.RangeMinEvent += sLumaKey_RangeMinEvent;
+                rangeSlider.RangeMaxEvent += sLumaKey_RangeMaxEvent;
+                rangeSlider.MouseRightButtonDown += RangeSlider_RightClick;
+            }
+            foreach (MyRangeSlider spanSlider in new[] { sStrobeEffectSpanDeck1, sStrobeEffectSpanDeck2, sStrobeEffectSpanDeck3, sStrobeEffectSpanDeck4 })
+            {
+                spanSlider.RangeMinEvent += sStrobeEffectSpan_RangeMinEvent;
+                spanSlider.RangeMaxEvent += sStrobeEffectSpan_RangeMaxEvent;
+                spanSlider.MouseRightButtonDown += RangeSlider_RightClick;
+            }
 
             foreach (ComboBox effectBox in new[] { cbStrobeEffectDeck1, cbStrobeEffectDeck2, cbStrobeEffectDeck3, cbStrobeEffectDeck4 })
                 effectBox.SelectionChanged += cbStrobeEffect_SelectionChanged;
@@ -542,22 +557,22 @@ namespace MilkDropUI
                 ndiBox.Click += cbNDIOut_Click;
 
             // General settings
-            Hyperlink updatePreviewLink = new Hyperlink();
+            updatePreviewLink = new Hyperlink();
             updatePreviewLink.RequestNavigate += Hyperlink_UpdatePreview;
             btnClearCache.Click += btnClearCache_Click;
-            Hyperlink updateFavoriteLink = new Hyperlink();
+            updateFavoriteLink = new Hyperlink();
             updateFavoriteLink.RequestNavigate += Hyperlink_UpdateFavorite;
             sPreviewZoomSize.ValueChanged += Slider_ValueChanged;
-            Label zoomLabel = new Label();
+            zoomLabel = new Label();
             zoomLabel.PreviewMouseLeftButtonDown += Label_PreviewMouseLeftButtonDown;
             sAutoChangeMode.ValueChanged += Slider_ValueChanged;
-            Label autoChangeLabel = new Label();
+            autoChangeLabel = new Label();
             autoChangeLabel.PreviewMouseLeftButtonDown += Label_PreviewMouseLeftButtonDown_1;
             cbRedBlue3D.Click += cbRedBlue3D_Click;
             tbBpmModulateSpeedRef.GotFocus += txtSpoutHeight_GotFocus;
             tbBpmModulateSpeedRef.PreviewKeyDown += tbBpmModulateSpeedRef_PreviewKeyDown;
             tbBpmModulateSpeedRef.LostFocus += tbBpmModulateSpeedRef_LostFocus;
-            Label bpmLabel = new Label();
+            bpmLabel = new Label();
             bpmLabel.PreviewMouseLeftButtonDown += Label_PreviewMouseLeftButtonDown_1;
             cbSpoutSpriteFirst.Click += cbRedBlue3D_Click;
             cbAbletonOn.Click += btnAbletonOn_Click;
@@ -580,12 +595,13 @@ namespace MilkDropUI
             {
                 Hyperlink creditLink = new Hyperlink();
                 creditLink.RequestNavigate += Hyperlink_RequestNavigate;
+                creditLinks.Add(creditLink);
             }
-            Hyperlink licenseLink = new Hyperlink();
+            licenseLink = new Hyperlink();
             licenseLink.RequestNavigate += License_RequestNavigate;
-            Hyperlink license2Link = new Hyperlink();
+            license2Link = new Hyperlink();
             license2Link.RequestNavigate += License2_RequestNavigate;
-            Hyperlink license3Link = new Hyperlink();
+            license3Link = new Hyperlink();
             license3Link.RequestNavigate += License3_RequestNavigate;
         }
 
