@@ -766,10 +766,10 @@ namespace MilkDropUI
 			}
 
 			//We create a sprite dynamically if ProMode level is high and if the sprite is not found
-			if (Type % 10 == 2)
+			if (Type % 10 == 2 && Type != NDISPRITE)
 			{
-				// Types ending in 2 get a Spout sprite only when the name has no extension and
-				// ProMode is above 0; otherwise they return null without reaching the NDI test.
+				// Sprite types ending in 2, other than NDI, get a Spout sprite only when the name
+				// has no extension and ProMode is above 0; otherwise they return null.
 				if (Path.GetExtension(FileName) == "" && ProMode > 0)
 				{
 					//Spout sprite				

@@ -132,8 +132,9 @@ namespace MilkDropUI
 
                     // RefreshAudioDevice rebuilds AudioDevices if needed and returns the index of
                     // the current device, or -1 when enumeration fails or there is no match.
-                    SettingWindow.cbAudioDevices.SelectedIndex = RefreshAudioDevice();
+                    int audioIndex = RefreshAudioDevice();
                     SettingWindow.cbAudioDevices.ItemsSource = AudioDevices;
+                    SettingWindow.cbAudioDevices.SelectedIndex = audioIndex;
 
                     var gradientTmp2 = new LinearGradientBrush(Colors.Black, Color.FromRgb(0, 0, 0), 90.0);
                     // Loop starts at 1 because slot 0 of DeckControls is the null placeholder.

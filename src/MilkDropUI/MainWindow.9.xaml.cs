@@ -173,7 +173,7 @@ namespace MilkDropUI
             _MidiTimer.Tick += _MidiTimer_Tick;
             _RenderTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(40) };
             _RenderTimer.Tick += CompositionTarget_Rendering;
-            _UpdatePreviewTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
+            _UpdatePreviewTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(2) };
             _UpdatePreviewTimer.Tick += _UpdatePreviewTimer_Tick;
             _StartSpoutSender = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
             _StartSpoutSender.Tick += _StartSpoutSender_Tick;
@@ -215,7 +215,8 @@ namespace MilkDropUI
 
         /// <summary>
         /// Writes the deck's sprite slots as SpriteId_n, SpriteEffect_n (effect, plus 100 for an
-        /// overlay) and SpriteFileName_n, using the open key when one is handed in.
+        /// overlay) and SpriteFileName_n, and an NDI sprite's texture, using the open key when one
+        /// is handed in.
         /// </summary>
         public void SendExternalSpriteValue(int Deck, RegistryKey key = null)
         {
@@ -227,6 +228,7 @@ namespace MilkDropUI
                 if (slot.Button == null) continue;
                 rk.SetValue("SpriteEffect_" + i, slot.Button.Effects + (slot.IsOverlay ? 100 : 0));
                 rk.SetValue("SpriteFileName_" + i, slot.Button.FileNamePath);
+                if (slot.Button.Type == NDISPRITE) slot.Button.NdiFullActivate(i, Deck, true, rk);
             }
             if (key == null) rk.Close();
         }
