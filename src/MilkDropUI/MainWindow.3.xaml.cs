@@ -819,7 +819,7 @@ namespace MilkDropUI
 					{
 						foreach (PresetButton p in f.Presets)
 						{
-							if (Path.GetFileName(p.FileNamePath) == FileName[FileName.Length - 1])
+							if (Path.GetFileName(p.FileNamePath) == Path.GetFileName(FileName[FileName.Length - 1]))
 							{
 								result = p;
 								count--;

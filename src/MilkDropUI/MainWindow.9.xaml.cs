@@ -185,6 +185,7 @@ namespace MilkDropUI
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle).AddHook(WndProc);
             LoadPresetFiles();
             RefreshAudioDevice();
             RefreshMidiDeviceList();
@@ -202,7 +203,20 @@ namespace MilkDropUI
             StartLivePreview();
             _RenderTimer.Start();
             _BpmTimer.Start();
+            // reading the setup marks it changed; like btnOpen, a fresh start is unchanged
+            SetupChanged = false;
             InitDone = true;
+        }
+
+        /// <summary>Opens a new, empty queue window with the queue defaults of the settings.</summary>
+        private void btnNewFavorite_Click(object sender, RoutedEventArgs e)
+        {
+            FavoriteWin fw = new FavoriteWin(GetNewQueueName(), this, 1);
+            FavoriteWinList.Add(fw);
+            fw.Magnetic = QueueMagnet;
+            fw.SetAlwaysOnTop(QueueTopMost);
+            fw.Show();
+            SetupChanged = true;
         }
 
         #region Deck values

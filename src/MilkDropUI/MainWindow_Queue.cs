@@ -45,7 +45,7 @@ namespace MilkDropUI
                     int Device = MidiDevices.IndexOf(Att("MidiDevice") ?? "");
                     if (Device >= 0) fw.MidiDevice = Device;
                     fw.ChangeType(MIDI);
-                    if (Device < 0) fw.MidiDeviceName = Att("MidiDevice") ?? "";
+                    if (fw.MidiDevice < 0) fw.MidiDeviceName = Att("MidiDevice") ?? "";
                 }
                 else if (Type != 0) fw.ChangeType(Type);
                 if (Type == 6) fw.AddDeckSettings(fw.GetDeck());
@@ -54,7 +54,6 @@ namespace MilkDropUI
                     fw.Magnetic = Convert.ToBoolean(Att("Magnetic"), culture);
                     fw.BeatOffset = Convert.ToDouble(Att("BeatOffset"), culture);
                     fw.BeatMul = Convert.ToDouble(Att("BeatMulti"), culture);
-                    fw.DefaultSpriteOverlay = Convert.ToInt32(Att("DefaultSpriteOverlay"), culture);
                     fw.SetAlwaysOnTop(Convert.ToBoolean(Att("AlwaysOnTop"), culture));
                 }
                 catch { }
@@ -119,6 +118,8 @@ namespace MilkDropUI
                     }
                 }
                 fw.UpdatePresetQueue();
+                // after the rebuild, which resets it
+                try { fw.DefaultSpriteOverlay = Convert.ToInt32(Att("DefaultSpriteOverlay"), culture); } catch { }
                 if (Att("Open") == "True") fw.Show();
                 else fw.Visibility = Visibility.Collapsed;
                 if (Att("Active") == "True") fw.Active = true;
