@@ -680,12 +680,13 @@ namespace MilkDropUI
                         // series.
                         if (bpm >= 60 && bpm <= 250)
                         {
-                            spBpm.Background = BpmAbleton ? ColorBpmAbleton : BpmUseMidi ? ColorBpmMIDI : (bpmTap == 0 ? ColorBpmAuto : ColorBpmManual);
-                            lbBpmMode.Content = BpmAbleton ? "LINK" : BpmUseMidi ? "MIDI" : (bpmTap == 0 ? "AUTO" : "MAN");
                             // bpmTap keeps the unrounded tapped value, and non-zero marks manual
                             // tempo. The rounded value goes to bpm.
                             bpmTap = bpm;
                             this.bpm = (int)Math.Round(bpm);
+                            spBpm.Background = BpmAbleton ? ColorBpmAbleton : BpmUseMidi ? ColorBpmMIDI : (bpmTap == 0 ? ColorBpmAuto : ColorBpmManual);
+                            lbBpmMode.Content = BpmAbleton ? "LINK" : BpmUseMidi ? "MIDI" : (bpmTap == 0 ? "AUTO" : "MAN");
+                            lbBpm.Content = this.bpm.ToString() + " BPM";
 
                             if (BpmModulateSpeed) SetAnimationSpeed(this.bpm / BpmSpeedReference);
 

@@ -340,8 +340,8 @@ namespace MilkDropUI {
                         // Maps 0–127 onto 0–64 beat steps and updates both the slider and Beat.
                         // Example: 64 gives 32.25, rounded to 32.
                         d = (Math.Round((Value / 127.0) * 64.0 + 0.0));
-                        slTimeThres.Value = d;
                         Beat = (int)d;
+                        slTimeThres.Value = d;
                         break;
                     }
 

@@ -968,7 +968,7 @@ namespace MilkDropUI
                         selectionName = "LumaKey Reset Deck" + deck.ToString();
                         break;
                     case "btChromaKey":
-                        action.Action = Midi.Actions.LumaKeyReset;
+                        action.Action = Midi.Actions.ChromaKeyReset;
                         selectionName = "ChromaKey Reset Deck" + deck.ToString();
                         break;
                     case "btStrobePulseWidth":

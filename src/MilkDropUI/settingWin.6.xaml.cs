@@ -343,6 +343,8 @@ namespace MilkDropUI
         private void InitializeComponent()
         {
             SettingWindow = this;
+            // every Drop handler below needs drops allowed; children inherit it
+            SettingWindow.AllowDrop = true;
             SettingWindow.KeyDown += SettingWindow_KeyDown;
             SettingWindow.Closing += SettingWindow_Closing;
             SettingWindow.Loaded += SettingWindow_Loaded;
@@ -498,12 +500,14 @@ namespace MilkDropUI
                 rangeSlider.RangeMinEvent += sLumaKey_RangeMinEvent;
                 rangeSlider.RangeMaxEvent += sLumaKey_RangeMaxEvent;
                 rangeSlider.MouseRightButtonDown += RangeSlider_RightClick;
+                rangeSlider.Drop += Slider_Drop;
             }
             foreach (MyRangeSlider spanSlider in new[] { sStrobeEffectSpanDeck1, sStrobeEffectSpanDeck2, sStrobeEffectSpanDeck3, sStrobeEffectSpanDeck4 })
             {
                 spanSlider.RangeMinEvent += sStrobeEffectSpan_RangeMinEvent;
                 spanSlider.RangeMaxEvent += sStrobeEffectSpan_RangeMaxEvent;
                 spanSlider.MouseRightButtonDown += RangeSlider_RightClick;
+                spanSlider.Drop += Slider_Drop;
             }
 
             foreach (ComboBox effectBox in new[] { cbStrobeEffectDeck1, cbStrobeEffectDeck2, cbStrobeEffectDeck3, cbStrobeEffectDeck4 })
