@@ -804,7 +804,7 @@ namespace MilkDropUI
                             data.SetData("Presets", presetsAll);
                             DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
                         }
-                        else if (cat == "--- Sprites ---")
+                        else if (cat == "--- Image Sprites ---")
                         {
                             var spritesAll = new List<PresetButton>();
                             foreach (string k in PresetWraps.Keys)
@@ -832,7 +832,7 @@ namespace MilkDropUI
                                 }
                             }
                             DataObject data = new DataObject();
-                            data.SetData(PresetWraps[cat][0].Type == 1 ? "Presets" : "Sprites", dragPresets);
+                            data.SetData(dragPresets.Exists(pb => pb.Type == 1) ? "Presets" : "Sprites", dragPresets);
                             DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
                         }
                     }

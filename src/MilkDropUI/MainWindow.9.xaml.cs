@@ -160,7 +160,7 @@ namespace MilkDropUI
             Button[] favButtons = [btnFav0, btnFav1, btnFav2, btnFav3, btnFav4, btnFav5];
             for (int i = 0; i < favButtons.Length; i++)
             {
-                FavFilter[i] = new stFav { Active = true, f = ((SolidColorBrush)favButtons[i].BorderBrush).Color };
+                FavFilter[i] = new stFav { Active = false, f = ((SolidColorBrush)favButtons[i].BorderBrush).Color };
                 FavButtonImage[i] = favButtons[i].Content as Image;
             }
             for (int i = 0; i < Decks.Length; i++)
@@ -424,6 +424,12 @@ namespace MilkDropUI
         private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             DetectSpout();
+            // The library's tiles take their preview and name a few ids per tick; each counter is
+            // the next id to do, and Presets.Count means done.
+            for (int n = 0; n < 10 && PreviewLoaded < Presets.Count; n++)
+                if (Presets.TryGetValue(PreviewLoaded++, out PresetButton p) && LoadPreview) _ = p.ShowPreviewAsync(true);
+            for (int n = 0; n < 10 && PresetNameLoaded < Presets.Count; n++)
+                if (Presets.TryGetValue(PresetNameLoaded++, out PresetButton p)) p.ShowName(ShowName || !p.HavePreview);
         }
         #endregion
     }
@@ -436,7 +442,8 @@ namespace MilkDropUI
     {
         public int Compare(string x, string y)
         {
-            int c = string.Compare(Path.GetDirectoryName(x), Path.GetDirectoryName(y), StringComparison.OrdinalIgnoreCase);
+            // The separator sorts before every character, so a folder's subfolders come right after it.
+            int c = string.Compare(Path.GetDirectoryName(x)?.Replace(Path.DirectorySeparatorChar, '\0'), Path.GetDirectoryName(y)?.Replace(Path.DirectorySeparatorChar, '\0'), StringComparison.OrdinalIgnoreCase);
             return c != 0 ? c : string.Compare(Path.GetFileName(x), Path.GetFileName(y), StringComparison.OrdinalIgnoreCase);
         }
     }

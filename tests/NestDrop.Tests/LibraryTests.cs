@@ -14,6 +14,11 @@ namespace Tests
             var files = new List<string> { "b/a.milk", "A/z.milk", "a/B.milk", "b/C.milk", "a/a.milk" };
             files.Sort(new FilePathComparer());
             Assert.Equal(new[] { "a/a.milk", "a/B.milk", "A/z.milk", "b/a.milk", "b/C.milk" }, files);
+
+            // a subfolder stays with its folder, before a sibling whose name only starts alike
+            var nested = new List<string> { "Cat B/b.milk", "Cat/Sub/c.milk", "Cat/a.milk" };
+            nested.Sort(new FilePathComparer());
+            Assert.Equal(new[] { "Cat/a.milk", "Cat/Sub/c.milk", "Cat B/b.milk" }, nested);
         }
     }
 }
