@@ -1626,7 +1626,7 @@ namespace DeckInfo
         {
           // A strobe that was enabled by a preset is stopped when the new preset has no strobe
           // capture.
-          if (P.SetCaps[(int)SettingCapture.Types.Strobe] == null && Strobe.EnableByPreset)
+          if (P.SetCaps[(int)SettingCapture.Types.Strobe - 1] == null && Strobe.EnableByPreset)
           {
             Strobe.StopStrobe(false);
           }
@@ -1734,7 +1734,7 @@ namespace DeckInfo
       // A hard cut gives a zero duration, which makes the first tick jump straight to the targets.
       // Otherwise the deck's own transit time applies unless the preset captured a time group.
       double val = HardCut ? 0f : _CurrentEffectsStart[(int)Effects.cTransitTime];
-      if (preset.SetCaps[(int)SettingCapture.Types.Time] != null && !HardCut)
+      if (preset.SetCaps[(int)SettingCapture.Types.Time - 1] != null && !HardCut)
       {
         val = preset.SetCapEff[(int)Effects.cTransitTime];
       }
@@ -1754,7 +1754,7 @@ namespace DeckInfo
 
       // The strobe start values are cloned twice: one copy stays the fixed starting point and the
       // other becomes the working array the tick fills and assigns to the strobe.
-      if (preset.SetCaps[(int)SettingCapture.Types.Strobe] != null)
+      if (preset.SetCaps[(int)SettingCapture.Types.Strobe - 1] != null)
       {
         _StrobeEffStart = (double[])Strobe.StrobeEffects.Clone();
         _StrobeEffTransit = (double[])_StrobeEffStart.Clone();

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Xml;
 
@@ -92,6 +93,15 @@ namespace MilkDropUI
                             else if (Name != "") p.PresetName = Name;
                             if (PAtt("MidiPresetQueue") != null) MidiTargets.Add((p, "\n" + PAtt("MidiPresetQueue")));
                         }
+                        // text and setting tiles have no file: they are made again from their name
+                        else if (PType == 3)
+                        {
+                            p = new PresetButton(Name, Presets.Count == 0 ? 0 : Presets.Keys.Max() + 1, PType, this) { FavWindow = fw };
+                            Presets.Add(p.Id, p);
+                            fw.Presets.Add(p);
+                        }
+                        else if (PType == 5)
+                            p = fw.AddPreset(new PresetButton(Name, Convert.ToInt32(PAtt("Id") ?? "0", culture), PType, this), false);
                         else
                         {
                             PresetButton Found = FindPresetbyName(Name, PType);
@@ -100,6 +110,14 @@ namespace MilkDropUI
                             try { p.Id = Convert.ToInt32(PAtt("Id"), culture); } catch { }
                         }
                         if (p == null) continue;
+                        string[] Caps = (PAtt("SettingCapture") ?? "").Split(',');
+                        if (PAtt("SettingCaptureValues") != null)
+                        {
+                            double[] Values = Array.ConvertAll(PAtt("SettingCaptureValues").Split(','), v => Convert.ToDouble(v, culture));
+                            // slots 0-3 hold the Time, Color, Strobe and Audio captures
+                            for (int i = 0; i < 4 && i < Caps.Length; i++)
+                                if (Caps[i] == "1") p.AddSettingCapture(new SettingCapture((SettingCapture.Types)(i + 1), Decks[fw.GetDeck()], Values));
+                        }
 
                         if (PAtt("HotKey") != null) p.SetHotKey(PAtt("HotKey"));
                         if (PAtt("Comments") != null) p.SetComments(PAtt("Comments"));

@@ -153,7 +153,7 @@ namespace MilkDropUI
                     LineY = LineHeight;
                     break;
                 case Types.Strobe:
-                    Effects = new int[] { 31, 29, 32 };
+                    Effects = new int[] { 37, 39, 40 };
                     LineY = LineHeight;
                     break;
                 case Types.Audio:

@@ -47,8 +47,10 @@ namespace MilkDropUI {
 
             // Must be assigned before the checkbox DataContext lines below, which read this field;
             // in the other order those controls would get a null DataContext.
+            // The layout comes first: while _MainWindow is unset, the slider range changes it
+            // makes reach no deck.
+            BuildLayout(MainWindow.Decks[0]);
             _MainWindow = MainWindow;
-            BuildLayout();
             // Caps the window at the height of a maximised window on the primary screen, so a tall
             // settings panel cannot grow past the visible work area.
             this.MaxHeight = SystemParameters.MaximizedPrimaryScreenHeight;

@@ -29,12 +29,15 @@ namespace MilkDropUI
             "Rug.Osc", "https://www.nuget.org/packages/Rug.Osc", "Spout", "https://spout.zeal.co", "NDI", "https://ndi.video",
             "Ableton Link", "https://www.ableton.com/link", "MilkDrop2", "https://sourceforge.net/projects/milkdrop2" };
 
+        private DeckInfo.cDeckInfo RangeTables;
+
         /// <summary>
-        /// Called by the constructor once _MainWindow is set, since the slider ranges are read from
-        /// deck 0's tables.
+        /// Called by the constructor before _MainWindow is set, with the deck whose tables give
+        /// the slider ranges.
         /// </summary>
-        private void BuildLayout()
+        private void BuildLayout(DeckInfo.cDeckInfo rangeTables)
         {
+            RangeTables = rangeTables;
             foreach (FieldInfo field in typeof(settingWin).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (field.GetValue(this) is FrameworkElement element && !(element is Window))
                     element.Name = field.Name;
@@ -243,8 +246,8 @@ namespace MilkDropUI
             string effect = setting == "TargetFps" ? "FPS" : setting == "AnimSpeed" ? "AnimationSpeed" : setting == "StrobePulseWidth" ? "StrobeDutyCycle" : setting;
             if (setting != "StrobeSpeed" && Enum.TryParse("c" + effect, out Effects E))
             {
-                slider.Minimum = _MainWindow.Decks[0].MinValue(E);
-                slider.Maximum = _MainWindow.Decks[0].MaxValue(E);
+                slider.Minimum = RangeTables.MinValue(E);
+                slider.Maximum = RangeTables.MaxValue(E);
             }
             else
             {
