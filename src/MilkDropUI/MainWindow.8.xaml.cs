@@ -539,6 +539,26 @@ namespace MilkDropUI
 
             NdiSprite_Init();
         }
+        /// <summary>
+        /// Asks the finder for its current sources: a new source gets a tile in the NDI row, and
+        /// each NDI tile is marked available while its source is found.
+        /// </summary>
+        private void FindNdiSources()
+        {
+            uint Count = 0;
+            IntPtr Sources = NDIlib.find_get_current_sources(_findInstancePtr, ref Count);
+            List<string> Names = new List<string>();
+            for (int i = 0; i < Count; i++)
+            {
+                NDIlib.source_t Source = Marshal.PtrToStructure<NDIlib.source_t>(Sources + i * Marshal.SizeOf<NDIlib.source_t>());
+                string Name = Marshal.PtrToStringUTF8(Source.p_ndi_name);
+                Names.Add(Name);
+                // the finder owns its strings, so the tile keeps its own copy of the name
+                if (!NdiList.ContainsKey(Name)) CreateNewNdiSprite(Name, new NDIlib.source_t { p_ndi_name = UTF.StringToUtf8(Name) });
+            }
+            foreach (var Ndi in NdiList)
+                if (Presets.TryGetValue(Ndi.Value, out PresetButton p)) p.SetAvailable(Names.Contains(Ndi.Key));
+        }
         private void DestroyNDI()
         {
             if (_findInstancePtr != IntPtr.Zero)

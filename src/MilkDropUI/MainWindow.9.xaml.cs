@@ -192,6 +192,7 @@ namespace MilkDropUI
             ListProjectors();
             ReadConfigFile();
             LoadQueueWindow(DefaultFileName);
+            AddTrashWindow();
             UpdatePresetLibrary();
             LoadDeckSettingQueue();
             if (OscInputEnable) StartOscInput();
@@ -257,8 +258,10 @@ namespace MilkDropUI
 
         /// <summary>
         /// Sends a tile to a deck. A preset replaces the deck's active preset (HardCut skips the
-        /// transition); a sprite fills a free slot, nested or overlay (Mode 4), and a second send of
-        /// a sprite already there removes it unless Stack is set; a text or a setting tile
+        /// transition); a sprite fills a free slot, nested or overlay (Mode 4, or the attached slots
+        /// 2 and 3), and a second send of a sprite already there (Mode 4: in either placement)
+        /// removes one instance unless Stack is set; a queue copy and its library tile are one
+        /// sprite; a text or a setting tile
         /// activates itself. With no tile, Mode -1 goes back to the previous preset and Mode 4
         /// removes the deck's latest sprite.
         /// </summary>
@@ -289,8 +292,8 @@ namespace MilkDropUI
             }
             else if (Preset.Type % 10 == 2)
             {
-                bool overlay = Mode == 4;
-                if (!Stack && D.SpriteSlots.Any(s => s.Button == Preset && s.IsOverlay == overlay))
+                bool overlay = Mode >= 2;
+                if (!Stack && D.SpriteSlots.Any(s => SameSprite(s.Button, Preset) && (s.IsOverlay == overlay || Mode == 4)))
                 {
                     RemoveSpriteInstance(Preset, Deck, overlay);
                     return;
@@ -315,17 +318,27 @@ namespace MilkDropUI
                 Preset.SetActive(Deck, true);
         }
 
-        /// <summary>Frees the slot holding one instance of the sprite on the deck and updates the deck.</summary>
+        /// <summary>
+        /// Frees the slot holding one instance of the sprite (or of its queue copy or library tile)
+        /// on the deck and updates the deck.
+        /// </summary>
         public void RemoveSpriteInstance(PresetButton Sprite, int Deck, bool Overlay)
         {
             cDeckInfo D = Decks[Deck];
             int slot = Array.FindIndex(D.SpriteSlots, s => s.Button == Sprite && s.IsOverlay == Overlay);
             if (slot < 0) slot = Array.FindIndex(D.SpriteSlots, s => s.Button == Sprite);
+            if (slot < 0) slot = Array.FindIndex(D.SpriteSlots, s => SameSprite(s.Button, Sprite));
             if (slot < 0) return;
+            PresetButton Placed = D.SpriteSlots[slot].Button;
             D.SpriteSlots[slot] = new stSpriteSlot();
-            Sprite.SetActive(Deck, false, Overlay);
-            if (!D.SpriteSlots.Any(s => s.Button == Sprite)) D.SpriteHistory.Remove(Sprite);
+            Placed.SetActive(Deck, false, Overlay);
+            if (!D.SpriteSlots.Any(s => s.Button == Placed)) D.SpriteHistory.Remove(Placed);
             SendExternalSpriteValue(Deck);
+        }
+
+        private static bool SameSprite(PresetButton Placed, PresetButton Sprite)
+        {
+            return Placed != null && (Placed.PresetParent ?? Placed) == (Sprite.PresetParent ?? Sprite);
         }
 
         /// <summary>
@@ -391,6 +404,7 @@ namespace MilkDropUI
             Presets.Add(id, p);
             PresetDic[Name] = id;
             DPSpout.Children.Add(p);
+            DPSpout.Visibility = Visibility.Visible;
             return id;
         }
 
@@ -402,6 +416,8 @@ namespace MilkDropUI
             PresetDic[Name] = id;
             NdiList[Name] = id;
             DPNdi.Children.Add(p);
+            DPNdi.Visibility = Visibility.Visible;
+            if (PresetCatButtons.TryGetValue("--- NDI Sprites ---", out var Header)) Header.Visibility = Visibility.Visible;
             return id;
         }
         #endregion
@@ -424,6 +440,7 @@ namespace MilkDropUI
         private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             DetectSpout();
+            if (_findInstancePtr != IntPtr.Zero) FindNdiSources();
             // The library's tiles take their preview and name a few ids per tick; each counter is
             // the next id to do, and Presets.Count means done.
             for (int n = 0; n < 10 && PreviewLoaded < Presets.Count; n++)

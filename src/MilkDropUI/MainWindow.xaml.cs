@@ -588,6 +588,7 @@ namespace MilkDropUI
                         UnloadQueueWindows();
                         ReadConfigFile(files[0]);
                         LoadQueueWindow(files[0]);
+                        AddTrashWindow();
                         UpdatePresetLibrary();
                         LoadDeckSettingQueue();
 

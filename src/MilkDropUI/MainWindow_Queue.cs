@@ -156,5 +156,18 @@ namespace MilkDropUI
             }
             UpDateMIDIPreview();
         }
+
+        /// <summary>
+        /// Adds the hidden trash queue window when no loaded window is one, so the queue menu and a
+        /// drop to the trash find it.
+        /// </summary>
+        private void AddTrashWindow()
+        {
+            if (FavoriteWinList.Exists(f => f.Type == (int)FavoriteWin.WindowType.Trash)) return;
+            FavoriteWin fw = new FavoriteWin("TRASH", this, 1);
+            FavoriteWinList.Add(fw);
+            fw.ChangeType((int)FavoriteWin.WindowType.Trash);
+            fw.Visibility = Visibility.Collapsed;
+        }
     }
 }

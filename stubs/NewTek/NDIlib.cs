@@ -60,6 +60,13 @@ namespace NewTek
         public static IntPtr find_create_v2(ref find_create_t create) => new IntPtr(1);
         public static void find_destroy(IntPtr instance) { }
 
+        /// <summary>The sources found so far, as an array of source_t, and their count: none.</summary>
+        public static IntPtr find_get_current_sources(IntPtr instance, ref uint p_no_sources)
+        {
+            p_no_sources = 0;
+            return IntPtr.Zero;
+        }
+
         /// <summary>A receiver handle for the given source; it never receives frames.</summary>
         public static IntPtr recv_create_v3(ref recv_create_v3_t create) => new IntPtr(1);
         public static void recv_destroy(IntPtr instance) { }

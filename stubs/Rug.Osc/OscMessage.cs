@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Rug.Osc library (not served by any registry): an OSC message, an address and
- * its arguments (int, float, long, double, string, bool). ToString gives "/address, 1, 2.5f, text",
- * the text form the program reads its received messages from.
+ * its arguments (int, float, long, double, string, bool, byte[] blob). ToString gives
+ * "/address, 1, 2.5f, text", the text form the program reads its received messages from.
  */
 using System;
 using System.Collections.Generic;
@@ -36,6 +36,7 @@ namespace Rug.Osc
                     case double d: tags += "d"; WriteInt64(values, BitConverter.DoubleToInt64Bits(d)); break;
                     case string s: tags += "s"; WriteString(values, s); break;
                     case bool b: tags += b ? "T" : "F"; break;
+                    case byte[] blob: tags += "b"; WriteBlob(values, blob); break;
                     default: throw new ArgumentException("Unsupported OSC argument type: " + (a == null ? "null" : a.GetType().Name));
                 }
             }

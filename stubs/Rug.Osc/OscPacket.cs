@@ -49,6 +49,7 @@ namespace Rug.Osc
                         case 'h': args.Add(ReadInt64(data, ref pos, end)); break;
                         case 'd': args.Add(BitConverter.Int64BitsToDouble(ReadInt64(data, ref pos, end))); break;
                         case 's': args.Add(ReadString(data, ref pos, end)); break;
+                        case 'b': args.Add(ReadBlob(data, ref pos, end)); break;
                         case 'T': args.Add(true); break;
                         case 'F': args.Add(false); break;
                         default: throw new FormatException("Unsupported OSC type tag '" + t + "'");
@@ -65,6 +66,16 @@ namespace Rug.Osc
             string s = Encoding.UTF8.GetString(data, pos, zero - pos);
             pos = Align(zero + 1);
             return s;
+        }
+
+        private static byte[] ReadBlob(byte[] data, ref int pos, int end)
+        {
+            int size = ReadInt32(data, ref pos, end);
+            if (size < 0 || size > end - pos) throw new FormatException("Bad OSC blob size");
+            byte[] b = new byte[size];
+            Array.Copy(data, pos, b, 0, size);
+            pos = Align(pos + size);
+            return b;
         }
 
         private static int ReadInt32(byte[] data, ref int pos, int end)
@@ -88,6 +99,13 @@ namespace Rug.Osc
         {
             output.AddRange(Encoding.UTF8.GetBytes(s));
             output.Add(0);
+            while (output.Count % 4 != 0) output.Add(0);
+        }
+
+        internal static void WriteBlob(List<byte> output, byte[] b)
+        {
+            WriteInt32(output, b.Length);
+            output.AddRange(b);
             while (output.Count % 4 != 0) output.Add(0);
         }
 

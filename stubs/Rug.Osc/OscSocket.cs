@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Rug.Osc library (not served by any registry): OSC over UDP. OscReceiver listens
- * on a port and Receive blocks until the next packet; OscSender sends packets to a remote
- * address and port. Close ends a blocked Receive with an exception.
+ * on a port and Receive blocks until the next packet it can parse; OscSender sends packets to a
+ * remote address and port. Close ends a blocked Receive with an exception.
  */
 using System;
 using System.Net;
@@ -36,7 +36,12 @@ namespace Rug.Osc
         {
             if (State != OscSocketState.Listening) throw new InvalidOperationException("The receiver is not listening");
             IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-            return OscPacket.Parse(_Client.Receive(ref from));
+            while (true)
+            {
+                byte[] data = _Client.Receive(ref from);
+                try { return OscPacket.Parse(data); }
+                catch (Exception) { } // a datagram that does not parse is skipped
+            }
         }
 
         public void Close()
