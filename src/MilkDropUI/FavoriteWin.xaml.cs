@@ -1860,6 +1860,8 @@ namespace MilkDropUI
 			int LastType = 0;
 			foreach (PresetButton Preset in Presets)
 			{
+				// ids set after AddPreset, as the queue loader does, count too
+				if (Preset.Id > _MaxId) _MaxId = Preset.Id;
 				if (Preset.Type == MIDI)
 				{
 					MidiButtons.Add(Preset.Id, Preset);

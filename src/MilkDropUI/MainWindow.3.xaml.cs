@@ -27,7 +27,7 @@ namespace MilkDropUI
 		/// <summary>
 		/// Save settings
 		/// </summary>
-		bool WriteConfigFile(string FileName = DefaultFileName)
+		bool WriteConfigFile(string FileName = DefaultFileName, bool Background = false)
 		{
 			// The tree is rooted at NestDropSettings. MainWindow carries the main geometry and
 			// nests Settings_General, LibraryClosedSections, CustomColors and the deck nodes.
@@ -569,6 +569,18 @@ namespace MilkDropUI
 				Indent = true
 			};
 
+			// An auto save writes the tree in a task that Window_Closing waits for; a failure
+			// turns AutoSave off and leaves the setup changed.
+			if (Background)
+			{
+				SetupChanged = false;
+				Savingtasks.Add(System.Threading.Tasks.Task.Run(() =>
+				{
+					try { using (XmlWriter writer = XmlWriter.Create(FileName, settings)) dom.Save(writer); }
+					catch { AutoSave = false; SetupChanged = true; }
+				}));
+				return true;
+			}
 			// On a write failure, AutoSave is turned off, the message is shown, and false is
 			// returned before SetupChanged is cleared, so the change flag stays set.
 			try
@@ -810,8 +822,8 @@ namespace MilkDropUI
 				int count = 1;
 				// An unparsable count leaves 1, meaning the first match.
 				try { count = Convert.ToInt32(FileName[FileName.Length - 2]); } catch { }
-				// Each window with the requested title is scanned in order, matching on file name
-				// only; with count 2, the second match is returned. With fewer matches than the
+				// Each window with the requested title is scanned in order, matching on the full
+				// path that GetMIDITargetFavWindowName counts by; with count 2, the second match is returned. With fewer matches than the
 				// count, the last match seen is returned, or null when there was none.
 				foreach (FavoriteWin f in FavoriteWinList)
 				{
@@ -819,7 +831,7 @@ namespace MilkDropUI
 					{
 						foreach (PresetButton p in f.Presets)
 						{
-							if (Path.GetFileName(p.FileNamePath) == Path.GetFileName(FileName[FileName.Length - 1]))
+							if (p.FileNamePath == FileName[FileName.Length - 1])
 							{
 								result = p;
 								count--;

@@ -741,6 +741,12 @@ namespace MilkDropUI
                 return;
             }
             this.Topmost = true;
+            // with auto save on, the last changes are written, after any pending write, without asking
+            if (AutoSave && SetupChanged)
+            {
+                Task.WaitAll(Savingtasks.ToArray());
+                WriteConfigFile(CurrentSettingFileName);
+            }
             if (this.SetupChanged)
             {
                 MessageBoxResult result = MessageBox.Show("Do you wish to save before quitting NestDrop?",

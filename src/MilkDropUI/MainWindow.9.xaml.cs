@@ -66,6 +66,7 @@ namespace MilkDropUI
         private bool DragDone;
         public FloatingEditor FloatEditor;
         private List<Task> Savingtasks = [];
+        private DateTime LastAutoSave;
         #endregion
 
         #region Setup
@@ -441,6 +442,13 @@ namespace MilkDropUI
         {
             DetectSpout();
             if (_findInstancePtr != IntPtr.Zero) FindNdiSources();
+            // Auto save: a changed setup goes to its file, at most once a second.
+            Savingtasks.RemoveAll(t => t.IsCompleted);
+            if (AutoSave && SetupChanged && InitDone && Savingtasks.Count == 0 && DateTime.Now > LastAutoSave.AddSeconds(1))
+            {
+                LastAutoSave = DateTime.Now;
+                WriteConfigFile(CurrentSettingFileName, true);
+            }
             // The library's tiles take their preview and name a few ids per tick; each counter is
             // the next id to do, and Presets.Count means done.
             for (int n = 0; n < 10 && PreviewLoaded < Presets.Count; n++)
