@@ -1795,6 +1795,8 @@ namespace MilkDropUI
 		/// </summary>
 		private void Window_KeyDown(object sender, KeyEventArgs e)
 		{
+			// keys typed in a text box of this window (the title editor) are no hotkeys
+			if (e.OriginalSource is TextBox) return;
 			if (_MainWindow.txtHotkey.IsFocused || _MainWindow.txtSearch.IsFocused || _MainWindow.FloatEditor != null)
 			{
 				_MainWindow.WP.Focus();

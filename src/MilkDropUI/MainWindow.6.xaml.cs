@@ -899,6 +899,8 @@ namespace MilkDropUI
         /// </summary>
         private void _BpmTimer_Tick(object sender, EventArgs e)
         {
+            // a count of 0 or less runs as the 1 beat that SetNewBeat shows
+            if (Beat < 1) Beat = 1;
             BpmCnt++;
             BpmCntTotal++;
             // ResyncOnPreset is forced to false while favorites windows receive the beat and

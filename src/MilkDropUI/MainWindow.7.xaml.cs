@@ -987,7 +987,7 @@ namespace MilkDropUI
         public bool OpenMidiDeviceOut(string DeviceName)
         {
             // The first device whose name matches is opened. The method returns true once a name
-            // matches and false when none does.
+            // matches and false when none does ("None" too), which closes the output.
             for (int i = 0; i < Midi.OutputPort.OutputCount; i++)
             {
                 if (DeviceName == MidiOutput.GetDeviceName(i))
@@ -996,6 +996,7 @@ namespace MilkDropUI
                     return true;
                 }
             }
+            CloseMidiDeviceOut();
             return false;
         }
 

@@ -49,7 +49,7 @@ namespace MilkDropUI
                     return;
             }
 
-            if (!double.TryParse(Value, out double ControlValue) && !(Address.Contains("lbStrobeColor")) && !(Address.Contains("lbChromaKeyColor")))
+            if (!double.TryParse(Value, System.Globalization.NumberStyles.Float, culture, out double ControlValue) && !(Address.Contains("lbStrobeColor")) && !(Address.Contains("lbChromaKeyColor")))
                 return;
             int DeckIndex, SeqDeckStart, SeqDeckEnd;
 

@@ -51,6 +51,7 @@ namespace MilkDropUI
         {
             // Touch reuses the mouse path and passes null args.
             btStrobeOnOff_PreviewMouseLeftButtonDown(sender, null);
+            e.Handled = true;
         }
         private void ctn_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {

@@ -337,11 +337,12 @@ namespace MilkDropUI {
                 // IMAGE FROM AUDIO THREASHOLD
                 case Midi.Actions.BeatSlider:
                     {
-                        // Maps 0–127 onto 0–64 beat steps and updates both the slider and Beat.
-                        // Example: 64 gives 32.25, rounded to 32.
+                        // Maps 0–127 onto 0–64 beat steps and updates both the slider and Beat,
+                        // which takes the slider's value (2 and up). Example: 64 gives 32.25,
+                        // rounded to 32.
                         d = (Math.Round((Value / 127.0) * 64.0 + 0.0));
-                        Beat = (int)d;
                         slTimeThres.Value = d;
+                        Beat = (int)slTimeThres.Value;
                         break;
                     }
 

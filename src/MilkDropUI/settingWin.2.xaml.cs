@@ -419,10 +419,9 @@ namespace MilkDropUI {
         /// </summary>
         public void Hyperlink_RequestNavigate(
               object sender, System.Windows.Navigation.RequestNavigateEventArgs e) {
-            // On .NET Framework, ProcessStartInfo uses the shell by default, so the absolute URI
-            // opens in the handler the system has registered for it. Setting Handled stops WPF
-            // from also navigating.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+            // Started through the shell, the absolute URI opens in the handler the system has
+            // registered for it. Setting Handled stops WPF from also navigating.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
 
         }
@@ -541,6 +540,8 @@ namespace MilkDropUI {
             if (e.Key == Key.Tab) {
                 return;
             }
+            // keys typed in a text box are no hotkeys, as in the main window
+            if (e.OriginalSource is TextBox) return;
 
             _MainWindow.Window_KeyDown(sender, e);
         }
