@@ -63,12 +63,10 @@ namespace Midi
         }
 
         /// <summary>
-        /// Opens the device with the callback; messages arrive only after Start. A port that is
-        /// already open returns false.
+        /// Opens the device with the callback; messages arrive only after Start.
         /// </summary>
         public bool Open(int DeviceId)
         {
-            if (_Handle != IntPtr.Zero) return false;
             // Set before opening, since winmm sends MIM_OPEN from inside midiInOpen.
             _DeviceId = DeviceId;
             IntPtr handle;
@@ -79,7 +77,6 @@ namespace Midi
 
         public bool Start()
         {
-            if (_Handle == IntPtr.Zero) return false;
             return NativeMethods.midiInStart(_Handle) == NativeMethods.MMSYSERR_NOERROR;
         }
 
@@ -103,9 +100,7 @@ namespace Midi
                 dwParam2 = dwParam2,
                 DeviceId = _DeviceId
             };
-            // An exception escaping into winmm's thread would end the process, so a failing
-            // handler loses only that message.
-            try { _Handler?.Invoke(Msg); } catch { }
+            _Handler?.Invoke(Msg);
         }
     }
 

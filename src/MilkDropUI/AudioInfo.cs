@@ -3,7 +3,6 @@
  * driver. Name is the text shown in the settings combo box and saved in the settings file;
  * MmName and AsioName are the plain names handed to the Spout sender.
  */
-using System;
 using NAudio.CoreAudioApi;
 
 namespace MilkDropUI
@@ -17,10 +16,14 @@ namespace MilkDropUI
         /// </summary>
         public string Name { get; }
 
-        /// <summary>Friendly name of the WASAPI endpoint; null for an ASIO driver.</summary>
+        /// <summary>
+        /// Friendly name of the WASAPI endpoint; null for an ASIO driver.
+        /// </summary>
         public string MmName { get; }
 
-        /// <summary>ASIO driver name as given by AsioOut.GetDriverNames; null for WASAPI.</summary>
+        /// <summary>
+        /// ASIO driver name as given by AsioOut.GetDriverNames; null for WASAPI.
+        /// </summary>
         public string AsioName { get; }
 
         public bool IsAsio { get; }
@@ -32,15 +35,19 @@ namespace MilkDropUI
         /// </summary>
         public int NumChannelIN { get; set; }
 
-        /// <summary>Zero-based first input channel of the ASIO stereo pair, e.g. 2 for "3/4".</summary>
+        /// <summary>
+        /// Zero-based first input channel of the ASIO stereo pair, e.g. 2 for "3/4".
+        /// </summary>
         public int StartChannelIN { get; set; }
 
-        /// <summary>True for the render endpoint that is the system's default output.</summary>
+        /// <summary>
+        /// True for the render endpoint that is the system's default output.
+        /// </summary>
         public bool Default { get; set; }
 
         /// <summary>
-        /// A WASAPI endpoint; isIN marks a capture endpoint, which gets a non-zero NumChannelIN
-        /// (2 when the mix format can't be read).
+        /// A WASAPI endpoint; isIN marks a capture endpoint, which gets the channel count of its
+        /// mix format as NumChannelIN.
         /// </summary>
         public AudioInfo(MMDevice device, bool isIN = false)
         {
@@ -49,20 +56,14 @@ namespace MilkDropUI
             IsAsio = false;
             if (isIN)
             {
-                int channels = 0;
-                try
-                {
-                    using (AudioClient client = device.AudioClient)
-                        channels = client.MixFormat.Channels;
-                }
-                catch (Exception)
-                {
-                }
-                NumChannelIN = channels > 0 ? channels : 2;
+                using (AudioClient client = device.AudioClient)
+                    NumChannelIN = client.MixFormat.Channels;
             }
         }
 
-        /// <summary>An ASIO driver with its input channel count and first input channel.</summary>
+        /// <summary>
+        /// An ASIO driver with its input channel count and first input channel.
+        /// </summary>
         public AudioInfo(string asioDriverName, int numChannelIN, int startChannelIN)
         {
             AsioName = asioDriverName;

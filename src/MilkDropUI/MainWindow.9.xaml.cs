@@ -6,7 +6,6 @@
 using DeckInfo;
 using Microsoft.Win32;
 using NewTek;
-using NewTek.NDI;
 using VL.IO.AbletonLink;
 using SharpSpout;
 using System;
@@ -40,7 +39,9 @@ namespace MilkDropUI
         private static readonly string AppName = ProgramName;
         private static readonly string SpoutProgramName = ProgramName + "_SpoutSender";
         private static readonly string SpoutPreviewName = ProgramName + "_LivePreview";
-        /// <summary>Both end with a separator, so a file path can be cut at their length.</summary>
+        /// <summary>
+        /// Both end with a separator, so a file path can be cut at their length.
+        /// </summary>
         private static readonly string PresetPath = AppDomain.CurrentDomain.BaseDirectory + "Presets" + Path.DirectorySeparatorChar;
         private static readonly string SpritesPath = AppDomain.CurrentDomain.BaseDirectory + "Sprites" + Path.DirectorySeparatorChar;
         private readonly CultureInfo culture = CultureInfo.InvariantCulture;
@@ -76,7 +77,9 @@ namespace MilkDropUI
         public bool SetupChanged, InitDone, Manual, random, ShowName = true, AnimateZoom = true, AutoSave, LoadPreview = true;
         public bool LogHistory, RedBlue3D, ResyncOnPreset, OpenSettingsAtStart, SpoutFirst, AutochangeInstant = true;
         public bool SettingWindowOnTop, IsPreviewCapturing, LivePreviewEnable;
-        /// <summary>Properties, since the settings window's check boxes bind to them.</summary>
+        /// <summary>
+        /// Properties, since the settings window's check boxes bind to them.
+        /// </summary>
         public bool CacheEnable { get; set; } = true;
         public bool QueueMagnet { get; set; } = true;
         public bool QueueTopMost { get; set; }
@@ -210,7 +213,9 @@ namespace MilkDropUI
             InitDone = true;
         }
 
-        /// <summary>Opens a new, empty queue window with the queue defaults of the settings.</summary>
+        /// <summary>
+        /// Opens a new, empty queue window with the queue defaults of the settings.
+        /// </summary>
         private void btnNewFavorite_Click(object sender, RoutedEventArgs e)
         {
             FavoriteWin fw = new FavoriteWin(GetNewQueueName(), this, 1);
@@ -222,7 +227,9 @@ namespace MilkDropUI
         }
 
         #region Deck values
-        /// <summary>Writes every deck's values to its registry key; Forced rewrites unchanged ones too.</summary>
+        /// <summary>
+        /// Writes every deck's values to its registry key; Forced rewrites unchanged ones too.
+        /// </summary>
         public void SendExternalValue(bool Forced)
         {
             for (int i = 1; i < Decks.Length; i++)
@@ -249,7 +256,9 @@ namespace MilkDropUI
             if (key == null) rk.Close();
         }
 
-        /// <summary>The deck rescales its animation speed by the active preset's own speed.</summary>
+        /// <summary>
+        /// The deck rescales its animation speed by the active preset's own speed.
+        /// </summary>
         public void UpdateAnimSpeedExternalValue(double AnimSpeed, int Deck)
         {
             if (Decks[Deck].ActivePreset != null && Decks[Deck].ActivePreset.AnimSpeed != AnimSpeed)
@@ -353,7 +362,9 @@ namespace MilkDropUI
                 .OrderBy(s => s.TimeStamp).LastOrDefault().Button;
         }
 
-        /// <summary>After a deck count change, each shown deck gets the first preset of its queue window.</summary>
+        /// <summary>
+        /// After a deck count change, each shown deck gets the first preset of its queue window.
+        /// </summary>
         public void ActivateFirstPresets()
         {
             foreach (var FavWin in FavoriteWinList)
@@ -372,7 +383,9 @@ namespace MilkDropUI
                 if (p.GetHotKey() == hotkey) p.SetHotKey("");
         }
 
-        /// <summary>Unmaps every MIDI tile that already drives the same action on the same deck.</summary>
+        /// <summary>
+        /// Unmaps every MIDI tile that already drives the same action on the same deck.
+        /// </summary>
         public void RemoveSameMIDI(Midi.Actions Action, int Deck)
         {
             foreach (var FavWin in FavoriteWinList.Where(f => f.Type == MIDI))
@@ -381,7 +394,9 @@ namespace MilkDropUI
                         b.Cleanup();
         }
 
-        /// <summary>"Queue n" with the lowest n that no open window uses.</summary>
+        /// <summary>
+        /// "Queue n" with the lowest n that no open window uses.
+        /// </summary>
         public string GetNewQueueName()
         {
             int n = 1;
@@ -389,7 +404,9 @@ namespace MilkDropUI
             return "Queue " + n;
         }
 
-        /// <summary>Deletes the renderer's compiled shader files kept in the Cache folder.</summary>
+        /// <summary>
+        /// Deletes the renderer's compiled shader files kept in the Cache folder.
+        /// </summary>
         public void ClearCache()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "Cache");

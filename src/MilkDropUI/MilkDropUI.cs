@@ -24,7 +24,6 @@ namespace MilkDropUI
     public sealed class WaitCursor : System.IDisposable
     {
         private readonly System.Windows.Input.Cursor _previous;
-        private bool _disposed;
 
         public WaitCursor()
         {
@@ -34,9 +33,6 @@ namespace MilkDropUI
 
         public void Dispose()
         {
-            if (_disposed)
-                return;
-            _disposed = true;
             System.Windows.Input.Mouse.OverrideCursor = _previous;
         }
     }

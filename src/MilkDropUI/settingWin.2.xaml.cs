@@ -45,11 +45,11 @@ namespace MilkDropUI {
             var _MainDeck3 = MainWindow.Decks[3];
             var _MainDeck4 = MainWindow.Decks[4];
 
-            // Must be assigned before the checkbox DataContext lines below, which read this field;
-            // in the other order those controls would get a null DataContext.
             // The layout comes first: while _MainWindow is unset, the slider range changes it
             // makes reach no deck.
             BuildLayout(MainWindow.Decks[0]);
+            // Must be assigned before the checkbox DataContext lines below, which read this field;
+            // in the other order those controls would get a null DataContext.
             _MainWindow = MainWindow;
             // Caps the window at the height of a maximised window on the primary screen, so a tall
             // settings panel cannot grow past the visible work area.

@@ -416,7 +416,11 @@ namespace Nest
                 Text = InitText;
                 FlowDirection = _target.FlowDirection;
                 VerticalAlignment = _target.VerticalAlignment;
-                if (_target is TextBlock block) { TextAlignment = block.TextAlignment; Padding = block.Padding; }
+                if (_target is TextBlock block)
+                {
+                    TextAlignment = block.TextAlignment;
+                    Padding = block.Padding;
+                }
                 else if (_target is Control control) Padding = control.Padding;
                 SelectAll();
 

@@ -28,7 +28,6 @@ namespace VL.IO.AbletonLink
             get => _tempo;
             set
             {
-                if (value <= 0) return;
                 double now = Seconds;
                 _beatAtOrigin = BeatAt(now);
                 _originSeconds = now;
@@ -36,13 +35,11 @@ namespace VL.IO.AbletonLink
             }
         }
 
-        public double Quantum { get; set; } = 4.0;
-
         public void Update(out double beatTime, out double phase, out double bpm, out double linkTime, out double quantum, out int peers)
         {
             linkTime = Seconds;
             beatTime = BeatAt(linkTime);
-            quantum = Quantum;
+            quantum = 4.0;
             phase = ((beatTime % quantum) + quantum) % quantum;
             bpm = _tempo;
             peers = 0;

@@ -11,14 +11,13 @@ namespace NewTek
     public static class NDIlib
     {
         public enum frame_type_e { frame_type_none = 0, frame_type_video = 1, frame_type_audio = 2, frame_type_metadata = 3, frame_error = 4 }
-        public enum recv_bandwidth_e { recv_bandwidth_metadata_only = -10, recv_bandwidth_audio_only = 10, recv_bandwidth_lowest = 0, recv_bandwidth_highest = 100 }
-        public enum recv_color_format_e { recv_color_format_BGRX_BGRA = 0, recv_color_format_UYVY_BGRA = 1, recv_color_format_fastest = 100 }
-        public enum FourCC_type_e { FourCC_type_UYVY = 0x59565955, FourCC_type_BGRA = 0x41524742, FourCC_type_BGRX = 0x58524742 }
+        public enum recv_bandwidth_e { recv_bandwidth_lowest = 0, recv_bandwidth_highest = 100 }
+        public enum recv_color_format_e { recv_color_format_fastest = 100 }
+        public enum FourCC_type_e { }
 
         public struct source_t
         {
             public IntPtr p_ndi_name;
-            public IntPtr p_url_address;
         }
 
         public struct find_create_t
@@ -48,12 +47,10 @@ namespace NewTek
 
         public struct audio_frame_v3_t
         {
-            public IntPtr p_data;
         }
 
         public struct metadata_frame_t
         {
-            public IntPtr p_data;
         }
 
         /// <summary>A finder handle; no sources are ever found.</summary>

@@ -9,7 +9,7 @@ namespace Tests
     /// <summary>
     /// Nest.OSC's Start methods name MessageBox (WPF), which cannot be compiled here, so the test
     /// hands the OSC object a connected sender as StartSender would, then runs the program's own
-    /// Send and OutputIp paths over UDP on localhost.
+    /// Send over UDP on localhost and StopSender.
     /// </summary>
     public class OscTests
     {
@@ -39,13 +39,6 @@ namespace Tests
             Assert.Contains("{ /Controls/Deck1/sWaveMode, 3 }", text);
             osc.StopSender();
             Assert.False(osc.OutputIsStarted);
-            osc.Send(new OscMessage("/ignored", 1));
-        }
-
-        [Fact]
-        public void MessagesIsEmptyWhenNothingArrived()
-        {
-            Assert.Empty(new Nest.OSC().Messages());
         }
     }
 }

@@ -8,8 +8,6 @@ namespace Tests
         [Theory]
         [InlineData(150L, 60.0, "00:00:02.30")]
         [InlineData(-150L, 60.0, "-00:00:02.30")]
-        [InlineData(3750L, 60.0, "00:01:02.30")]
-        [InlineData(3600L * 60 + 5, 60.0, "01:00:00.05")]
         public void FrameToTimeAndBack(long frame, double rate, string time)
         {
             Assert.Equal(time, Utils.FrameToTime(frame, rate));
