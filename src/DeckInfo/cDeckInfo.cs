@@ -1042,7 +1042,7 @@ namespace DeckInfo
         Effects E = Effects.cGamma;
         _CurrentEffects[(int)E] = value;
 
-        if (Sliders.ContainsKey(E))
+        if (Sliders.ContainsKey(E) && !_SlidersOnHold)
         {
           _SlidersOnHold = true;
           Sliders[E].Value = value;
@@ -1984,6 +1984,7 @@ namespace DeckInfo
         new OscMessage(OscKeyName[Effects.cFPS], (float)_CurrentEffects[(int)Effects.cFPS]),
         new OscMessage(OscKeyName[Effects.cAnimationSpeed], (float)_CurrentEffects[(int)Effects.cAnimationSpeed]),
         new OscMessage(OscKeyName[Effects.cZoomSpeed], (float)_CurrentEffects[(int)Effects.cZoomSpeed]),
+        new OscMessage(OscKeyName[Effects.cZoomExp], (float)_CurrentEffects[(int)Effects.cZoomExp]),
         new OscMessage(OscKeyName[Effects.cRotationSpeed], (float)_CurrentEffects[(int)Effects.cRotationSpeed]),
         new OscMessage(OscKeyName[Effects.cWrapSpeed], (float)_CurrentEffects[(int)Effects.cWrapSpeed]),
         new OscMessage(OscKeyName[Effects.cHorizonMotion], (float)_CurrentEffects[(int)Effects.cHorizonMotion]),

@@ -2235,10 +2235,13 @@ namespace MilkDropUI
 								}
 							}
 							// An exception ends the loop and skips the clear, but the queue is
-							// still rebuilt afterwards.
+							// still rebuilt afterwards and the error is shown.
 							Presets.Clear();
 						}
-						catch { }
+						catch (Exception ex)
+						{
+							MessageBox.Show(ex.Message, "Delete Items", MessageBoxButton.OK, MessageBoxImage.Error);
+						}
 						UpdatePresetQueue();
 					}
 					Topmost = btnTop.Background != null;

@@ -235,15 +235,15 @@ namespace MilkDropUI
                             // and a threshold of 100 gives 100.
                             slTimeThres.Value = Beat;
                             pgBpmBar.Maximum = Math.Max(Beat, 64);
+                            // The background and label choose the first matching source in a
+                            // fixed order: link, then MIDI, then automatic, then manual.
+                            spBpm.Background = (BpmAbleton) ? ColorBpmAbleton : (BpmUseMidi) ? ColorBpmMIDI : (bpmTap == 0) ? ColorBpmAuto : ColorBpmManual;
+                            lbBpmMode.Content = (BpmAbleton) ? "LINK" : (BpmUseMidi) ? "MIDI" : (bpmTap == 0) ? "AUTO" : "MAN";
                             // The tempo display, animation speed and strobes are updated only when
                             // a positive manual BPM was loaded; otherwise they keep their current
                             // state.
                             if (bpmTap > 0)
                             {
-                                // The background and label choose the first matching source in a
-                                // fixed order: link, then MIDI, then automatic, then manual.
-                                spBpm.Background = (BpmAbleton) ? ColorBpmAbleton : (BpmUseMidi) ? ColorBpmMIDI : (bpmTap == 0) ? ColorBpmAuto : ColorBpmManual;
-                                lbBpmMode.Content = (BpmAbleton) ? "LINK" : (BpmUseMidi) ? "MIDI" : (bpmTap == 0) ? "AUTO" : "MAN";
                                 // The manual tempo is rounded to a whole number, so 127.6 becomes
                                 // 128.
                                 bpm = (int)System.Math.Round(bpmTap);

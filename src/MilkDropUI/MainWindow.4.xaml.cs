@@ -669,7 +669,7 @@ namespace MilkDropUI
                 {
                     if (pb.PresetParent is not null)
                     {
-                        break;
+                        continue;
                     }
 
                     if (pb.Type != 3 && !pb.IsTrashed)

@@ -1130,8 +1130,8 @@ namespace MilkDropUI
         /// <summary>
         /// Retunes the beat interval. Unless the clock is following a Link session, Corr is
         /// recomputed from LastPeakMs, the Unix ms time of the last audio peak read from the
-        /// registry. The correction is divided by Beat minus BpmCnt, or by 1 when Beat is 0, to
-        /// spread it across the remaining beats.
+        /// registry. The correction is divided by Beat minus the beat's place in the bar (BpmCnt
+        /// % Beat), or by 1 when Beat is 0, to spread it across the remaining beats.
         /// </summary>
         private void BpmTimeLineResync(double Corr = 0)
         {
@@ -1162,16 +1162,16 @@ namespace MilkDropUI
 
                         if (span - peak < waitforBeat / 2)
                         {
-                            Corr = ((double)(peak - span)) / ((double)(Beat != 0 ? Beat - BpmCnt : 1));
+                            Corr = ((double)(peak - span)) / ((double)(Beat != 0 ? Beat - BpmCnt % Beat : 1));
                         }
                         else
                         {
-                            Corr = ((double)peakdelta) / ((double)(Beat != 0 ? Beat - BpmCnt : 1));
+                            Corr = ((double)peakdelta) / ((double)(Beat != 0 ? Beat - BpmCnt % Beat : 1));
                         }
                     }
                     else if (peakdelta < waitforBeat / 2 && peakdelta > 1)
                     {
-                        Corr = ((double)peakdelta) / ((double)(Beat != 0 ? Beat - BpmCnt : 1));
+                        Corr = ((double)peakdelta) / ((double)(Beat != 0 ? Beat - BpmCnt % Beat : 1));
                     }
                 }
             }

@@ -250,6 +250,7 @@ namespace MilkDropUI
             if (PresetWraps.Count > 0)
             {
                 btnGPS.ContextMenu.Items.Clear();
+                btnGPS.ContextMenu.Visibility = Visibility.Visible;
                 PresetButton pb = null;
 
                 MenuItem newItem;

@@ -321,17 +321,19 @@ namespace MilkDropUI
                 }
                 else if (IndexSpout == 0 && SpoutFirst == false)
                 {
-                    // Each one is reinserted at Count - 2, before the last two entries. For
-                    // example, [Spout, NDI, Presets, >A, Image, >>B] becomes [Presets, >A, NDI,
-                    // Spout, Image, >>B].
+                    // Each one is reinserted before the Image Sprites header, or at the end
+                    // when there is none. For example, [Spout, NDI, Presets, >A, Image, >>B]
+                    // becomes [Presets, >A, NDI, Spout, Image, >>B].
                     if (PresetWrapCats.Contains("--- NDI Sprites ---"))
                     {
                         PresetWrapCats.Remove("--- NDI Sprites ---");
-                        int indexNDI = PresetWrapCats.Count - 2;
+                        int indexNDI = PresetWrapCats.IndexOf("--- Image Sprites ---");
+                        if (indexNDI < 0) indexNDI = PresetWrapCats.Count;
                         PresetWrapCats.Insert(indexNDI, "--- NDI Sprites ---");
                     }
                     PresetWrapCats.Remove("--- Spout Sprites ---");
-                    int index = PresetWrapCats.Count - 2;
+                    int index = PresetWrapCats.IndexOf("--- Image Sprites ---");
+                    if (index < 0) index = PresetWrapCats.Count;
                     PresetWrapCats.Insert(index, "--- Spout Sprites ---");
                 }
             }

@@ -1815,7 +1815,7 @@ namespace MilkDropUI
 		/// <summary>
 		/// Stops the preview unless a capture is running or the tile is a setting, whose animation
 		/// shows its transition. The sprite labels then show which placements are in use, from the
-		/// instance counts at indexes 0–3. A pending wheel change is sent once over OSC for the
+		/// instance counts of decks 1–4. A pending wheel change is sent once over OSC for the
 		/// default deck.
 		/// </summary>
 		private	void PresetObject_MouseLeave(object sender, MouseEventArgs e)
@@ -1825,7 +1825,7 @@ namespace MilkDropUI
 			int total = 0;
 			int totalb = 0;
 			if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
-				for (int i=0;i<4;i++)
+				for (int i=1;i<=4;i++)
 				{ 
 					total += SpriteInstancesOverlay[i];
 					totalb += SpriteInstancesNested[i];					
@@ -2742,7 +2742,8 @@ namespace MilkDropUI
 					rtRect.StrokeThickness		= 4;
 					if (!grid.Children.Contains(rtRect))
 						grid.Children.Add(rtRect);
-					System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering;
+					if (!AnimationActive)
+						System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering;
 					AnimationActive	= true;
 					if (Type == PRESET)
 					{
@@ -2931,7 +2932,8 @@ namespace MilkDropUI
 				rtRect.Stroke							= new SolidColorBrush(_MainWindow.FavFilter[Deck].f);
 				rtRect.StrokeThickness					= 4;
 				rtRect.StrokeDashArray					= new DoubleCollection() { 24, 0 };
-				System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering;
+				if (!AnimationActive)
+					System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering;
 				AnimationActive							= true;
 				ActiveStrokAngle						= 0;
 

@@ -120,7 +120,7 @@ namespace MilkDropUI
             bmp.UriSource = new Uri(filename, UriKind.Absolute);
             bmp.EndInit();
 
-            Bitmap bmpTemp = BitmapSourceToBitmap2(bmp);
+            using Bitmap bmpTemp = BitmapSourceToBitmap2(bmp);
             DrawLines(bmpTemp);
             iThumb.Source = ConvertBitmapToSource(bmpTemp);
         }
@@ -162,12 +162,12 @@ namespace MilkDropUI
                     break;
             }
 
-            Pen gPen = new Pen(Color.FromArgb(0, 128, 0), LineWidth);
-            Pen rPen = new Pen(Color.Red, LineWidth);
-            Pen grayPen = new Pen(Color.Gray, LineWidth);
-            Pen wPen = new Pen(Color.White, LineCropY);
-            Pen bgPen = new Pen(Color.FromArgb(0, 0, 0), LineWidth);
-            SolidBrush bgBrush = new SolidBrush(Color.FromArgb(128, 0, 0, 0));
+            using Pen gPen = new Pen(Color.FromArgb(0, 128, 0), LineWidth);
+            using Pen rPen = new Pen(Color.Red, LineWidth);
+            using Pen grayPen = new Pen(Color.Gray, LineWidth);
+            using Pen wPen = new Pen(Color.White, LineCropY);
+            using Pen bgPen = new Pen(Color.FromArgb(0, 0, 0), LineWidth);
+            using SolidBrush bgBrush = new SolidBrush(Color.FromArgb(128, 0, 0, 0));
 
             using (Graphics g = Graphics.FromImage(bmp))
             {
@@ -277,8 +277,8 @@ namespace MilkDropUI
                 // from TriggerListAb. Each double is truncated to an int index.
                 if (Type == Types.Strobe)
                 {
-                    SolidBrush tBrush = new SolidBrush(Color.Beige);
-                    Font font = new Font("Segoe UI", 18, System.Drawing.FontStyle.Bold);
+                    using SolidBrush tBrush = new SolidBrush(Color.Beige);
+                    using Font font = new Font("Segoe UI", 18, System.Drawing.FontStyle.Bold);
                     string text = _cDeck.Strobe.EffectListAb[(int)SettingsTarget[35]];
                     g.DrawString(text, font, tBrush, 0, -6);
 
@@ -289,7 +289,8 @@ namespace MilkDropUI
                     {
                         uint c = (uint)SettingsTarget[36];
                         System.Drawing.Color cc = System.Drawing.Color.FromArgb(255, (byte)(c >> 16), (byte)(c >> 8), (byte)(c));
-                        g.FillRectangle(new SolidBrush(cc), LineWidth * 10, 2, LineWidth * 5, LineWidth * 3);
+                        using SolidBrush ccBrush = new SolidBrush(cc);
+                        g.FillRectangle(ccBrush, LineWidth * 10, 2, LineWidth * 5, LineWidth * 3);
                     }
 
                     text = _cDeck.Strobe.TriggerListAb[(int)SettingsTarget[42]];

@@ -157,7 +157,7 @@ namespace MilkDropUI
             if (e != null) e.Handled = ShowOSC_Path(sender, e.OriginalSource as FrameworkElement);
             Label lb = (Label)sender;
             Int32.TryParse(lb.Name.Substring(lb.Name.Length - 1, 1), out int i);
-            System.Windows.Forms.ColorDialog MyDialog = new System.Windows.Forms.ColorDialog();
+            using System.Windows.Forms.ColorDialog MyDialog = new System.Windows.Forms.ColorDialog();
             // The shared custom colours are loaded into the dialog so they carry over between
             // openings.
             MyDialog.CustomColors = _MainWindow.CustomColors.ToArray();

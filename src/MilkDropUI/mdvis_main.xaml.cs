@@ -952,9 +952,7 @@ namespace MilkDropUI {
                                         LastSpriteFXControlValue0[dk] = (Value > 0.0) ? Value : 127.0;
                                     } else {
                                         int ee;
-                                        // Here the lower formula is chosen when Value is below the
-                                        // previous knob value, rather than below the anchor.
-                                        if (Value < LastSpriteFXControlValue[dk]) {
+                                        if (Value < LastSpriteFXControlValue0[dk]) {
                                             ee = (int)Math.Round(LastSpriteFXControlEffect[dk] * Value / LastSpriteFXControlValue0[dk]);    //adjust between user set value and 0
                                         } else  {
                                             ee = (int)Math.Round(LastSpriteFXControlEffect[dk] + (99d - (double)LastSpriteFXControlEffect[dk]) * (Value - LastSpriteFXControlValue0[dk]) / (127d - LastSpriteFXControlValue0[dk])); //adjust between user set value and 100

@@ -75,7 +75,7 @@ namespace MilkDropUI
 						// below ends up empty.
 						try
 						{
-							var asioDriver = new AsioOut(_MainWindow.DefaultAudioDevice.AsioName);
+							using var asioDriver = new AsioOut(_MainWindow.DefaultAudioDevice.AsioName);
 							_MainWindow.DefaultAudioDevice.NumChannelIN = asioDriver.DriverInputChannelCount;
 						}
 						catch (Exception)
@@ -264,10 +264,10 @@ namespace MilkDropUI
 			_MainWindow.SetOutputTopMost(i);
 			// When the output chosen for this deck has a '*' in its text, the settings window is
 			// forced on top. Deck index 0 is not checked here.
-			if ((i == 1 && ((string)cbProjOutputDeck1.SelectedItem).Contains('*')) ||
-				(i == 2 && ((string)cbProjOutputDeck2.SelectedItem).Contains('*')) ||
-				(i == 3 && ((string)cbProjOutputDeck3.SelectedItem).Contains('*')) ||
-				(i == 4 && ((string)cbProjOutputDeck4.SelectedItem).Contains('*')))
+			if ((i == 1 && ((string)cbProjOutputDeck1.SelectedItem)?.Contains('*') == true) ||
+				(i == 2 && ((string)cbProjOutputDeck2.SelectedItem)?.Contains('*') == true) ||
+				(i == 3 && ((string)cbProjOutputDeck3.SelectedItem)?.Contains('*') == true) ||
+				(i == 4 && ((string)cbProjOutputDeck4.SelectedItem)?.Contains('*') == true))
 			{
 				SetAlwaysOnTop(true);
 			}

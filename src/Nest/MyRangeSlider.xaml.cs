@@ -83,10 +83,10 @@ namespace Nest
 				newMin = slider.Maximum;
 			}
 
-			// Writing back a clamped value re-enters this callback once with the in-range value;
-			// an unchanged value raises no second change.
-			slider.RangeMin = newMin;
-			slider.UpdateMinThumb(slider.RangeMin);
+			// Writing back a clamped value re-enters this callback once with the in-range value,
+			// and that call moves the thumb and raises the event.
+			if (newMin != (double)e.NewValue) slider.RangeMin = newMin;
+			else slider.UpdateMinThumb(newMin);
 		}
 
 		private static void OnRangeMaxPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -103,8 +103,8 @@ namespace Nest
 				newMax = slider.Maximum;
 			}
 
-			slider.RangeMax = newMax;
-			slider.UpdateMaxThumb(slider.RangeMax);
+			if (newMax != (double)e.NewValue) slider.RangeMax = newMax;
+			else slider.UpdateMaxThumb(newMax);
 		}
 
 		/// <summary>

@@ -53,8 +53,8 @@ namespace Nest
         private int _InputPort = 8000;
         private int _OutputPort = 8001;
         /// <summary>
-        /// Both are null until the matching Start method runs; StopSender sets sender back to null,
-        /// while StopReceiver closes the receiver but keeps the reference.
+        /// Both are null until the matching Start method runs; StopSender and StopReceiver set them
+        /// back to null.
         /// </summary>
         private OscReceiver receiver = null;
         private OscSender sender = null;
@@ -188,6 +188,7 @@ namespace Nest
             OscTimer?.Stop();
             receiver?.Close();
             OSCthread?.Join();
+            receiver = null;
         }
         public void StopSender()
         {
@@ -321,6 +322,8 @@ namespace Nest
         {
             if (dFrameRate == 0) return "";
             int ms = (int)Math.Round((dSeconds % 1) * dFrameRate);
+            // A fraction that rounds up to a whole second counts as the next second.
+            if (Math.Abs(ms) >= dFrameRate) { dSeconds = Math.Round(dSeconds); ms = 0; }
             int Hours = (int)(dSeconds / 3600);
             dSeconds -= Hours * 3600;
             int Minutes = (int)(dSeconds / 60);
@@ -528,8 +531,10 @@ namespace Nest
                     IncreaseValue(e.Key == Key.Up ? 1 : -1);
                 char c = (char)KeyInterop.VirtualKeyFromKey(e.Key);
                 // Adds to the digit rule the period key (190), the key at 186 only with Shift
-                // held, and the minus key (189) only for signed Time; modifiers are not blocked
-                // here.
+                // held, and the minus key (189) only for signed Time; Shift blocks the digit
+                // row's symbols.
+                if (c >= 48 && c <= 57 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
+                    e.Handled = true;
                 if ((c < 48 || c > 58) && (c < 96 || c > 105) && c != 190 && !(c == 186 && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift) && !(_Type == FormatType.Time && c == 189) && (e.Key != Key.Back) && (e.Key != Key.Tab) && (e.Key != Key.Right) && (e.Key != Key.Left))
                     e.Handled = true;
                 if (e.Key == Key.Return)

@@ -498,14 +498,15 @@ namespace Nest
 		}
 
 		/// <summary>
-		/// Stops the strobe without touching the WPF button brush, and swallows any exception so
-		/// that finalization cannot throw.
+		/// Stops a running strobe without touching the WPF button brush, and swallows any exception
+		/// so that finalization cannot throw. A stopped one (such as a backup copy) leaves the
+		/// deck's registry key alone.
 		/// </summary>
 		~cStrobe()
 		{
 			try
 			{
-				this.StopStrobe(true);
+				if (this.Enable) this.StopStrobe(true);
 			}
 			catch
 			{
