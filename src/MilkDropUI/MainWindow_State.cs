@@ -1,6 +1,6 @@
 /*
  * The main window's state: its constructor and Loaded handler, which create the decks, scan the
- * library, read the default setup and start the timers, the fields the other pieces share, and
+ * library, read the default setup and start the timers, the fields the other partial files share, and
  * the methods that send a preset, sprite or text to a deck through its registry key and OSC.
  */
 using DeckInfo;

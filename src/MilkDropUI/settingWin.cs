@@ -1,7 +1,7 @@
 /*
  * Declares the fields and constants of the settings window class. It holds seven private integer
  * constants and three fields for the main window and for a slider and thumb being targeted. The
- * named controls are declared and created in settingWin.6.xaml.cs.
+ * named controls are declared and created in settingWin_Controls.cs.
  */
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -1,10 +1,11 @@
 /*
- * The settings window's layout. InitializeComponent (settingWin.6) creates every control and wires
- * its handlers; BuildLayout names each control after its field, so that SettingWindow_Loaded and
- * the handlers find it by name and deck digit, and places it: a top bar, then a decks tab with one
- * lbSettingDeckN border per deck (a deck toggle over time, colour, strobe, audio and output
- * sections, each row holding a slider, its value label and its reset button under one parent), a
- * general tab, a MIDI tab and an about tab. Deck slider ranges come from the deck tables.
+ * The settings window's layout. InitializeComponent (settingWin_Controls.cs) creates every
+ * control and wires its handlers; BuildLayout names each control after its field, so that
+ * SettingWindow_Loaded and the handlers find it by name and deck digit, and places it: a top
+ * bar, then a decks tab with one lbSettingDeckN border per deck (a deck toggle over time, colour,
+ * strobe, audio and output sections, each row holding a slider, its value label and its reset
+ * button under one parent), a general tab, a MIDI tab and an about tab. Deck slider ranges come
+ * from the deck tables.
  */
 using System;
 using System.Collections.Generic;
