@@ -85,15 +85,15 @@ namespace MilkDropUI
             // pending on the next tick.
             UpdatePresetPreview = null;
 
-            foreach (var k in Presets.Values)
+            foreach (var preset in Presets.Values)
             {
                 // Only type 1 library entries without a PresetParent are candidates, and a preset
                 // whose jpg already exists is skipped.
-                if (k.Type == 1)
+                if (preset.Type == 1)
                 {
-                    if (k.PresetParent == null)
+                    if (preset.PresetParent == null)
                     {
-                        imageFileName = Path.ChangeExtension(k.FileNamePath, "jpg");
+                        imageFileName = Path.ChangeExtension(preset.FileNamePath, "jpg");
                         if (!File.Exists(imageFileName))
                         {
                             //don't made live preview for file path of 256 character or more
@@ -103,7 +103,7 @@ namespace MilkDropUI
                             // GetFullPath throw, are skipped rather than previewed.
                             try
                             {
-                                if (Path.GetFullPath(k.FileNamePath).Length >= 256)
+                                if (Path.GetFullPath(preset.FileNamePath).Length >= 256)
                                 {
                                     IsPathError = true;
                                 }
@@ -115,21 +115,21 @@ namespace MilkDropUI
 
                             if (!IsPathError)
                             {
-                                k.StartLivePreview();
+                                preset.StartLivePreview();
                                 // When WP holds more than one panel, the first panel whose
                                 // children include this button is scrolled into view.
                                 if (WP.Items.Count > 1)
                                 {
                                     foreach (System.Windows.Controls.Panel w in WP.Items)
                                     {
-                                        if (w.Children.Contains(k))
+                                        if (w.Children.Contains(preset))
                                         {
                                             WP.ScrollIntoView(w);
                                             break;
                                         }
                                     }
                                 }
-                                UpdatePresetPreview = k;
+                                UpdatePresetPreview = preset;
                                 // Only one preset is started per tick; the next tick captures it.
                                 break;
                             }
@@ -145,9 +145,9 @@ namespace MilkDropUI
                 {
                     if (FavWin.Type == 1)
                     {
-                        foreach (PresetButton k in FavWin.Presets)
+                        foreach (PresetButton preset in FavWin.Presets)
                         {
-                            imageFileName = Path.ChangeExtension(k.FileNamePath, "jpg");
+                            imageFileName = Path.ChangeExtension(preset.FileNamePath, "jpg");
                             if (!File.Exists(imageFileName))
                             {
                                 //don't made live preview for file path of 256 character or more
@@ -155,7 +155,7 @@ namespace MilkDropUI
 
                                 try
                                 {
-                                    if (Path.GetFullPath(k.FileNamePath).Length >= 256)
+                                    if (Path.GetFullPath(preset.FileNamePath).Length >= 256)
                                     {
                                         IsPathError = true;
                                     }
@@ -167,9 +167,9 @@ namespace MilkDropUI
 
                                 if (!IsPathError)
                                 {
-                                    k.StartLivePreview();
-                                    FavWin.ScrollIntoView(k);
-                                    UpdatePresetPreview = k;
+                                    preset.StartLivePreview();
+                                    FavWin.ScrollIntoView(preset);
+                                    UpdatePresetPreview = preset;
                                     return;
                                 }
                             }
@@ -213,7 +213,7 @@ namespace MilkDropUI
                     deck = 4;
                 }
                 e.Handled = true;
-                btnDrawText_Click(deck);
+                SendDeckText(deck);
 
             }
             else if (e.Key == Key.Escape)
@@ -435,21 +435,21 @@ namespace MilkDropUI
                     // SetActivePreset.
                     foreach (var FavWin in FavoriteWinList)
                     {
-                        foreach (PresetButton k2 in FavWin.Presets)
+                        foreach (PresetButton favPreset in FavWin.Presets)
                         {
-                            if (k2.GetHotKey() == hotkey)
+                            if (favPreset.GetHotKey() == hotkey)
                             {
                                 if (deck < 0)
                                 {
-                                    deck = k2.GetDefaultDeck();
+                                    deck = favPreset.GetDefaultDeck();
                                 }
                                 if (FavWin.Type == 5)
                                 {
-                                    k2.SettingActive(deck, true);
+                                    favPreset.SettingActive(deck, true);
                                 }
                                 else
                                 {
-                                    SetActivePreset(k2, deck, -1, Keyboard.Modifiers == ModifierKeys.Control);
+                                    SetActivePreset(favPreset, deck, -1, Keyboard.Modifiers == ModifierKeys.Control);
                                 }
                                 break;
                             }
@@ -1146,23 +1146,23 @@ namespace MilkDropUI
                 {
                     long peak = Convert.ToInt64(reg.GetValue("LastPeakMs", 0));
                     reg.Close();
-                    long span = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+                    long nowMs = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                     long waitforBeat = (long)(60000.0 / this.bpm);
                     // Example at 120 BPM (500 ms per beat) with Beat 4 and BpmCnt 2: a peak 100 ms
                     // ago gives Corr -100/2 = -50 ms; a peak 600 ms ago gives peakdelta -100 and
                     // the same -50 ms; a peak 300 ms ago gives peakdelta 200 and Corr +100 ms.
                     // Outside these windows, Corr keeps its argument.
-                    long peakdelta = waitforBeat - (span - peak);
+                    long peakdelta = waitforBeat - (nowMs - peak);
                     // LastPeakMs listener: writes the epoch timestamp of the peak detection by the audio itself
-                    if ((span - peak < waitforBeat / 2 && span - peak > 1) || (peakdelta > -waitforBeat / 2 && peakdelta < -1))
+                    if ((nowMs - peak < waitforBeat / 2 && nowMs - peak > 1) || (peakdelta > -waitforBeat / 2 && peakdelta < -1))
                     {
                         // Peak is before next beat (positive peakdelta), its a real peak
                         // OR
                         // Peak is AFTER last beat (negative peakdelta), its a real peak
 
-                        if (span - peak < waitforBeat / 2)
+                        if (nowMs - peak < waitforBeat / 2)
                         {
-                            Corr = ((double)(peak - span)) / ((double)(Beat != 0 ? Beat - BpmCnt % Beat : 1));
+                            Corr = ((double)(peak - nowMs)) / ((double)(Beat != 0 ? Beat - BpmCnt % Beat : 1));
                         }
                         else
                         {

@@ -371,7 +371,7 @@ namespace MilkDropUI
             }
         }
 
-        private void btnDrawText_Click(int Deck)
+        private void SendDeckText(int Deck)
         {
             // Writes the overlay text under the deck's registry key. textId grows on each send, so
             // repeating the same text still yields a new id.
