@@ -73,28 +73,28 @@ namespace MilkDropUI
             MenuItem fav = new MenuItem() { Header = "Open Windows", Focusable = false, IsHitTestVisible = false, FontStyle = FontStyles.Italic, FontWeight = FontWeights.Bold };
             btnNewFavorite.ContextMenu.Items.Add(fav);
 
-            int cpt = 1;
-            foreach (FavoriteWin newFav in FavoriteWinList)
+            int insertAt = 1;
+            foreach (FavoriteWin favWin in FavoriteWinList)
             {
                 // The tag holds the list index that menu_Click uses to find the window again.
                 // IndexOf returns the first equal entry.
-                fav = new MenuItem() { Tag = FavoriteWinList.IndexOf(newFav), IsChecked = newFav.Active };
+                fav = new MenuItem() { Tag = FavoriteWinList.IndexOf(favWin), IsChecked = favWin.Active };
 
                 // For example, a type 1 window titled "Live" with 3 queued presets reads "P: Live"
                 // + MidiHotKey + " (3 items)". One preset gives " (1 item)" and none adds nothing.
                 // A Type outside 0 to 7 leaves the header unset.
-                if (newFav.Type >= 0 && newFav.Type <= 4) { fav.Header = FavoritePrefix[newFav.Type] + newFav.Title + newFav.MidiHotKey + (newFav.PresetQueue.Count > 0 ? " (" + newFav.PresetQueue.Count.ToString() + " item" + (newFav.PresetQueue.Count > 1 ? "s)" : ")") : ""); }
-                else if (newFav.Type == 5 || newFav.Type == 6)
+                if (favWin.Type >= 0 && favWin.Type <= 4) { fav.Header = FavoritePrefix[favWin.Type] + favWin.Title + favWin.MidiHotKey + (favWin.PresetQueue.Count > 0 ? " (" + favWin.PresetQueue.Count.ToString() + " item" + (favWin.PresetQueue.Count > 1 ? "s)" : ")") : ""); }
+                else if (favWin.Type == 5 || favWin.Type == 6)
                 {
                     string ImagePath = "pack://application:,,,/NestDrop;component/image/settingSmall.png";
 
                     StackPanel sp = new StackPanel();
                     sp.Orientation = Orientation.Horizontal;
                     sp.Children.Add(new Image() { MaxWidth = 11, Source = new ImageSourceConverter().ConvertFromString(ImagePath) as ImageSource });
-                    sp.Children.Add(new Label() { Content = newFav.Title + newFav.MidiHotKey + (newFav.PresetQueue.Count > 0 ? " (" + newFav.PresetQueue.Count.ToString() + " item" + (newFav.PresetQueue.Count > 1 ? "s)" : ")") : ""), Padding = new Thickness(2, 2, 0, 2) });
+                    sp.Children.Add(new Label() { Content = favWin.Title + favWin.MidiHotKey + (favWin.PresetQueue.Count > 0 ? " (" + favWin.PresetQueue.Count.ToString() + " item" + (favWin.PresetQueue.Count > 1 ? "s)" : ")") : ""), Padding = new Thickness(2, 2, 0, 2) });
                     fav.Header = sp;
                 }
-                else if (newFav.Type == 7)
+                else if (favWin.Type == 7)
                 {
                     string ImagePath = "pack://application:,,,/NestDrop;component/image/trashSmall.png";
 
@@ -103,28 +103,28 @@ namespace MilkDropUI
                     sp.Children.Add(new Image() { MaxWidth = 11, Source = new ImageSourceConverter().ConvertFromString(ImagePath) as ImageSource });
                     // Unlike the other types, the trash window counts its Presets list rather than
                     // PresetQueue.
-                    sp.Children.Add(new Label() { Content = newFav.Title + newFav.MidiHotKey + (newFav.Presets.Count > 0 ? " (" + newFav.Presets.Count.ToString() + " item" + (newFav.Presets.Count > 1 ? "s)" : ")") : ""), Padding = new Thickness(2, 2, 0, 2) });
+                    sp.Children.Add(new Label() { Content = favWin.Title + favWin.MidiHotKey + (favWin.Presets.Count > 0 ? " (" + favWin.Presets.Count.ToString() + " item" + (favWin.Presets.Count > 1 ? "s)" : ")") : ""), Padding = new Thickness(2, 2, 0, 2) });
                     fav.Header = sp;
                 }
 
                 fav.Click += menu_Click;
-                // cpt moves only past visible entries, so each inserted item lands just above the
-                // collapsed ones appended so far.
-                if (newFav.Visibility != Visibility.Collapsed)
+                // insertAt moves only past visible entries, so each inserted item lands just above
+                // the collapsed ones appended so far.
+                if (favWin.Visibility != Visibility.Collapsed)
                 {
-                    btnNewFavorite.ContextMenu.Items.Insert(cpt++, fav);
+                    btnNewFavorite.ContextMenu.Items.Insert(insertAt++, fav);
                 }
                 else
                 {
                     btnNewFavorite.ContextMenu.Items.Add(fav);
                 }
             }
-            // cpt equals the item count only when nothing was appended. For example, with 3
-            // visible and 2 closed windows there are 6 items and cpt is 4, so the separator goes
-            // in at 4 and the "Closed Windows" header at 5.
-            if (cpt != btnNewFavorite.ContextMenu.Items.Count)
+            // insertAt equals the item count only when nothing was appended. For example, with 3
+            // visible and 2 closed windows there are 6 items and insertAt is 4, so the separator
+            // goes in at 4 and the "Closed Windows" header at 5.
+            if (insertAt != btnNewFavorite.ContextMenu.Items.Count)
             {
-                btnNewFavorite.ContextMenu.Items.Insert(cpt++, new Separator());
+                btnNewFavorite.ContextMenu.Items.Insert(insertAt++, new Separator());
 
                 fav = new MenuItem();
                 fav.Header = "Closed Windows";
@@ -132,7 +132,7 @@ namespace MilkDropUI
                 fav.IsHitTestVisible = false;
                 fav.FontStyle = FontStyles.Italic;
                 fav.FontWeight = FontWeights.Bold;
-                btnNewFavorite.ContextMenu.Items.Insert(cpt++, fav);
+                btnNewFavorite.ContextMenu.Items.Insert(insertAt++, fav);
             }
         }
 
@@ -140,18 +140,18 @@ namespace MilkDropUI
         {
             // The tag is the FavoriteWinList index stored when the menu was built. The range check
             // covers a list that has shrunk since then.
-            int cpt = (int)((MenuItem)e.Source).Tag;
-            if (cpt < 0 || cpt >= FavoriteWinList.Count) return;              // search back the setup selected
+            int index = (int)((MenuItem)e.Source).Tag;
+            if (index < 0 || index >= FavoriteWinList.Count) return;              // search back the setup selected
 
-            if (FavoriteWinList[cpt].Visibility != Visibility.Collapsed)
+            if (FavoriteWinList[index].Visibility != Visibility.Collapsed)
             {
-                SetFavWindowActive(cpt, true);
+                SetFavWindowActive(index, true);
             }
             else // closed window ? make it appear
             {
                 // A reopened window becomes active only if it is the sole visible one. Otherwise
                 // it just reappears and the current active window keeps that role.
-                FavoriteWinList[cpt].Visibility = Visibility.Visible;
+                FavoriteWinList[index].Visibility = Visibility.Visible;
 
                 // force activation if only one visible window
                 int visibleCount = 0;
@@ -159,7 +159,7 @@ namespace MilkDropUI
                 {
                     if (win.Visibility == Visibility.Visible) visibleCount++;
                 }
-                if (visibleCount == 1) SetFavWindowActive(cpt, true);
+                if (visibleCount == 1) SetFavWindowActive(index, true);
 
             }
         }
@@ -201,15 +201,15 @@ namespace MilkDropUI
                 // modulo. If MAX_SPRITE were 4 and the last hit slot 3, it would visit 0, 1, 2 and
                 // 3. When no slot has a button it ends where it began, pres stays null and the
                 // method returns.
-                int Cpt = LastSpriteSearchSlot;
-                Cpt %= MAX_SPRITE;
+                int slot = LastSpriteSearchSlot;
+                slot %= MAX_SPRITE;
                 for (int i = 0; i < MAX_SPRITE; i++)
                 {
-                    Cpt = (Cpt + 1) % MAX_SPRITE;
-                    if (Decks[Deck].SpriteSlots[Cpt].Button != null) break;
+                    slot = (slot + 1) % MAX_SPRITE;
+                    if (Decks[Deck].SpriteSlots[slot].Button != null) break;
                 }
-                LastSpriteSearchSlot = Cpt;
-                if (Decks[Deck].SpriteSlots[Cpt].Button != null) pres = Decks[Deck].SpriteSlots[Cpt].Button;
+                LastSpriteSearchSlot = slot;
+                if (Decks[Deck].SpriteSlots[slot].Button != null) pres = Decks[Deck].SpriteSlots[slot].Button;
             }
             else
             {
@@ -217,11 +217,11 @@ namespace MilkDropUI
             }
 
             if (pres == null) return;
-            foreach (FavoriteWin newFav in FavoriteWinList)
+            foreach (FavoriteWin favWin in FavoriteWinList)
             {
                 // Each favourite window scrolls to the preset itself, while the main list below
                 // scrolls to its parent when it has one.
-                newFav.ScrollIntoView(pres);
+                favWin.ScrollIntoView(pres);
             }
 
             // scroll list view to preset highlighted
@@ -251,7 +251,7 @@ namespace MilkDropUI
             {
                 btnGPS.ContextMenu.Items.Clear();
                 btnGPS.ContextMenu.Visibility = Visibility.Visible;
-                PresetButton pb = null;
+                PresetButton firstVisible = null;
 
                 MenuItem newItem;
 
@@ -260,7 +260,7 @@ namespace MilkDropUI
                 {
                     if (IsUserVisible(item, WP) && item.Children[0] is PresetButton)
                     {
-                        pb = item.Children[0] as PresetButton;
+                        firstVisible = item.Children[0] as PresetButton;
                         break;
                     }
                 }
@@ -301,7 +301,7 @@ namespace MilkDropUI
                     }
                     newItem.Header = wrapText + (count > 0 ? " (" + count.ToString() + " item" + (count > 1 ? "s)" : ")") : "");
                     // Ticks the category containing the first visible preset found above.
-                    if (PresetWraps[key].Contains(pb)) newItem.IsChecked = true;
+                    if (PresetWraps[key].Contains(firstVisible)) newItem.IsChecked = true;
 
                     ItemList.Add(key, newItem);
                 }
@@ -364,10 +364,10 @@ namespace MilkDropUI
         {
             // The tag is the PresetWraps key set in btnGPS_MouseRightButtonDown. Keys without a
             // category button are ignored.
-            string cpt = (string)((MenuItem)e.Source).Tag;
-            if (PresetCatButtons.Keys.Contains(cpt))
+            string key = (string)((MenuItem)e.Source).Tag;
+            if (PresetCatButtons.Keys.Contains(key))
             {
-                WP.ScrollIntoView(PresetCatButtons[cpt]);
+                WP.ScrollIntoView(PresetCatButtons[key]);
             }
         }
 
@@ -494,16 +494,16 @@ namespace MilkDropUI
 
             PresentationSource source = PresentationSource.FromVisual(this);
 
-            foreach (System.Windows.Forms.Screen t in sc)
+            foreach (System.Windows.Forms.Screen screen in sc)
             {
                 DEVMODE d = new DEVMODE();
                 d.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
                 // Mode -1 asks EnumDisplaySettings for the display's current settings.
-                EnumDisplaySettings(t.DeviceName, -1, ref d);
+                EnumDisplaySettings(screen.DeviceName, -1, ref d);
                 // A device name such as "\\.\DISPLAY1" becomes "DISPLAY1". The primary screen gets
                 // "*", giving entries like "DISPLAY1* (1920 x 1080)".
-                string name = t.DeviceName.Replace("\\", "").Replace(".", "");
-                ProjList.Add(name + (t.Primary ? "*" : "") + " (" + d.dmPelsWidth.ToString() + " x " + d.dmPelsHeight.ToString() + ")");
+                string name = screen.DeviceName.Replace("\\", "").Replace(".", "");
+                ProjList.Add(name + (screen.Primary ? "*" : "") + " (" + d.dmPelsWidth.ToString() + " x " + d.dmPelsHeight.ToString() + ")");
             }
         }
 
@@ -843,27 +843,27 @@ namespace MilkDropUI
         {
             // SetupChanged is saved and restored so that refreshing previews does not mark the
             // setup as edited.
-            bool tempState = SetupChanged;
-            foreach (FavoriteWin items in FavoriteWinList)
+            bool savedSetupChanged = SetupChanged;
+            foreach (FavoriteWin favWin in FavoriteWinList)
             {
-                if (items.Type == 4)
+                if (favWin.Type == 4)
                 {
-                    foreach (PresetButton wp in items.MidiButtons.Values)
+                    foreach (PresetButton midiButton in favWin.MidiButtons.Values)
                     {
                         // Only buttons in type 4 windows that activate a preset not tied to a
                         // favourite window get a preview, and only when that preset id exists in
                         // Presets.
-                        if (wp.MiDi.Action == Midi.Actions.PresetActivate && (wp.MiDi.Preset.FavWindow == null))
+                        if (midiButton.MiDi.Action == Midi.Actions.PresetActivate && (midiButton.MiDi.Preset.FavWindow == null))
                         {
-                            if (Presets.ContainsKey(wp.MiDi.Preset.Id))
+                            if (Presets.ContainsKey(midiButton.MiDi.Preset.Id))
                             {
-                                wp.SetMidiPreview(Presets[wp.MiDi.Preset.Id]);
+                                midiButton.SetMidiPreview(Presets[midiButton.MiDi.Preset.Id]);
                             }
                         }
                     }
                 }
             }
-            SetupChanged = tempState;
+            SetupChanged = savedSetupChanged;
         }
         #endregion
 
