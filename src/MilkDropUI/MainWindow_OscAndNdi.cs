@@ -306,13 +306,13 @@ namespace MilkDropUI
 
                             for (DeckIndex = SeqDeckStart; DeckIndex <= SeqDeckEnd; DeckIndex++)
                             {
-                                PresetButton ts = GetTheLatestSpriteId(DeckIndex, SPOUTSPRITE);
-                                if ((ts != null) && ((ts.Type == SPOUTSPRITE) || (ts.Type == NDISPRITE)))
+                                PresetButton sprite = GetTheLatestSpriteId(DeckIndex, SPOUTSPRITE);
+                                if ((sprite != null) && ((sprite.Type == SPOUTSPRITE) || (sprite.Type == NDISPRITE)))
                                 {
                                     if (LastSpoutSpriteFXControlValue[DeckIndex] != ControlValue)
                                     {
-                                        int fx = (int)Math.Max(Math.Min(ControlValue, (double)99), (double)0);
-                                        ts.Effects = fx;
+                                        int fx = (int)Math.Max(Math.Min(ControlValue, 99), 0);
+                                        sprite.Effects = fx;
                                         SetupChanged = true;
                                         SendExternalSpriteValue(DeckIndex);
                                     }
@@ -333,13 +333,13 @@ namespace MilkDropUI
 
                             for (DeckIndex = SeqDeckStart; DeckIndex <= SeqDeckEnd; DeckIndex++)
                             {
-                                PresetButton ts = GetTheLatestSpriteId(DeckIndex, 2);
-                                if ((ts != null) && (ts.Type == 2))
+                                PresetButton sprite = GetTheLatestSpriteId(DeckIndex, 2);
+                                if ((sprite != null) && (sprite.Type == 2))
                                 {
                                     if (LastSpriteFXControlValue[DeckIndex] != ControlValue)
                                     {
-                                        int fx = (int)Math.Max(Math.Min(ControlValue, (double)99), (double)0);
-                                        ts.Effects = fx;
+                                        int fx = (int)Math.Max(Math.Min(ControlValue, 99), 0);
+                                        sprite.Effects = fx;
                                         SetupChanged = true;
                                         SendExternalSpriteValue(DeckIndex);
                                     }
@@ -365,26 +365,26 @@ namespace MilkDropUI
                 //Preset list
                 case "PresetID":
                     DeckIndex = 0;
-                    int EN = 0;
+                    int deckSuffix = 0;
                     if ((SubAdd[SubAdd.Length - 1].StartsWith("Deck")) && (int.TryParse(SubAdd[SubAdd.Length - 1].Substring(4), out DeckIndex)))
-                        EN++;
+                        deckSuffix++;
 
                     //Play Preset by Osc/[PresetID]
-                    if (SubAdd.Length == IdxBase + 2 + EN)
+                    if (SubAdd.Length == IdxBase + 2 + deckSuffix)
                     {
-                        if (!int.TryParse(SubAdd[IdxBase + 1], out int test))
+                        if (!int.TryParse(SubAdd[IdxBase + 1], out int presetId))
                             break;
 
-                        if (!Presets.ContainsKey(test))
+                        if (!Presets.ContainsKey(presetId))
                             break;
 
-                        if (Presets[test].Type == 1)//Preset
-                            SetActivePreset(Presets[test], EN == 1 ? DeckIndex : Presets[test].GetDefaultDeck(), 4, (ControlValue == 0), true, false);
-                        else if (Presets[test].Type % 10 == 2)//Sprite
-                            SetActivePreset(Presets[test], EN == 1 ? DeckIndex : Presets[test].GetDefaultDeck(), (ControlValue % 10 == 0) ? 4 : 0, false, true, (ControlValue >= 10));
+                        if (Presets[presetId].Type == 1)//Preset
+                            SetActivePreset(Presets[presetId], deckSuffix == 1 ? DeckIndex : Presets[presetId].GetDefaultDeck(), 4, (ControlValue == 0), true, false);
+                        else if (Presets[presetId].Type % 10 == 2)//Sprite
+                            SetActivePreset(Presets[presetId], deckSuffix == 1 ? DeckIndex : Presets[presetId].GetDefaultDeck(), (ControlValue % 10 == 0) ? 4 : 0, false, true, (ControlValue >= 10));
                     }
                     //Play Preset by OSCTitle/IdList
-                    else if (SubAdd.Length == IdxBase + 3 + EN)
+                    else if (SubAdd.Length == IdxBase + 3 + deckSuffix)
                     {
                         foreach (var FW in FavoriteWinList)
                         {
@@ -394,11 +394,11 @@ namespace MilkDropUI
                                 if (NPB != null)
                                 {
                                     if (NPB.Type == 1)
-                                        SetActivePreset(NPB, (EN == 1) ? DeckIndex : FW.GetDeck(), 4, (ControlValue == 0), true, false);
+                                        SetActivePreset(NPB, (deckSuffix == 1) ? DeckIndex : FW.GetDeck(), 4, (ControlValue == 0), true, false);
                                     else if (NPB.Type % 10 == 2)
-                                        SetActivePreset(NPB, (EN == 1) ? DeckIndex : FW.GetDeck(), (ControlValue % 10 == 0) ? 4 : 0, false, true, (ControlValue >= 10));
+                                        SetActivePreset(NPB, (deckSuffix == 1) ? DeckIndex : FW.GetDeck(), (ControlValue % 10 == 0) ? 4 : 0, false, true, (ControlValue >= 10));
                                     else if (NPB.Type == 5)
-                                        NPB.SettingActive((EN == 1) ? DeckIndex : -1, true, ControlValue == 0);
+                                        NPB.SettingActive((deckSuffix == 1) ? DeckIndex : -1, true, ControlValue == 0);
                                 }
                             }
                         }
@@ -427,9 +427,9 @@ namespace MilkDropUI
                                 {
                                     if (SubAdd.Length > IdxBase + 3)
                                     {
-                                        if (int.TryParse(SubAdd[IdxBase + 3], out int test))
+                                        if (int.TryParse(SubAdd[IdxBase + 3], out int index))
                                         {
-                                            PresetButton NPB = FW.GetPresetAtIndex(test);
+                                            PresetButton NPB = FW.GetPresetAtIndex(index);
                                             if (NPB != null)
                                             {
                                                 if (NPB.Type == 1)
@@ -445,7 +445,7 @@ namespace MilkDropUI
                                 else if (SubAdd[IdxBase + 2] == "Deck")
                                     FW.SetDeck((int)ControlValue);
                                 else if (SubAdd[IdxBase + 2] == "sBof")
-                                    FW.BeatOffset = Math.Max(Math.Min(ControlValue, (double)1), (double)0);
+                                    FW.BeatOffset = Math.Max(Math.Min(ControlValue, 1), 0);
                                 else if ((SubAdd[IdxBase + 2] == "sBmul"))
                                     FW.BeatMul = ControlValue;
                                 else if ((SubAdd[IdxBase + 2] == "Refresh") && FW.IsFileExplorer && (ControlValue == 1))
@@ -566,26 +566,26 @@ namespace MilkDropUI
             _findInstancePtr = IntPtr.Zero;
             for (int dIdx = 1; dIdx < 5; dIdx++)
             {
-                var DestroyValue = false;
+                var removed = false;
                 for (int sIdx = 0; sIdx < MAX_SPRITE; sIdx++)
                 {
                     if (Decks[dIdx].SpriteSlots[sIdx].Button?.Type == NDISPRITE)
                     {
                         Decks[dIdx].SpriteSlots[sIdx].Button = null;
-                        DestroyValue = true;
+                        removed = true;
                     }
                 }
-                if (DestroyValue)
+                if (removed)
                     SendExternalSpriteValue(dIdx);
             }
             if (NdiList.Count > 0)
             {
-                foreach (var ind in NdiList.Values)
+                foreach (var presetId in NdiList.Values)
                 {
-                    if (Presets.ContainsKey(ind))
+                    if (Presets.ContainsKey(presetId))
                     {
-                        Presets[ind].StopNDI();
-                        Presets.Remove(ind);
+                        Presets[presetId].StopNDI();
+                        Presets.Remove(presetId);
                     }
                 }
                 NdiList.Clear();
