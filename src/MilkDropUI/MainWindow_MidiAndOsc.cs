@@ -30,11 +30,11 @@ namespace MilkDropUI {
         {
             // The input list is rebuilt only when the device count differs from the cached list;
             // with an equal count the old names and indexes are kept as they are.
-            int c = Midi.InputPort.InputCount;
-            if (c != MidiDevices.Count)
+            int count = Midi.InputPort.InputCount;
+            if (count != MidiDevices.Count)
             {
                 MidiDevices.Clear();
-                for (int i = 0; i < c; i++)
+                for (int i = 0; i < count; i++)
                 {
                     string Name = Midi.InputPort.GetDeviceName(i);
                     MidiDevices.Add(Name);
@@ -47,14 +47,14 @@ namespace MilkDropUI {
                     }
                 }
             }
-            c = Midi.OutputPort.OutputCount;
+            count = Midi.OutputPort.OutputCount;
             // The output list holds a leading "None" entry, so it is up to date when its size
             // equals the port count plus one.
-            if (c + 1 != MidiDevicesOut.Count)
+            if (count + 1 != MidiDevicesOut.Count)
             {
                 MidiDevicesOut.Clear();
                 MidiDevicesOut.Add("None");
-                for (int i = 0; i < c; i++)
+                for (int i = 0; i < count; i++)
                 {
                     MidiDevicesOut.Add(MidiOutput.GetDeviceName(i));
                 }
@@ -261,9 +261,9 @@ namespace MilkDropUI {
 
             int deck = stAction.Deck;
             double d;
-            // ddeck..edeck is the deck range used by the sprite effect cases; it spans 1 to 4
-            // unless a single deck is chosen below.
-            int ddeck = 1, edeck = 4;
+            // firstDeck..lastDeck is the deck range used by the sprite effect cases; it spans 1 to
+            // 4 unless a single deck is chosen below.
+            int firstDeck = 1, lastDeck = 4;
             int ForceDeck = -1;
 
             // A held modifier overrides the mapped deck: left Shift gives deck 1, left Alt 2,
@@ -277,8 +277,8 @@ namespace MilkDropUI {
             if (deck != -1 || ForceDeck != -1)
             {
                 if (ForceDeck != -1) { deck = ForceDeck; }
-                ddeck = deck;
-                edeck = deck;
+                firstDeck = deck;
+                lastDeck = deck;
             }
             // After clamping, the -1 of the all-decks mapping becomes index 0, so setting cases
             // write Decks[0]. Example: Deck -1 with no modifier gives deck 0 and range 1..4; Deck
@@ -858,14 +858,14 @@ namespace MilkDropUI {
                     {
                         // Needs a note on with a velocity of at least 5.
                         if (Status != 9 || Value < 5) { break; }
-                        bool PasFind = true;
+                        bool noOffButton = true;
                         // Scans every type-4 window bound to a device for a button mapped to
                         // AutoChangeOFF; the inner break only ends the scan of that window.
                         foreach (FavoriteWin FavWindow in FavoriteWinList) {
                             if (FavWindow.Type == 4 && FavWindow.MidiDevice >= 0) {
                                 foreach (PresetButton PB in FavWindow.MidiButtons.Values) {
                                     if (PB.MiDi.Action == Midi.Actions.AutoChangeOFF) {
-                                        PasFind = false;
+                                        noOffButton = false;
                                         break;
                                     }
                                 }
@@ -873,7 +873,7 @@ namespace MilkDropUI {
                         }
                         // When such an off button exists, this button only turns auto-change on;
                         // otherwise it passes the current Manual flag to SetAutoChangeState.
-                        if (PasFind) { SetAutoChangeState(Manual); } else { SetAutoChangeState(true); }
+                        if (noOffButton) { SetAutoChangeState(Manual); } else { SetAutoChangeState(true); }
                         break;
                     }
                 case Midi.Actions.AutoChangeOFF:
@@ -887,7 +887,7 @@ namespace MilkDropUI {
                         // For each deck in range, the latest Spout or NDI sprite's effect amount
                         // is moved relative to an anchor rather than set absolutely, so the first
                         // touch of the knob does not make the effect jump.
-                        for (int dk = ddeck; dk <= edeck; dk++)
+                        for (int dk = firstDeck; dk <= lastDeck; dk++)
                         {
                             PresetButton PB = GetTheLatestSpriteId(dk, SPOUTSPRITE);
                             if (PB!=null && (PB.Type == SPOUTSPRITE || PB.Type == NDISPRITE))
@@ -909,24 +909,24 @@ namespace MilkDropUI {
                                 }
                                 else
                                 {
-                                    int ee;
+                                    int effect;
                                     if (Value < LastSpoutSpriteFXControlValue0[dk])
                                     {
                                         // Below the anchor the effect scales linearly toward 0.
                                         // Example: effect 40 anchored at 80; knob at 40 gives
                                         // 40*40/80 = 20.
-                                        ee = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] * Value / LastSpoutSpriteFXControlValue0[dk]);    //adjust between user set value and 0
+                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] * Value / LastSpoutSpriteFXControlValue0[dk]);    //adjust between user set value and 0
                                     }
                                     else
                                     {
                                         // At or above the anchor the effect scales toward 99 over
                                         // the remaining travel. Example: effect 40 anchored at 80;
                                         // knob at 100 gives 40 + 59*20/47 = 65.1, rounded to 65.
-                                        ee = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] + (99d - (double)LastSpoutSpriteFXControlEffect[dk]) * (Value - LastSpoutSpriteFXControlValue0[dk]) / (127d - LastSpoutSpriteFXControlValue0[dk])); //adjust between user set value and 100
+                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] + (99d - LastSpoutSpriteFXControlEffect[dk]) * (Value - LastSpoutSpriteFXControlValue0[dk]) / (127d - LastSpoutSpriteFXControlValue0[dk])); //adjust between user set value and 100
                                     }
                                     // Effect amounts are held within 0–99.
-                                    if (ee < 0) { ee = 0; } else if (ee > 99) { ee = 99; }
-                                    PB.Effects = ee;
+                                    if (effect < 0) { effect = 0; } else if (effect > 99) { effect = 99; }
+                                    PB.Effects = effect;
                                     SetupChanged = true;
                                     SendExternalSpriteValue(dk, null);
                                 }
@@ -941,7 +941,7 @@ namespace MilkDropUI {
                 // by deck number 1 to 4.
                 case Midi.Actions.SpriteFxBank0:
                     {
-                            for (int dk = ddeck; dk <= edeck; dk++) {
+                            for (int dk = firstDeck; dk <= lastDeck; dk++) {
                                 PresetButton PB = GetTheLatestSpriteId(dk, 2);
                                 if (PB!=null && PB.Type == 2) {
                                     if (LastSpriteFXControlId[dk] != PB || // is the this the first time this control has been touched?
@@ -951,14 +951,14 @@ namespace MilkDropUI {
                                         LastSpriteFXControlEffect[dk] = PB.Effects;
                                         LastSpriteFXControlValue0[dk] = (Value > 0.0) ? Value : 127.0;
                                     } else {
-                                        int ee;
+                                        int effect;
                                         if (Value < LastSpriteFXControlValue0[dk]) {
-                                            ee = (int)Math.Round(LastSpriteFXControlEffect[dk] * Value / LastSpriteFXControlValue0[dk]);    //adjust between user set value and 0
+                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] * Value / LastSpriteFXControlValue0[dk]);    //adjust between user set value and 0
                                         } else  {
-                                            ee = (int)Math.Round(LastSpriteFXControlEffect[dk] + (99d - (double)LastSpriteFXControlEffect[dk]) * (Value - LastSpriteFXControlValue0[dk]) / (127d - LastSpriteFXControlValue0[dk])); //adjust between user set value and 100
+                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] + (99d - LastSpriteFXControlEffect[dk]) * (Value - LastSpriteFXControlValue0[dk]) / (127d - LastSpriteFXControlValue0[dk])); //adjust between user set value and 100
                                         }
-                                        if (ee < 0) { ee = 0; } else if (ee > 99) { ee = 99; }
-                                        PB.Effects = ee;
+                                        if (effect < 0) { effect = 0; } else if (effect > 99) { effect = 99; }
+                                        PB.Effects = effect;
                                         SetupChanged = true;
                                         SendExternalSpriteValue(dk, null);
                                     }
@@ -1006,11 +1006,11 @@ namespace MilkDropUI {
             // A sender that is already running, or a mode other than ProMode 2, counts as success,
             // so repeated calls do nothing.
             if (ProMode != 2 || Osc.OutputIsStarted) { return true; }
-            bool R = Osc.StartSender();
+            bool started = Osc.StartSender();
             // After a successful start, the full current state is sent so the receiving side
             // starts in sync.
-            if (R) { OscSendAllValues(); }
-            return R;
+            if (started) { OscSendAllValues(); }
+            return started;
         }
 
         public void StopOscInput()
@@ -1060,12 +1060,12 @@ namespace MilkDropUI {
             {
                 Osc.Send(Decks[i].OscGetValues());
                 if (Decks[i].ActivePreset != null) { Decks[i].ActivePreset.OscSendValue(i, false); }
-                for (int d = 0; d < MAX_SPRITE; d++)
+                for (int slot = 0; slot < MAX_SPRITE; slot++)
                 {
-                    PresetButton P = Decks[i].SpriteSlots[d].Button;
+                    PresetButton P = Decks[i].SpriteSlots[slot].Button;
                     if (P != null)
                     {
-                        bool Overlay = Decks[i].SpriteSlots[d].IsOverlay;
+                        bool Overlay = Decks[i].SpriteSlots[slot].IsOverlay;
                         string Id;
                         // A sprite whose button is listed in its favorite window gets an address
                         // that includes that window's Osctitle; otherwise only its Id is used.
@@ -1097,11 +1097,11 @@ namespace MilkDropUI {
             // The timer is stopped first, then every packet queued by the Osc receiver is parsed.
             // An exception in one packet is swallowed so the remaining packets still run.
             OscTimer.Stop();
-            Rug.Osc.OscPacket[] R = Osc.Messages();
-            foreach (Rug.Osc.OscPacket P in R)
+            Rug.Osc.OscPacket[] packets = Osc.Messages();
+            foreach (Rug.Osc.OscPacket packet in packets)
             {
                 try {
-                    OscReadMessage(P.ToString());
+                    OscReadMessage(packet.ToString());
                 } catch { }
             }
         }
@@ -1112,8 +1112,8 @@ namespace MilkDropUI {
             // message with its '}' blanked out. Nested bundles recurse the same way.
             if (Message.StartsWith("#bundle"))
             {
-                string[] M = Message.Split('{');
-                for (int i = 1; i < M.Length; i++) { OscReadMessage(M[i].Replace('}', ' ').Trim()); }
+                string[] parts = Message.Split('{');
+                for (int i = 1; i < parts.Length; i++) { OscReadMessage(parts[i].Replace('}', ' ').Trim()); }
                 return;
             }
             // Text without a comma is ignored. The first comma field is the address and the second
@@ -1121,17 +1121,17 @@ namespace MilkDropUI {
             // fields are dropped.
             if (Message.Contains(","))
             {
-                string[] MG = Message.Split(',');
-                MG[1] = MG[1].Replace('f', ' ');
-                MG[1] = MG[1].Replace('i', ' ');
+                string[] fields = Message.Split(',');
+                fields[1] = fields[1].Replace('f', ' ');
+                fields[1] = fields[1].Replace('i', ' ');
                 // A '?' value is a query, answered by OscInfoMngr only when output is enabled.
                 // Otherwise the message goes to OscMsgMngr as a normal set.
-                if (MG[1].Contains('?') && OscOutputEnable)
+                if (fields[1].Contains('?') && OscOutputEnable)
                 {
-                    OscInfoMngr(MG[0]);
+                    OscInfoMngr(fields[0]);
                     return;
                 }
-                OscMsgMngr(MG[0], MG[1].Trim());
+                OscMsgMngr(fields[0], fields[1].Trim());
             }
         }
         #endregion [ OSC Receive ]
