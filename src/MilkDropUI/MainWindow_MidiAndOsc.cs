@@ -148,9 +148,9 @@ namespace MilkDropUI {
                         // dwParam2 of a MIM_DATA message is its timestamp in milliseconds, so the
                         // gap between two counted ticks is one beat. Example: 500 ms gives
                         // 60000/500 = 120 BPM.
-                        ClockTotalMs = Msg.dwParam2 - LastMidiTime;
+                        ClockBeatMs = Msg.dwParam2 - LastMidiTime;
                         LastMidiTime = Msg.dwParam2;
-                        double Bpm = (60000/(double)ClockTotalMs);
+                        double Bpm = (60000/(double)ClockBeatMs);
                         // Readings outside 60–250 BPM are dropped and queue nothing, so they never
                         // enter the average.
                         if (Bpm >= 60 && Bpm <= 250)

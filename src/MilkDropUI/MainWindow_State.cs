@@ -120,7 +120,7 @@ namespace MilkDropUI
         private Midi.OutputPort MidiOutput = new();
         public string MidiOutputDevice = "None";
         private List<stMidiTask> MidiTasks = [];
-        private int LastMidiTime, ClockCnt, ClockTotalMs;
+        private int LastMidiTime, ClockCnt, ClockBeatMs;
         private int[] OldNotes = new int[16];
         private PresetButton[] LastSpriteFXControlId = new PresetButton[5], LastSpoutSpriteFXControlId = new PresetButton[5];
         private int[] LastSpriteFXControlEffect = new int[5], LastSpoutSpriteFXControlEffect = new int[5];
