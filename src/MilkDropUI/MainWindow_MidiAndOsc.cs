@@ -897,32 +897,32 @@ namespace MilkDropUI {
                                 // still below it, or down while still above it). That message then
                                 // changes nothing.
                                 if (LastSpoutSpriteFXControlId[dk] != PB || // is the this the first time this control has been touched?
-                                     Value > LastSpoutSpriteFXControlValue[dk] && Value < LastSpoutSpriteFXControlValue0[dk] ||  //has the direction of travel changed since the last time it was adjusted? 
-                                     Value < LastSpoutSpriteFXControlValue[dk] && Value > LastSpoutSpriteFXControlValue0[dk])
+                                     Value > LastSpoutSpriteFXControlValue[dk] && Value < LastSpoutSpriteFXControlAnchor[dk] ||  //has the direction of travel changed since the last time it was adjusted? 
+                                     Value < LastSpoutSpriteFXControlValue[dk] && Value > LastSpoutSpriteFXControlAnchor[dk])
                                 {
                                     LastSpoutSpriteFXControlId[dk] = PB;
                                     LastSpoutSpriteFXControlEffect[dk] = PB.Effects;
                                     // The anchor stores the current effect and knob position. A
                                     // position of 0 is stored as 127 because the lower formula
                                     // divides by the anchor position.
-                                    LastSpoutSpriteFXControlValue0[dk] = (Value > 0.0) ? Value : 127.0;
+                                    LastSpoutSpriteFXControlAnchor[dk] = (Value > 0.0) ? Value : 127.0;
                                 }
                                 else
                                 {
                                     int effect;
-                                    if (Value < LastSpoutSpriteFXControlValue0[dk])
+                                    if (Value < LastSpoutSpriteFXControlAnchor[dk])
                                     {
                                         // Below the anchor the effect scales linearly toward 0.
                                         // Example: effect 40 anchored at 80; knob at 40 gives
                                         // 40*40/80 = 20.
-                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] * Value / LastSpoutSpriteFXControlValue0[dk]);    //adjust between user set value and 0
+                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] * Value / LastSpoutSpriteFXControlAnchor[dk]);    //adjust between user set value and 0
                                     }
                                     else
                                     {
                                         // At or above the anchor the effect scales toward 99 over
                                         // the remaining travel. Example: effect 40 anchored at 80;
                                         // knob at 100 gives 40 + 59*20/47 = 65.1, rounded to 65.
-                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] + (99d - LastSpoutSpriteFXControlEffect[dk]) * (Value - LastSpoutSpriteFXControlValue0[dk]) / (127d - LastSpoutSpriteFXControlValue0[dk])); //adjust between user set value and 100
+                                        effect = (int)Math.Round(LastSpoutSpriteFXControlEffect[dk] + (99d - LastSpoutSpriteFXControlEffect[dk]) * (Value - LastSpoutSpriteFXControlAnchor[dk]) / (127d - LastSpoutSpriteFXControlAnchor[dk])); //adjust between user set value and 100
                                     }
                                     // Effect amounts are held within 0–99.
                                     if (effect < 0) { effect = 0; } else if (effect > 99) { effect = 99; }
@@ -945,17 +945,17 @@ namespace MilkDropUI {
                                 PresetButton PB = GetTheLatestSpriteId(dk, 2);
                                 if (PB!=null && PB.Type == 2) {
                                     if (LastSpriteFXControlId[dk] != PB || // is the this the first time this control has been touched?
-                                         Value > LastSpriteFXControlValue[dk] && Value < LastSpriteFXControlValue0[dk] ||  //has the direction of travel changed since the last time it was adjusted? 
-                                          Value < LastSpriteFXControlValue[dk] && Value > LastSpriteFXControlValue0[dk]) {
+                                         Value > LastSpriteFXControlValue[dk] && Value < LastSpriteFXControlAnchor[dk] ||  //has the direction of travel changed since the last time it was adjusted? 
+                                          Value < LastSpriteFXControlValue[dk] && Value > LastSpriteFXControlAnchor[dk]) {
                                         LastSpriteFXControlId[dk] = PB;
                                         LastSpriteFXControlEffect[dk] = PB.Effects;
-                                        LastSpriteFXControlValue0[dk] = (Value > 0.0) ? Value : 127.0;
+                                        LastSpriteFXControlAnchor[dk] = (Value > 0.0) ? Value : 127.0;
                                     } else {
                                         int effect;
-                                        if (Value < LastSpriteFXControlValue0[dk]) {
-                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] * Value / LastSpriteFXControlValue0[dk]);    //adjust between user set value and 0
+                                        if (Value < LastSpriteFXControlAnchor[dk]) {
+                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] * Value / LastSpriteFXControlAnchor[dk]);    //adjust between user set value and 0
                                         } else  {
-                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] + (99d - LastSpriteFXControlEffect[dk]) * (Value - LastSpriteFXControlValue0[dk]) / (127d - LastSpriteFXControlValue0[dk])); //adjust between user set value and 100
+                                            effect = (int)Math.Round(LastSpriteFXControlEffect[dk] + (99d - LastSpriteFXControlEffect[dk]) * (Value - LastSpriteFXControlAnchor[dk]) / (127d - LastSpriteFXControlAnchor[dk])); //adjust between user set value and 100
                                         }
                                         if (effect < 0) { effect = 0; } else if (effect > 99) { effect = 99; }
                                         PB.Effects = effect;

@@ -124,8 +124,8 @@ namespace MilkDropUI
         private int[] OldNotes = new int[16];
         private PresetButton[] LastSpriteFXControlId = new PresetButton[5], LastSpoutSpriteFXControlId = new PresetButton[5];
         private int[] LastSpriteFXControlEffect = new int[5], LastSpoutSpriteFXControlEffect = new int[5];
-        private double[] LastSpriteFXControlValue = new double[5], LastSpriteFXControlValue0 = new double[5];
-        private double[] LastSpoutSpriteFXControlValue = new double[5], LastSpoutSpriteFXControlValue0 = new double[5];
+        private double[] LastSpriteFXControlValue = new double[5], LastSpriteFXControlAnchor = new double[5];
+        private double[] LastSpoutSpriteFXControlValue = new double[5], LastSpoutSpriteFXControlAnchor = new double[5];
         #endregion
 
         #region Audio, outputs, Spout and NDI
