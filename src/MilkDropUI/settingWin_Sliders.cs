@@ -519,7 +519,7 @@ namespace MilkDropUI
 
             // Type 4 with an Id other than 65536 is treated as a MIDI button to bind; anything
             // else goes to the captured-settings branch.
-            if (theButtons[0].Id != 65536 && theButtons[0].Type == 4)
+            if (theButtons[0].Id != Constants.CLOCK && theButtons[0].Type == MIDI)
             {
                 // Defaults in case the name matches no case: the action stays None with an empty
                 // label, and the button is still rebound to that.
@@ -801,7 +801,7 @@ namespace MilkDropUI
             {
                 // Type 1 and 5 buttons only act when they hold captured settings. Ctrl (either
                 // side) held during the drop is passed on to ControlsTransit as a flag.
-                if ((theButtons[0].Type == 1 || theButtons[0].Type == 5))
+                if ((theButtons[0].Type == PRESET || theButtons[0].Type == SETTING))
                 {
                     if (theButtons[0].ContainsSettingCapture)
                     {
@@ -859,7 +859,7 @@ namespace MilkDropUI
 
             // The same MIDI-button test as Slider_Drop. A button that fails it changes nothing,
             // but the event is still marked handled below.
-            if (theButtons[0].Id != 65536 && theButtons[0].Type == 4)
+            if (theButtons[0].Id != Constants.CLOCK && theButtons[0].Type == MIDI)
             {
                 // Names with no case leave the action None and the label empty, and the button is
                 // still rebound to that.
