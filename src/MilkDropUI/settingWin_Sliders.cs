@@ -805,10 +805,8 @@ namespace MilkDropUI
                 {
                     if (theButtons[0].ContainsSettingCapture)
                     {
-                        PresetButton presetButton = theButtons[0];
-                        int deckIndex = deck;
                         bool ctrlDown = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
-                        _MainWindow.Decks[deckIndex].ControlsTransit(presetButton, ctrlDown);
+                        _MainWindow.Decks[deck].ControlsTransit(theButtons[0], ctrlDown);
                     }
                 }
             }
