@@ -502,17 +502,17 @@ namespace MilkDropUI
             if (theButtons.Count == 0) return;
 
 
-            Control rt = (Control)sender;
-            string name = rt.Name;
+            Control dropTarget = (Control)sender;
+            string name = dropTarget.Name;
             // The deck is read from the last character and the setting from the text before
             // "Deck": "sHueDeck3" gives deck 3 and name "sHue". A name like "lbAutoOn" has no
             // "Deck", is kept whole, and gets deck 0 because 'n' fails to parse.
-            int iName = name.IndexOf("Deck");
+            int deckAt = name.IndexOf("Deck");
 
             int deck;
             int.TryParse(name.Substring(name.Length - 1, 1), out deck);
 
-            if (iName >= 0) name = name.Substring(0, iName);
+            if (deckAt >= 0) name = name.Substring(0, deckAt);
 
             Midi.stAction action = new Midi.stAction();
 
@@ -660,8 +660,8 @@ namespace MilkDropUI
                     // at X = 80 is in the left half and binds LumaKeyMin, while X = 120 binds
                     // LumaKeyMax.
                     case "sLumaKey":
-                        Point posLuma = e.GetPosition(rt);
-                        if (posLuma.X < rt.ActualWidth * 0.5)
+                        Point posLuma = e.GetPosition(dropTarget);
+                        if (posLuma.X < dropTarget.ActualWidth * 0.5)
                         {
                             action.Action = Midi.Actions.LumaKeyMin;
                             selectionName = "LumaKey Min Deck" + deck.ToString();
@@ -676,8 +676,8 @@ namespace MilkDropUI
                     // Same half-width split as LumaKey: the left half binds similarity and the
                     // right half binds smoothness.
                     case "sChromaKey":
-                        Point posChroma = e.GetPosition(rt);
-                        if (posChroma.X < rt.ActualWidth * 0.5)
+                        Point posChroma = e.GetPosition(dropTarget);
+                        if (posChroma.X < dropTarget.ActualWidth * 0.5)
                         {
                             action.Action = Midi.Actions.ChromaKeySim;
                             selectionName = "ChromaKey Sim Deck" + deck.ToString();
@@ -713,8 +713,8 @@ namespace MilkDropUI
                     // Same half-width split: the left half binds the effect minimum and the right
                     // half the maximum.
                     case "sStrobeEffectSpan":
-                        Point posStrobeEffect = e.GetPosition(rt);
-                        if (posStrobeEffect.X < rt.ActualWidth * 0.5)
+                        Point posStrobeEffect = e.GetPosition(dropTarget);
+                        if (posStrobeEffect.X < dropTarget.ActualWidth * 0.5)
                         {
                             action.Action = Midi.Actions.StrobeEffectMin;
                             selectionName = "Strobe Effect Min Deck" + deck.ToString();
@@ -842,16 +842,16 @@ namespace MilkDropUI
 
             if (theButtons.Count == 0) return;
 
-            Control rt = (Control)sender;
+            Control dropTarget = (Control)sender;
 
-            string name = rt.Name;
-            int iName = name.IndexOf("Deck");
+            string name = dropTarget.Name;
+            int deckAt = name.IndexOf("Deck");
 
             int deck;
             // The name is parsed as in Slider_Drop: "btBassDeck2" gives deck 2 and name "btBass".
             int.TryParse(name.Substring(name.Length - 1, 1), out deck);
 
-            if (iName >= 0) name = name.Substring(0, iName);
+            if (deckAt >= 0) name = name.Substring(0, deckAt);
 
             Midi.stAction action = new Midi.stAction();
 
