@@ -413,27 +413,27 @@ namespace MilkDropUI
                 if (TargetSlider == null)
                 {
                     Slider SenderSlider = sender as Slider;
-                    MyRangeSlider MySLider = sender as MyRangeSlider;
+                    MyRangeSlider SenderRange = sender as MyRangeSlider;
                     if (SenderSlider != null)
                     {
                         TargetSlider = SenderSlider;
                     }
                     else
-                    if (MySLider != null)
+                    if (SenderRange != null)
                     {
-                        TargetSlider = MySLider;
+                        TargetSlider = SenderRange;
 
-                        Point p = e.GetPosition(MySLider.MaxThumb);
+                        Point p = e.GetPosition(SenderRange.MaxThumb);
 
                         // Picks the thumb nearer to the pointer horizontally, so a press between
                         // thumbs moves the closer end.
-                        if (Math.Abs(p.X) < Math.Abs(e.GetPosition(MySLider.MinThumb).X))
+                        if (Math.Abs(p.X) < Math.Abs(e.GetPosition(SenderRange.MinThumb).X))
                         {
-                            TargetThumb = MySLider.MaxThumb;
+                            TargetThumb = SenderRange.MaxThumb;
                         }
                         else
                         {
-                            TargetThumb = MySLider.MinThumb;
+                            TargetThumb = SenderRange.MinThumb;
                         }
                     }
                 }
@@ -446,8 +446,8 @@ namespace MilkDropUI
                         // Maps the pointer to a fraction of the track with a 5-pixel margin at
                         // each end: width 210 and x 105 give (105-5)/200 = 0.5, so with range 0 to
                         // 10 the value becomes 5.
-                        double tenPerc = 1.0 / (MySlider.ActualWidth - 10) * (p.X - 5);
-                        double value = (MySlider.Maximum - MySlider.Minimum) * tenPerc;
+                        double fraction = 1.0 / (MySlider.ActualWidth - 10) * (p.X - 5);
+                        double value = (MySlider.Maximum - MySlider.Minimum) * fraction;
                         MySlider.Value = value + MySlider.Minimum;
                     }
                     else
@@ -457,8 +457,8 @@ namespace MilkDropUI
                         Point p = e.GetPosition(MyRange);
                         // Same 5-pixel-margin mapping as for a plain slider; the result goes only
                         // to the thumb chosen when the drag began.
-                        double tenPerc = 1.0 / (MyRange.ActualWidth - 10) * (p.X - 5);
-                        double value = (MyRange.Maximum - MyRange.Minimum) * tenPerc;
+                        double fraction = 1.0 / (MyRange.ActualWidth - 10) * (p.X - 5);
+                        double value = (MyRange.Maximum - MyRange.Minimum) * fraction;
                         if (TargetThumb == MyRange.MaxThumb)
                         {
                             MyRange.RangeMax = (value + MyRange.Minimum);
