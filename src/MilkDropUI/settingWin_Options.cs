@@ -920,35 +920,35 @@ namespace MilkDropUI
 				if (Math.Abs(Vector.X) > SystemParameters.MinimumHorizontalDragDistance * 1 || Math.Abs(Vector.Y) > SystemParameters.MinimumVerticalDragDistance * 1)
 				{
 					DataObject helper = new DataObject();
-					String sData = "";
-					SettingCapture cData = null;
+					String name = "";
+					SettingCapture capture = null;
 					// A border name such as "imgColorSettingDeck2" gives prefix "imgColorSetting"
 					// and deck 2. A name whose last character is not a digit leaves deck 0, and an
-					// unknown prefix leaves cData null.
-					sData = ((Border)sender).Name;
-					int i = sData.IndexOf("Deck");
+					// unknown prefix leaves capture null.
+					name = ((Border)sender).Name;
+					int deckAt = name.IndexOf("Deck");
 					int iDeck;
-					Int32.TryParse(sData.Substring(sData.Length - 1, 1), out iDeck);
+					Int32.TryParse(name.Substring(name.Length - 1, 1), out iDeck);
 
-					if (i >= 0)
-						sData = sData.Substring(0, i);
+					if (deckAt >= 0)
+						name = name.Substring(0, deckAt);
 
-					switch (sData)
+					switch (name)
 					{
 						case "imgTimeSetting":
-							cData = new SettingCapture(SettingCapture.Types.Time, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
+							capture = new SettingCapture(SettingCapture.Types.Time, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
 							break;
 						case "imgColorSetting":
-							cData = new SettingCapture(SettingCapture.Types.Color, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
+							capture = new SettingCapture(SettingCapture.Types.Color, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
 							break;
 						case "imgStrobeSetting":
-							cData = new SettingCapture(SettingCapture.Types.Strobe, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
+							capture = new SettingCapture(SettingCapture.Types.Strobe, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
 							break;
 						case "imgAudioSetting":
-							cData = new SettingCapture(SettingCapture.Types.Audio, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
+							capture = new SettingCapture(SettingCapture.Types.Audio, _MainWindow.Decks[iDeck], _MainWindow.Decks[iDeck].dEffects);
 							break;
 					}
-					helper.SetData("SettingCapture", cData);
+					helper.SetData("SettingCapture", capture);
 					// DoDragDrop blocks until the drop ends; the marker is set afterwards so
 					// further moves in the same press do nothing.
 					DragDrop.DoDragDrop(this, helper, DragDropEffects.Copy | DragDropEffects.Move);
@@ -987,17 +987,17 @@ namespace MilkDropUI
 				if (Math.Abs(Vector.X) > SystemParameters.MinimumHorizontalDragDistance * 2 || Math.Abs(Vector.Y) > SystemParameters.MinimumVerticalDragDistance * 1)
 				{
 					DataObject helper = new DataObject();
-					String sData = ((ToggleButton)sender).Name;
+					String name = ((ToggleButton)sender).Name;
 					
-					if (Int32.TryParse(sData.Substring(sData.Length - 1, 1), out int i))
+					if (Int32.TryParse(name.Substring(name.Length - 1, 1), out int i))
 					{
 						// deck settings
-						Border g = GetDeckPanel(i);
-						if (g != null)
+						Border deckPanel = GetDeckPanel(i);
+						if (deckPanel != null)
 						{
 							// The deck's settings panel itself is the drag payload, found by name
 							// through GetDeckPanel.
-							helper.SetData("DeckSettings", g);
+							helper.SetData("DeckSettings", deckPanel);
 							DragDrop.DoDragDrop(this, helper, DragDropEffects.Move);
 							DragSourcePosL = new Point(0, 0);
 						}
