@@ -547,10 +547,10 @@ namespace MilkDropUI
 
 				if (c is ComboBox)
 				{
-					ComboBox cbS = c as ComboBox;
+					ComboBox combo = c as ComboBox;
 					tbOscPath.Text = "/Controls/" + String.Concat(sParams);
 					// A combo with 4 items shows "0 to 3, Integer".
-					lbOscRange.Content = "0 to "+ (cbS.Items.Count - 1).ToString()+", Integer";
+					lbOscRange.Content = "0 to "+ (combo.Items.Count - 1).ToString()+", Integer";
 					return false;
 				}
 
