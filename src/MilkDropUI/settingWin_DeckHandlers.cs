@@ -117,8 +117,7 @@ namespace MilkDropUI
                 _MainWindow.Decks[i].Strobe.Effect = (cStrobe.Effects)_MainWindow.Decks[i].ComboBoxs[DeckInfo.cDeckInfo.Effects.cStrobeEffect].SelectedIndex;
             // The colour picker shows only for the Color effect. Hidden still keeps its layout
             // space.
-            Visibility s = _MainWindow.Decks[i].Strobe.Effect == cStrobe.Effects.Color ? Visibility.Visible : Visibility.Hidden;
-            _MainWindow.Decks[i].lbStrobeColorPicker.Visibility = s;
+            _MainWindow.Decks[i].lbStrobeColorPicker.Visibility = _MainWindow.Decks[i].Strobe.Effect == cStrobe.Effects.Color ? Visibility.Visible : Visibility.Hidden;
             _MainWindow.SetupChanged = true;
         }
         private void cbStrobeTrigger_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -152,7 +151,7 @@ namespace MilkDropUI
         {
             // Topmost is saved and raised so the colour dialog comes up over this window, then
             // restored at the end.
-            bool t = Topmost;
+            bool wasTopmost = Topmost;
             Topmost = true;
             if (e != null) e.Handled = ShowOSC_Path(sender, e.OriginalSource as FrameworkElement);
             Label lb = (Label)sender;
@@ -176,7 +175,7 @@ namespace MilkDropUI
                 _MainWindow.CustomColors = new List<int>(MyDialog.CustomColors);
                 _MainWindow.SetupChanged = true;
             }
-            Topmost = t;
+            Topmost = wasTopmost;
         }
     }
 }
