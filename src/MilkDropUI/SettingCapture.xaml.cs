@@ -201,7 +201,7 @@ namespace MilkDropUI
                         // For these entries the slot just before their own index holds a second
                         // value. It is placed using the range and default of the named effect and
                         // drawn on the same row, before the row's own marker.
-                        if (Effects[i] == 20)
+                        if (Effects[i] == (int)DeckInfo.cDeckInfo.Effects.cLumaKeyMax)
                         {
                             v = Math.Round(SettingsTarget[Effects[i] - 1], 2);
                             Default = Math.Round(_cDeck.DefaultValue(DeckInfo.cDeckInfo.Effects.cLumaKeyMin), 2);
@@ -209,7 +209,7 @@ namespace MilkDropUI
                             max = _cDeck.MaxValue(DeckInfo.cDeckInfo.Effects.cLumaKeyMin);
                             x = LineAreaW * (float)((v - min) / (max - min)) + LineCropX + LineWidth;
                         }
-                        else if (Effects[i] == 29)
+                        else if (Effects[i] == (int)DeckInfo.cDeckInfo.Effects.cChromaKeySmooth)
                         {
                             v = Math.Round(SettingsTarget[Effects[i] - 1], 2);
                             Default = Math.Round(_cDeck.DefaultValue(DeckInfo.cDeckInfo.Effects.cChromaKeySim), 2);
@@ -217,7 +217,7 @@ namespace MilkDropUI
                             max = _cDeck.MaxValue(DeckInfo.cDeckInfo.Effects.cChromaKeySim);
                             x = LineAreaW * (float)((v - min) / (max - min)) + LineCropX + LineWidth;
                         }
-                        else if (Effects[i] == 39)
+                        else if (Effects[i] == (int)DeckInfo.cDeckInfo.Effects.cStrobeEffectSpanMax)
                         {
                             v = Math.Round(SettingsTarget[Effects[i] - 1], 2);
                             Default = Math.Round(_cDeck.DefaultValue(DeckInfo.cDeckInfo.Effects.cStrobeEffectSpanMin), 2);
@@ -241,7 +241,7 @@ namespace MilkDropUI
 
                         // Speed is placed on a cube-root scale of value / 30: a value of 30 maps
                         // to 1.0 and 240 maps to 2.0.
-                        if (Effects[i] == 37)
+                        if (Effects[i] == (int)DeckInfo.cDeckInfo.Effects.cStrobeSpeed)
                         {
                             v = Math.Round(SettingsTarget[Effects[i]], 2);
                             Default = Math.Round(_cDeck.DefaultValue((DeckInfo.cDeckInfo.Effects)Effects[i]), 2);
@@ -260,7 +260,7 @@ namespace MilkDropUI
                         }
 
                         // Effect 0 always draws gray, since its default is set to its own value.
-                        if (Effects[i] == 0)
+                        if (Effects[i] == (int)DeckInfo.cDeckInfo.Effects.cTransitTime)
                             Default = v;
 
                         // With min 0, max 1 and v 0.25, x = 56 * 0.25 + 18 = 32. The colored
@@ -279,27 +279,27 @@ namespace MilkDropUI
                 {
                     using SolidBrush tBrush = new SolidBrush(Color.Beige);
                     using Font font = new Font("Segoe UI", 18, System.Drawing.FontStyle.Bold);
-                    string text = _cDeck.Strobe.EffectListAb[(int)SettingsTarget[35]];
+                    string text = _cDeck.Strobe.EffectListAb[(int)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeEffect]];
                     g.DrawString(text, font, tBrush, 0, -6);
 
                     // For effect 9, slot 36 holds a packed RGB value: bits 16-23 are red, 8-15
                     // green and 0-7 blue, with alpha forced to 255, so 0xFF8000 gives orange. The
                     // swatch is 30 by 18 at x = 60.
-                    if (SettingsTarget[35] == 9.0)
+                    if (SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeEffect] == (int)Nest.cStrobe.Effects.Color)
                     {
-                        uint c = (uint)SettingsTarget[36];
+                        uint c = (uint)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeColor];
                         System.Drawing.Color cc = System.Drawing.Color.FromArgb(255, (byte)(c >> 16), (byte)(c >> 8), (byte)(c));
                         using SolidBrush ccBrush = new SolidBrush(cc);
                         g.FillRectangle(ccBrush, LineWidth * 10, 2, LineWidth * 5, LineWidth * 3);
                     }
 
-                    text = _cDeck.Strobe.TriggerListAb[(int)SettingsTarget[42]];
+                    text = _cDeck.Strobe.TriggerListAb[(int)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cTriggerSource]];
                     g.DrawString(text, font, tBrush, 0, 42);
 
                     PointF[] pwf = new PointF[] { };
                     // Slot 41 selects the waveform. Each shape is built in a 20 by 20 box with y
                     // growing downward.
-                    switch ((int)SettingsTarget[41])
+                    switch ((int)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeRamp])
                     {
                         case 0:
                             pwf = new PointF[] { new PointF(0 + 0.0f, 0 + 20.0f), new PointF(0 + 0.0f, 0 + 0.0f), new PointF(0 + 10.0f, 0 + 0.0f), new PointF(0 + 10.0f, 0 + 20.0f), new PointF(0 + 20.0f, 0 + 20.0f), new PointF(0 + 20.0f, 0 + 00.0f) };
