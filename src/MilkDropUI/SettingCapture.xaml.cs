@@ -287,10 +287,10 @@ namespace MilkDropUI
                     // swatch is 30 by 18 at x = 60.
                     if (SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeEffect] == (int)Nest.cStrobe.Effects.Color)
                     {
-                        uint c = (uint)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeColor];
-                        System.Drawing.Color cc = System.Drawing.Color.FromArgb(255, (byte)(c >> 16), (byte)(c >> 8), (byte)(c));
-                        using SolidBrush ccBrush = new SolidBrush(cc);
-                        g.FillRectangle(ccBrush, LineWidth * 10, 2, LineWidth * 5, LineWidth * 3);
+                        uint rgb = (uint)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cStrobeColor];
+                        System.Drawing.Color swatchColor = System.Drawing.Color.FromArgb(255, (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)(rgb));
+                        using SolidBrush swatchBrush = new SolidBrush(swatchColor);
+                        g.FillRectangle(swatchBrush, LineWidth * 10, 2, LineWidth * 5, LineWidth * 3);
                     }
 
                     text = _cDeck.Strobe.TriggerListAb[(int)SettingsTarget[(int)DeckInfo.cDeckInfo.Effects.cTriggerSource]];
