@@ -120,13 +120,13 @@ namespace MilkDropUI
             bmp.UriSource = new Uri(filename, UriKind.Absolute);
             bmp.EndInit();
 
-            using Bitmap bmpTemp = BitmapSourceToBitmap2(bmp);
-            DrawLines(bmpTemp);
-            iThumb.Source = ConvertBitmapToSource(bmpTemp);
+            using Bitmap thumb = BitmapSourceToBitmap(bmp);
+            DrawLines(thumb);
+            iThumb.Source = ConvertBitmapToSource(thumb);
         }
 
         /// <summary>
-        /// Sizes are in pixels of the 92-pixel-wide bitmap from BitmapSourceToBitmap2. A marker is
+        /// Sizes are in pixels of the 92-pixel-wide bitmap from BitmapSourceToBitmap. A marker is
         /// 24 wide (x ± LineCropX) with an 8-wide white center (x ± LineCropY), and rows sit 6
         /// apart. LineAreaW is the travel of a marker's center: 92 - (12 + 6) * 2 = 56, from x = 18
         /// at the minimum to x = 74 at the maximum.
@@ -337,16 +337,16 @@ namespace MilkDropUI
         /// buffer be freed in finally. Stride is width times whole bytes per pixel, so 100 pixels
         /// at 32 bits give 400 bytes per row.
         /// </summary>
-        public static Bitmap BitmapSourceToBitmap2(BitmapSource srs)
+        public static Bitmap BitmapSourceToBitmap(BitmapSource source)
         {
-            int width = srs.PixelWidth;
-            int height = srs.PixelHeight;
-            int stride = width * ((srs.Format.BitsPerPixel + 7) / 8);
+            int width = source.PixelWidth;
+            int height = source.PixelHeight;
+            int stride = width * ((source.Format.BitsPerPixel + 7) / 8);
             IntPtr ptr = IntPtr.Zero;
             try
             {
                 ptr = Marshal.AllocHGlobal(height * stride);
-                srs.CopyPixels(new Int32Rect(0, 0, width, height), ptr, height * stride, stride);
+                source.CopyPixels(new Int32Rect(0, 0, width, height), ptr, height * stride, stride);
                 using (var btm = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, ptr))
                 {
                     return new Bitmap(btm, 92, 76);
