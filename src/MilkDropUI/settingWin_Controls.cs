@@ -81,7 +81,7 @@ namespace MilkDropUI
         /// Each deck toggle uses PreviewMouseLeftButtonDown because a ToggleButton marks the
         /// bubbling MouseLeftButtonDown as handled for its own click logic, and the tunnelling
         /// event arrives first. It goes to the same imgTimeSetting_MouseLeftButtonDown as the
-        /// sixteen setting panels, and MouseMove goes to pDeck1_MouseMove for all four decks.
+        /// sixteen setting panels, and MouseMove goes to pDeck_MouseMove for all four decks.
         /// </summary>
         internal ToggleButton pDeck1 = new ToggleButton(), pDeck2 = new ToggleButton(), pDeck3 = new ToggleButton(), pDeck4 = new ToggleButton();
         internal Image Handle_Deck1 = new Image(), Handle_Deck2 = new Image(), Handle_Deck3 = new Image(), Handle_Deck4 = new Image();
@@ -220,11 +220,11 @@ namespace MilkDropUI
         internal ToggleButton pAudioDeck1 = new ToggleButton(), pAudioDeck2 = new ToggleButton(), pAudioDeck3 = new ToggleButton(), pAudioDeck4 = new ToggleButton();
         /// <summary>
         /// Link checkboxes exist for decks 2 to 4 only. Click is subscribed rather than Checked, so
-        /// cbLink2_Checked runs on every user click, whether the box ends up checked or cleared.
+        /// cbLink_Click runs on every user click, whether the box ends up checked or cleared.
         /// </summary>
         internal CheckBox cbLink2 = new CheckBox(), cbLink3 = new CheckBox(), cbLink4 = new CheckBox();
         /// <summary>
-        /// All four channel combos share cbChannelDeck0_SelectionChanged.
+        /// All four channel combos share cbChannel_SelectionChanged.
         /// </summary>
         internal ComboBox cbChannelDeck1 = new ComboBox(), cbChannelDeck2 = new ComboBox(), cbChannelDeck3 = new ComboBox(), cbChannelDeck4 = new ComboBox();
         internal Slider sBassDeck1 = new Slider(), sBassDeck2 = new Slider(), sBassDeck3 = new Slider(), sBassDeck4 = new Slider();
@@ -379,7 +379,7 @@ namespace MilkDropUI
             // Decks
             foreach (ToggleButton deckToggle in new[] { pDeck1, pDeck2, pDeck3, pDeck4 })
             {
-                deckToggle.MouseMove += pDeck1_MouseMove;
+                deckToggle.MouseMove += pDeck_MouseMove;
                 deckToggle.PreviewMouseLeftButtonDown += imgTimeSetting_MouseLeftButtonDown;
             }
             for (int i = 0; i < 4; i++)
@@ -533,9 +533,9 @@ namespace MilkDropUI
             }
 
             foreach (CheckBox linkBox in new[] { cbLink2, cbLink3, cbLink4 })
-                linkBox.Click += cbLink2_Checked;
+                linkBox.Click += cbLink_Click;
             foreach (ComboBox channelBox in new[] { cbChannelDeck1, cbChannelDeck2, cbChannelDeck3, cbChannelDeck4 })
-                channelBox.SelectionChanged += cbChannelDeck0_SelectionChanged;
+                channelBox.SelectionChanged += cbChannel_SelectionChanged;
 
             foreach (TextBox widthBox in new[] { txtSpoutWidthDeck1, txtSpoutWidthDeck2, txtSpoutWidthDeck3, txtSpoutWidthDeck4 })
             {
@@ -554,7 +554,7 @@ namespace MilkDropUI
             foreach (Button topMostButton in new[] { btTopMostDeck1, btTopMostDeck2, btTopMostDeck3, btTopMostDeck4 })
                 topMostButton.Click += bDeckTop_Click;
             foreach (ComboBox projBox in new[] { cbProjOutputDeck1, cbProjOutputDeck2, cbProjOutputDeck3, cbProjOutputDeck4 })
-                projBox.SelectionChanged += cbProjOutputDeck0_SelectionChanged;
+                projBox.SelectionChanged += cbProjOutput_SelectionChanged;
             foreach (Button outputTopButton in new[] { btOutputTopMostDeck1, btOutputTopMostDeck2, btOutputTopMostDeck3, btOutputTopMostDeck4 })
                 outputTopButton.Click += bOutputTop_Click;
             foreach (CheckBox ndiBox in new[] { cbNDIOutDeck1, cbNDIOutDeck2, cbNDIOutDeck3, cbNDIOutDeck4 })

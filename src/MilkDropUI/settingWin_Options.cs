@@ -147,7 +147,7 @@ namespace MilkDropUI
 			}
 		}
 
-		private void cbProjOutputDeck0_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		private void cbProjOutput_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			if (_MainWindow == null)
 				return;
@@ -273,7 +273,7 @@ namespace MilkDropUI
 			}
 		}
 
-		private void cbChannelDeck0_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		private void cbChannel_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			if (_MainWindow == null)
 				return;
@@ -304,7 +304,7 @@ namespace MilkDropUI
 		/// Copies deck 1's channel and bass, mid and treble values to every deck whose link box is
 		/// checked, not only the one just clicked.
 		/// </summary>
-		private void cbLink2_Checked(object sender, RoutedEventArgs e)
+		private void cbLink_Click(object sender, RoutedEventArgs e)
 		{
 			if (cbLink2.IsChecked == true)
 			{
@@ -957,7 +957,7 @@ namespace MilkDropUI
 			}
 		}
 
-		private void pDeck1_MouseMove(object sender, MouseEventArgs e)
+		private void pDeck_MouseMove(object sender, MouseEventArgs e)
 		{
 			// drag drop requires to press mouse for some time
 			// before real drag start if GiveFeedback and other event are in the main form
