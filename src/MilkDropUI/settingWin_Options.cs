@@ -175,13 +175,13 @@ namespace MilkDropUI
 		{
 		}
 
-		private void Label_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		private void MinLabel_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			// Clicking this label moves the auto-change slider to its minimum end.
 			sAutoChangeMode.Value = sAutoChangeMode.Minimum;
 		}
 
-		private void Label_PreviewMouseLeftButtonDown_1(object sender, MouseButtonEventArgs e)
+		private void MaxLabel_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			// Clicking this label moves the auto-change slider to its maximum end.
 			sAutoChangeMode.Value = sAutoChangeMode.Maximum;
