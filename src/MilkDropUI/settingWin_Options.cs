@@ -501,19 +501,19 @@ namespace MilkDropUI
 				// none found leaves c null and the method returns false.
 				c = FindNamedParent(c, new String[] { "bt", "s", "cbS", "lbStrobeColor", "lbChromaKeyColor" }) as FrameworkElement;
 
-				String sType = c?.Name;
+				String ctrlName = c?.Name;
 
-				if ((sType==null) || (sType is "sNbDecks")) return false;
+				if ((ctrlName==null) || (ctrlName is "sNbDecks")) return false;
 
-				String[] sParams = new String[] { "", sType };
+				String[] sParams = new String[] { "", ctrlName };
 				// Splits names that contain "Deck": "sBassDeck2" gives "Deck2/" and "sBass", so
 				// the path is /Controls/Deck2/sBass. Names without "Deck" give /Controls/ followed
 				// by the whole name. Only one digit after "Deck" is kept.
-				int iDeck = sType.IndexOf("Deck");
-				if (iDeck>=0)
+				int deckAt = ctrlName.IndexOf("Deck");
+				if (deckAt>=0)
 				{
-                    sParams[0] = sType.Substring(iDeck, 5) + "/";
-					sParams[1] = sType.Substring(0, iDeck);
+                    sParams[0] = ctrlName.Substring(deckAt, 5) + "/";
+					sParams[1] = ctrlName.Substring(0, deckAt);
 				}
 				if (c is Button)
 				{
@@ -534,7 +534,7 @@ namespace MilkDropUI
 					tbOscPath.Text = "/Controls/" + String.Concat(sParams);
 					// The strobe speed range text is fixed here instead of being read from the
 					// slider's limits.
-					if (sType.StartsWith("sStrobeSpeed"))
+					if (ctrlName.StartsWith("sStrobeSpeed"))
 					{
 						lbOscRange.Content = "0.01 to 30, float";
 					}
@@ -566,7 +566,7 @@ namespace MilkDropUI
 				{
 					// btAuto gets its range text but no early return, so it falls through to
 					// return true like the other labels.
-					if (sType== "btAuto")
+					if (ctrlName== "btAuto")
 					{
 						tbOscPath.Text = "/Controls/" + String.Concat(sParams);
 						lbOscRange.Content = "0=AutoChange Off, 1= On, integer";
@@ -583,11 +583,11 @@ namespace MilkDropUI
 						// the range text depends on whether the name starts with "b" or "s", and
 						// any other name leaves the previous text.
 						tbOscPath.Text = "/Controls/Deck0[1-4]/" + String.Concat(sParams);
-						if (sType.StartsWith("b"))
+						if (ctrlName.StartsWith("b"))
 						{
 							lbOscRange.Content = "Deck0=All, val. 0=hard, 1=trans, int";
 						}
-						else if (sType.StartsWith("s"))
+						else if (ctrlName.StartsWith("s"))
 						{
 							lbOscRange.Content = "Deck0=All Deck, value 0 to 1, float";
 						}
