@@ -1822,18 +1822,18 @@ namespace MilkDropUI
 		{
 			if (AnimationActive && !_MainWindow.IsPreviewCapturing && Type != SETTING)	// does not stop when capturing to avoid changing the frame rate during capture
 				StopLivePreview();
-			int total = 0;
-			int totalb = 0;
+			int OverlayTotal = 0;
+			int NestedTotal = 0;
 			if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 				for (int i=1;i<=4;i++)
 				{ 
-					total += SpriteInstancesOverlay[i];
-					totalb += SpriteInstancesNested[i];					
+					OverlayTotal += SpriteInstancesOverlay[i];
+					NestedTotal += SpriteInstancesNested[i];					
 				}
 			if (rtTop != null && _DefaultOverlay == -1)
-				rtTop.Visibility = total > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+				rtTop.Visibility = OverlayTotal > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
 			if (rtBot != null && _DefaultOverlay == -1)
-				rtBot.Visibility = totalb > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+				rtBot.Visibility = NestedTotal > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
 			if (_ScrollChanged)
 			{
 				OscSendValue(GetDefaultDeck(), false);
@@ -2690,7 +2690,7 @@ namespace MilkDropUI
 				else
 					Deck			= 1;
 			}
-			int sptop = 0, sptopb = 0;
+			int OverlayTotal = 0, NestedTotal = 0;
 			if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 			{
 				if (Value)
@@ -2706,11 +2706,11 @@ namespace MilkDropUI
 					SpriteInstancesNested[Deck]--;
 				for (int i = 1; i <= 4; i++)
 				{
-					sptop += SpriteInstancesOverlay[i];
-					sptopb += SpriteInstancesNested[i];
+					OverlayTotal += SpriteInstancesOverlay[i];
+					NestedTotal += SpriteInstancesNested[i];
 				}
-				rtTop.Text					= sTop + (sptop > 1 ? sptop.ToString() : "");
-				rtBot.Text					= sBot + (sptopb > 1 ? sptopb.ToString() : "");
+				rtTop.Text					= sTop + (OverlayTotal > 1 ? OverlayTotal.ToString() : "");
+				rtBot.Text					= sBot + (NestedTotal > 1 ? NestedTotal.ToString() : "");
 			}
 			if (Value)
 			{
@@ -2828,7 +2828,7 @@ namespace MilkDropUI
 				// copies are switched off for this deck too.
 				if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 				{
-					if (sptop == 0)
+					if (OverlayTotal == 0)
 					{ 
 						Sprites[0]					= null;
 						if (_DefaultOverlay == -1)
@@ -2839,7 +2839,7 @@ namespace MilkDropUI
 							DefaultOverlay			= _DefaultOverlay == 1;
 						rtTop.Text					= sTop;
 					}
-					if (sptopb == 0)
+					if (NestedTotal == 0)
 					{
 						Sprites[3] = null;
 						if (_DefaultOverlay == -1)
