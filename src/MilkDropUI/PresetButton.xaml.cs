@@ -1727,13 +1727,13 @@ namespace MilkDropUI
 				return;
 			if (Type == PRESET)
 			{
-				string tmp = Path.GetFullPath(FileNamePath);
-				if (tmp.Length >= 258)
-					tmp = @"\\?\" + tmp;
+				string FullPath = Path.GetFullPath(FileNamePath);
+				if (FullPath.Length >= 258)
+					FullPath = @"\\?\" + FullPath;
 
 				RegistryKey hcRegKey2      = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NI\BDN\Deck0");
 				hcRegKey2.SetValue("presetId", Id);
-				hcRegKey2.SetValue("presetFileName", tmp);
+				hcRegKey2.SetValue("presetFileName", FullPath);
 				hcRegKey2.SetValue("AnimationSpeed", Math.Round(_AnimSpeed * 1000), RegistryValueKind.DWord);
 				hcRegKey2.Close();
 			}
@@ -2734,9 +2734,9 @@ namespace MilkDropUI
 				{
 					if (_MainWindow != null)
 					{
-						var tmp					= new SolidColorBrush(_MainWindow.FavFilter[Deck].f);
-						DeckActive.Add(tmp);
-						rtRect.Stroke			= tmp;
+						var DeckBrush					= new SolidColorBrush(_MainWindow.FavFilter[Deck].f);
+						DeckActive.Add(DeckBrush);
+						rtRect.Stroke			= DeckBrush;
 					}
 					rtRect.Visibility			= System.Windows.Visibility.Visible;
 					rtRect.StrokeThickness		= 4;
@@ -2806,12 +2806,12 @@ namespace MilkDropUI
 					}
 					if (SpriteInstancesOverlay[Deck] == 0 && SpriteInstancesNested[Deck] == 0)
 					{ 
-						var tmp						= -1;
+						var BrushIndex						= -1;
 						foreach (SolidColorBrush b in DeckActive)
 							if (b.Color == _MainWindow.FavFilter[Deck].f)
-								tmp					= DeckActive.IndexOf(b);
-						if (tmp != -1)
-							DeckActive.RemoveAt(tmp);
+								BrushIndex					= DeckActive.IndexOf(b);
+						if (BrushIndex != -1)
+							DeckActive.RemoveAt(BrushIndex);
 						if (DeckActive.Count == 1)
 							rtRect.Stroke			= DeckActive[0];
 					}
@@ -2937,13 +2937,13 @@ namespace MilkDropUI
 				AnimationActive							= true;
 				ActiveStrokAngle						= 0;
 
-				bool sc									= (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) | HardCut;
-				double sp								= sc ? 0.05 : _MainWindow.Decks[Deck].TransitTime;
-				if (SetCaps[0] != null && !sc)
-					sp									= SetCapEff[0];
-				_Duration								= new TimeSpan(0, 0, 0, 0, (int)(sp * 1000));
+				bool IsHardCut									= (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) | HardCut;
+				double Seconds								= IsHardCut ? 0.05 : _MainWindow.Decks[Deck].TransitTime;
+				if (SetCaps[0] != null && !IsHardCut)
+					Seconds									= SetCapEff[0];
+				_Duration								= new TimeSpan(0, 0, 0, 0, (int)(Seconds * 1000));
 				_Start									= DateTime.Now;
-				_MainWindow.Decks[Deck].ControlsTransit(this, sc);
+				_MainWindow.Decks[Deck].ControlsTransit(this, IsHardCut);
 			}
 			else
 			{
