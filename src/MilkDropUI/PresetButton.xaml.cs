@@ -1958,13 +1958,13 @@ namespace MilkDropUI
 				PresetParent.StopPrevNDI();
 				return;
 			}
-			bool q;
+			bool AlreadyExiting;
 			lock (recvVarExch)
 			{ 
-				q						= _exitNDIPrevThread;
+				AlreadyExiting						= _exitNDIPrevThread;
 				NdiPrevShowed			= 0;
 			}
-			if (!q)
+			if (!AlreadyExiting)
 			{
 				lock (recvVarExch)
 					_exitNDIPrevThread	= true;
@@ -1989,15 +1989,15 @@ namespace MilkDropUI
 				PresetParent.StopFullNDI();
 				return;
 			}
-			bool q;
+			bool AlreadyExiting;
 			lock (recvVarExch) 
 			{ 
 				SharedTexture			= SharedPrevTexture;
 				NdiW					= NdiPrevW;
 				NdiH					= NdiPrevH;
-				q						= _exitNDI_Thread;
+				AlreadyExiting						= _exitNDI_Thread;
 			}
-			if (!q)
+			if (!AlreadyExiting)
 			{
 				lock (recvVarExch)
 					_exitNDI_Thread		= true;
@@ -2120,8 +2120,8 @@ namespace MilkDropUI
 				PresetParent.NdiPrevActivate(Slot, Value, key);
 				return;
 			}
-			bool hkkey				= key != null;
-			if (!hkkey)
+			bool KeyGiven				= key != null;
+			if (!KeyGiven)
 				key					= Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NI\BDN\Deck0");
 			string sl				= Slot.ToString();
 			lock (recvVarExch)
@@ -2137,7 +2137,7 @@ namespace MilkDropUI
 					NdiPrevShowed	&= ~(Slot+1);
 					key.SetValue("NdiTextureHandle_" + sl, 0UL, RegistryValueKind.QWord);
 				}
-			if (!hkkey)
+			if (!KeyGiven)
 				key.Close();
 		}
 		/// <summary>
@@ -2151,8 +2151,8 @@ namespace MilkDropUI
 				PresetParent.NdiFullActivate(Slot, Deck, Value, key);
 				return;
 			}
-			bool hkkey				= key != null;
-			if (!hkkey)
+			bool KeyGiven				= key != null;
+			if (!KeyGiven)
 				key					= Registry.CurrentUser.CreateSubKey(@"SOFTWARE\NI\BDN\Deck" + Deck);
 			string sl				= Slot.ToString();
 			lock (recvVarExch)
@@ -2164,7 +2164,7 @@ namespace MilkDropUI
 				}
 				else
 					key.SetValue("NdiTextureHandle_" + sl, 0UL, RegistryValueKind.QWord);
-			if (!hkkey)
+			if (!KeyGiven)
 				key.Close();
 		}
 		/// <summary>
@@ -2179,7 +2179,7 @@ namespace MilkDropUI
 			NewTek.NDIlib.audio_frame_v3_t	audio_frame = new NewTek.NDIlib.audio_frame_v3_t();
 			NewTek.NDIlib.metadata_frame_t metadata_frame = new NewTek.NDIlib.metadata_frame_t();
 			bool init				= false;
-			bool q					= false;
+			bool Exit					= false;
 			var _mwin				= _MainWindow;
 			DateTime lastframeTime	= DateTime.Now;
 			nint sharedtex_test		= IntPtr.Zero;
@@ -2188,14 +2188,14 @@ namespace MilkDropUI
 			int ndilastxres			= 0;
 			int ndilastyres			= 0;
 			UInt32 _InstancePrevIdx = 0;
-			while (!q && _recvInstancePrevPtr != IntPtr.Zero)
+			while (!Exit && _recvInstancePrevPtr != IntPtr.Zero)
 			{
 				lock (recvVarExch)
 				{
 					RecShowed		= NdiPrevShowed > 0;
 					RecFullRunning	= recvFullRunning;
 					RecAnimation	= AnimationActive;
-					q				= _exitNDIPrevThread;
+					Exit				= _exitNDIPrevThread;
 				}
 				lock (recvPrevInstance)
 				{
@@ -2210,7 +2210,7 @@ namespace MilkDropUI
 									ndilastxres					= 0;
 									ndilastyres					= 0;
 									_exitNDIPrevThread			= true;
-									q							= true;
+									Exit							= true;
 								}
 							}
 							break;
@@ -2255,12 +2255,12 @@ namespace MilkDropUI
 							}
 							// Byte count of one frame, height × stride: 1080 × 7680 gives
 							// 8,294,400 for a 1920-wide format of four bytes per pixel.
-							var canLock = (ulong)video_frame.yres * (ulong)video_frame.line_stride_in_bytes;
+							var FrameBytes = (ulong)video_frame.yres * (ulong)video_frame.line_stride_in_bytes;
 							if (init && sharedtex_test != IntPtr.Zero && (RecShowed || RecAnimation)
 								&& video_frame.p_data != IntPtr.Zero)
 							{
 								lastframeTime	= DateTime.Now;
-								_mwin.NDI_Sprite_CopyNDIBuffer(_InstancePrevIdx, video_frame.p_data, (uint)video_frame.line_stride_in_bytes, canLock);
+								_mwin.NDI_Sprite_CopyNDIBuffer(_InstancePrevIdx, video_frame.p_data, (uint)video_frame.line_stride_in_bytes, FrameBytes);
 							}
 							else if (DateTime.Now.AddSeconds(-30) > lastframeTime)
 							{
@@ -2269,7 +2269,7 @@ namespace MilkDropUI
 									ndilastxres					= 0;
 									ndilastyres					= 0;
 									_exitNDIPrevThread			= true;
-									q							= true;
+									Exit							= true;
 								}
 							}
 							// Every captured frame is handed back to the SDK, including the unused
@@ -2311,7 +2311,7 @@ namespace MilkDropUI
 			NewTek.NDIlib.audio_frame_v3_t audio_frame = new NewTek.NDIlib.audio_frame_v3_t();
 			NewTek.NDIlib.metadata_frame_t metadata_frame = new NewTek.NDIlib.metadata_frame_t();
 			bool init					= false;
-			bool q						= false;
+			bool Exit						= false;
 			var _mwin					= _MainWindow;
 			bool RecAnimation;
 			nint sharedtex_test			= IntPtr.Zero;
@@ -2321,12 +2321,12 @@ namespace MilkDropUI
 			int ndilastyres				= 0;
 			var lasttime				= DateTime.Now;
 			UInt32 _InstanceFullIdx		= 0;
-			while (!q && _recvInstanceFullPtr != IntPtr.Zero)
+			while (!Exit && _recvInstanceFullPtr != IntPtr.Zero)
 			{
 				lock (recvVarExch)
 				{
 					RecAnimation	= AnimationActive;
-					q				= _exitNDI_Thread;
+					Exit				= _exitNDI_Thread;
 				}
 				lock (recvFullInstance)
 				{
@@ -2343,7 +2343,7 @@ namespace MilkDropUI
 									NdiH				= NdiPrevH;
 									SharedTexture		= SharedPrevTexture;
 									_exitNDI_Thread		= true;
-									q					= true;
+									Exit					= true;
 									recvFullRunning		= false;
 								}
 							}
@@ -2373,7 +2373,7 @@ namespace MilkDropUI
 										NdiH					= NdiPrevH;
 										SharedTexture			= SharedPrevTexture;
 										_exitNDI_Thread			= true;
-										q						= true;
+										Exit						= true;
 									}
 									else
 									{ 
@@ -2386,8 +2386,8 @@ namespace MilkDropUI
 							}
 							if (init && sharedtex_test != IntPtr.Zero)
 							{
-								ulong canLock = (ulong)video_frame.yres * (ulong)video_frame.line_stride_in_bytes;
-								_mwin.NDI_Sprite_CopyNDIBuffer(_InstanceFullIdx, video_frame.p_data, (uint)video_frame.line_stride_in_bytes, canLock);
+								ulong FrameBytes = (ulong)video_frame.yres * (ulong)video_frame.line_stride_in_bytes;
+								_mwin.NDI_Sprite_CopyNDIBuffer(_InstanceFullIdx, video_frame.p_data, (uint)video_frame.line_stride_in_bytes, FrameBytes);
 								// On the third frame copied after a creation or resize,
 								// SendExternalSpriteValue is called once for each deck 1–4.
 								frameCount++;
@@ -2408,7 +2408,7 @@ namespace MilkDropUI
 										NdiH				= NdiPrevH;
 										SharedTexture		= SharedPrevTexture;
 										_exitNDI_Thread		= true;
-										q					= true;
+										Exit					= true;
 										recvFullRunning		= false;
 									}
 								}
