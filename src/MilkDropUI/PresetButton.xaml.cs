@@ -841,20 +841,20 @@ namespace MilkDropUI
 					_startPoint = _MainWindow.DragSourcePosL;
 					var dragData						= new DataObject();
 					List<PresetButton>	PresetsSelected = new List<PresetButton>();
-					var F								= _MainWindow.ButtonDragSource;
-					if (F.Type == SPLITTER)
+					var DragSource								= _MainWindow.ButtonDragSource;
+					if (DragSource.Type == SPLITTER)
 					{
 						// A splitter is cut by a slanted line. On a 100×100 tile it runs from y =
 						// 59 at the left edge to about y = 35.7 at the right. Pressing below the
 						// line selects the second path in FileNamePath, the next category;
 						// pressing above it selects the first.
-						var idr						= !(_startPoint.Y < this.Height * (0.59 - 0.7/3 * _startPoint.X / this.Width));
-						var t						= FileNamePath.Split(new string[] { " / " }, StringSplitOptions.None)[0];
-						var u						= FileNamePath.Split(new string[] { " / " }, StringSplitOptions.None);
-						if (idr && u.Length > 1)
-							t						= u[1];
-						t							= t.TrimEnd('\\');
-						List<PresetButton> w = null;
+						var BelowLine						= !(_startPoint.Y < this.Height * (0.59 - 0.7/3 * _startPoint.X / this.Width));
+						var CatFolder						= FileNamePath.Split(new string[] { " / " }, StringSplitOptions.None)[0];
+						var CatPaths						= FileNamePath.Split(new string[] { " / " }, StringSplitOptions.None);
+						if (BelowLine && CatPaths.Length > 1)
+							CatFolder						= CatPaths[1];
+						CatFolder							= CatFolder.TrimEnd('\\');
+						List<PresetButton> Wrap = null;
 						// Finds the wrap list that contains this splitter, then collects its
 						// visible tiles whose folder equals the chosen path, so the whole category
 						// is dragged.
@@ -862,19 +862,19 @@ namespace MilkDropUI
 						{ 
 							if (pt.Contains(this))
 							{ 
-								w = pt;
+								Wrap = pt;
 								break;
 							}
 						}
-						foreach (PresetButton pt in w)
+						foreach (PresetButton pt in Wrap)
 						{ 
-							if (pt.Visibility == System.Windows.Visibility.Visible && Path.GetDirectoryName(pt.FileNamePath) == t)
+							if (pt.Visibility == System.Windows.Visibility.Visible && Path.GetDirectoryName(pt.FileNamePath) == CatFolder)
 								PresetsSelected.Add(pt);
 						}
 					}
 					else
 					{
-						PresetsSelected.Add(F);
+						PresetsSelected.Add(DragSource);
 					}
 					
 					// The data format name follows the type of the first dragged tile, and drop
@@ -887,7 +887,7 @@ namespace MilkDropUI
 						if (SelType == SPRITE || SelType == SPOUTSPRITE || Type == NDISPRITE)
 						{
 							dragData.SetData("Sprites", PresetsSelected);
-							dragData.SetData("SpriteOverlay", (_startPoint.Y < this.Height / 2) || (F.Type == SPLITTER));
+							dragData.SetData("SpriteOverlay", (_startPoint.Y < this.Height / 2) || (DragSource.Type == SPLITTER));
 						}
 						else if (SelType == TEXT)
 							dragData.SetData("Texts", PresetsSelected);
@@ -902,7 +902,7 @@ namespace MilkDropUI
 						// handler runs to stop any live preview and send pending OSC.
 						DragDrop.DoDragDrop(this, dragData, DragDropEffects.Copy | DragDropEffects.Move);
 						if (SelType == MIDI)
-							F.tbName.Text = F.PresetName;
+							DragSource.tbName.Text = DragSource.PresetName;
 					}
 					_MainWindow.ButtonDragSource = null;
 					_MainWindow.DragSourcePosG = new Point(0, 0);
