@@ -1224,12 +1224,12 @@ namespace MilkDropUI
 					string Desc = "0=hardcut or 1=transition, Integer";
 					if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 						Desc = "0/1=Overlay/Nested single, 10/11 multiple, Int.";
-					string p;
+					string OscPath;
 					if (FavWindow?.Presets.Contains(this) ?? false)
-						p			= "/PresetID/" + FavWindow.Osctitle + "/" + Id + " or /Queue/" + FavWindow.Osctitle + "/ActIdx/" + FavWindow.Presets.IndexOf(this);
+						OscPath			= "/PresetID/" + FavWindow.Osctitle + "/" + Id + " or /Queue/" + FavWindow.Osctitle + "/ActIdx/" + FavWindow.Presets.IndexOf(this);
 					else
-						p			= "/PresetID/" + Id;
-					_MainWindow.ShowOscPath(p, Desc);
+						OscPath			= "/PresetID/" + Id;
+					_MainWindow.ShowOscPath(OscPath, Desc);
 				}
 			}
 		}
@@ -1279,23 +1279,23 @@ namespace MilkDropUI
 							// The dropped text keeps the current extension: dropping 'Deep' on
 							// 'Old.milk' asks to rename to 'Deep.milk'. 'Deep.MILK' is kept as
 							// typed, because the check ignores case.
-							var Ntxt			= txt;
-							var Nex				= Path.GetExtension(FileNamePath).ToLowerInvariant();
-							var Ndi				= Path.GetDirectoryName(FileNamePath);
-							if (!Ntxt.ToLowerInvariant().EndsWith(Nex))
-								Ntxt			= Path.ChangeExtension(Ntxt, Nex);
+							var NewName			= txt;
+							var Ext				= Path.GetExtension(FileNamePath).ToLowerInvariant();
+							var Folder				= Path.GetDirectoryName(FileNamePath);
+							if (!NewName.ToLowerInvariant().EndsWith(Ext))
+								NewName			= Path.ChangeExtension(NewName, Ext);
 							// Topmost is raised around the message box so the box appears over the
 							// main window.
 							_MainWindow.Topmost	= true;
-							var result			= MessageBox.Show("Changing the file name from\r\n\r\n" + Path.GetFileName(FileNamePath) + "\r\n\r\nTo\r\n\r\n" + Ntxt + "\r\n\r\nAre you sure?", "Rename file", MessageBoxButton.OKCancel, MessageBoxImage.Question);
+							var result			= MessageBox.Show("Changing the file name from\r\n\r\n" + Path.GetFileName(FileNamePath) + "\r\n\r\nTo\r\n\r\n" + NewName + "\r\n\r\nAre you sure?", "Rename file", MessageBoxButton.OKCancel, MessageBoxImage.Question);
 							_MainWindow.Topmost	= false;
 							if (result == MessageBoxResult.OK)
 							{
-								var nfile			= Path.GetFullPath(Path.Combine(Ndi, Ntxt));
+								var NewFile			= Path.GetFullPath(Path.Combine(Folder, NewName));
 								// Paths of 258 characters or more get the \\?\ prefix so the file
 								// APIs accept them beyond the classic path length limit.
-								if (nfile.Length >= 258)
-									nfile			= @"\\?\" + nfile;
+								if (NewFile.Length >= 258)
+									NewFile			= @"\\?\" + NewFile;
 								try
 								{
 									var file		= Path.GetFullPath(FileNamePath);
@@ -1303,7 +1303,7 @@ namespace MilkDropUI
 										file		= @"\\?\" + file;
 									if (File.Exists(file))
 									{
-										File.Move(file, nfile);
+										File.Move(file, NewFile);
 										// Preset companions with the same base name and a .jpg,
 										// .comp or .warp extension are moved along, so the
 										// thumbnail and the other files keep matching the preset.
@@ -1311,17 +1311,17 @@ namespace MilkDropUI
 										{
 											txt		= Path.ChangeExtension(file, ".jpg");
 											if (File.Exists(txt))
-												File.Move(txt, Path.ChangeExtension(nfile, ".jpg"));
+												File.Move(txt, Path.ChangeExtension(NewFile, ".jpg"));
 											txt		= Path.ChangeExtension(file, ".comp");
 											if (File.Exists(txt))
-												File.Move(txt, Path.ChangeExtension(nfile, ".comp"));
+												File.Move(txt, Path.ChangeExtension(NewFile, ".comp"));
 											txt		= Path.ChangeExtension(file, ".warp");
 											if (File.Exists(txt))
-												File.Move(txt, Path.ChangeExtension(nfile, ".warp"));
+												File.Move(txt, Path.ChangeExtension(NewFile, ".warp"));
 										}
 										// Updates this tile and every copy through ChangeFileName,
 										// using the path without the prefix.
-										ChangeFileName(this, Path.Combine(Ndi, Ntxt)); 
+										ChangeFileName(this, Path.Combine(Folder, NewName)); 
 									}
 								}
 								catch (Exception ex)
@@ -1357,13 +1357,13 @@ namespace MilkDropUI
 					// e.g. '7' gives 'FX: 07'. Otherwise a text tile takes the text as its
 					// content, and any other tile adds its Id to the data object as
 					// 'PresetTargetId'.
-					if (!Int32.TryParse(txt, out int i))
-						i						= -1;
-					if (i >= 0 && i <= 99 && txt.Length <= 2)
+					if (!Int32.TryParse(txt, out int FxValue))
+						FxValue						= -1;
+					if (FxValue >= 0 && FxValue <= 99 && txt.Length <= 2)
 					{
 						if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE || Type == TEXT)
 						{
-							Effects				= i;
+							Effects				= FxValue;
 							e.Handled			= true;
 							return;
 						}
@@ -1431,10 +1431,10 @@ namespace MilkDropUI
 				// preset.
 				if (e.Data.GetDataPresent("SettingCapture") && (Type == PRESET || Type == SETTING) && FavWindow != null)
 				{
-					SettingCapture T = (SettingCapture)e.Data.GetData("SettingCapture");
-					if (T != null)
+					SettingCapture Capture = (SettingCapture)e.Data.GetData("SettingCapture");
+					if (Capture != null)
 					{ 
-						AddSettingCapture(T);
+						AddSettingCapture(Capture);
 						if (_MainWindow != null)
 							_MainWindow.SetupChanged = true;
 					}
@@ -1524,10 +1524,10 @@ namespace MilkDropUI
 			{
 				if (Data.GetDataPresent("SettingCapture") && Type != MIDI && FavWindow != null)
 				{
-					SettingCapture T = (SettingCapture)Data.GetData("SettingCapture");
-					if (T == null)
+					SettingCapture Capture = (SettingCapture)Data.GetData("SettingCapture");
+					if (Capture == null)
 						return;
-					AddSettingCapture(T);
+					AddSettingCapture(Capture);
 				}
 			}
 		}
