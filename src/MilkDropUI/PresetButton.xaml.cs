@@ -387,9 +387,8 @@ namespace MilkDropUI
 			string uri		= @"pack://application:,,,/NestDrop;component/image/Split.png";
 			grid.Background = new ImageBrush() { ImageSource = new ImageSourceConverter().ConvertFromString(uri) as ImageSource };
 			PreviewShowed	= true;
-			int i			= fileName.TrimEnd(Path.DirectorySeparatorChar).LastIndexOf(Path.DirectorySeparatorChar);
-			string t		= fileName.Substring(0, i) + Path.DirectorySeparatorChar;
-			fileName = t;
+			int LastSep		= fileName.TrimEnd(Path.DirectorySeparatorChar).LastIndexOf(Path.DirectorySeparatorChar);
+			fileName = fileName.Substring(0, LastSep) + Path.DirectorySeparatorChar;
 			if (PrevCat != null)
 			{ 
 				// PresetName is assigned before FileNamePath because its setter overwrites
@@ -919,8 +918,8 @@ namespace MilkDropUI
 					// place the sprite.
 					if (_DefaultOverlay == -1 && rtBot != null && rtTop != null)
 					{ 
-						var ps = e.GetPosition(this);
-						if (ps.Y < this.Height/2)
+						var Pos = e.GetPosition(this);
+						if (Pos.Y < this.Height/2)
 						{
 							rtTop.Visibility = System.Windows.Visibility.Visible;
 							rtBot.Visibility = System.Windows.Visibility.Hidden;
@@ -1036,10 +1035,10 @@ namespace MilkDropUI
 		{
 			if (Type != SETTING)
 			{
-				double ang = ActiveStrokAngle;
+				double OldAngle = ActiveStrokAngle;
 				ActiveStrokAngle -= FramePeriod.Milliseconds * ((Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE) ? -0.0121 : 0.0121);
 				rtRect.StrokeDashOffset = ActiveStrokAngle;
-				if (((int)ActiveStrokAngle % 3) == 0 && ((int)ang % 3) != 0)
+				if (((int)ActiveStrokAngle % 3) == 0 && ((int)OldAngle % 3) != 0)
 					if (DeckActive.Count > 1)
 					{
 						var i = DeckActive.IndexOf(rtRect.Stroke as SolidColorBrush) + 1;
@@ -1053,10 +1052,10 @@ namespace MilkDropUI
 				// duration, capped at 1, and the dash becomes (1 - factor) * 24 drawn and factor *
 				// 24 gap, so halfway gives 12 and 12. At factor 1, which a zero duration reaches
 				// at once, SettingActive ends the animation.
-				var ps = DateTime.Now - _Start;
+				var Elapsed = DateTime.Now - _Start;
 				var factor = 1.0;
 				if (_Duration.TotalSeconds > 0)
-					factor = ps.TotalSeconds / _Duration.TotalSeconds;
+					factor = Elapsed.TotalSeconds / _Duration.TotalSeconds;
 				if (factor > 1)
 					factor = 1;
 				if (factor == 1)
@@ -1405,22 +1404,22 @@ namespace MilkDropUI
 				List<PresetButton> PresetsDropped = (List<PresetButton>)e.Data.GetData("Midis");
 				if (PresetsDropped?.Count > 0)
 				{
-					var sendFavs = new DataObject();
+					var DropData = new DataObject();
 					List<PresetButton> PresetsSelected = new List<PresetButton> { this };
 					if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 					{
-						sendFavs.SetData("Sprites", PresetsSelected);
-						sendFavs.SetData("SpriteOverlay", (e.GetPosition(this).Y < this.Height / 2));
+						DropData.SetData("Sprites", PresetsSelected);
+						DropData.SetData("SpriteOverlay", (e.GetPosition(this).Y < this.Height / 2));
 					}
 					else if (Type == TEXT)
-						sendFavs.SetData("Texts", PresetsSelected);
+						DropData.SetData("Texts", PresetsSelected);
 					else if (Type == MIDI)
-						sendFavs.SetData("Midis", PresetsSelected);
+						DropData.SetData("Midis", PresetsSelected);
 					else if (Type == SETTING)
-						sendFavs.SetData("Settings", PresetsSelected);
+						DropData.SetData("Settings", PresetsSelected);
 					else
-						sendFavs.SetData("Presets", PresetsSelected);
-					PresetsDropped[0].ManualDrop(sendFavs);
+						DropData.SetData("Presets", PresetsSelected);
+					PresetsDropped[0].ManualDrop(DropData);
 					e.Handled				= true;
 				}
 			}
@@ -1557,9 +1556,9 @@ namespace MilkDropUI
 			else
 			{
 				var sct = new ScaleTransform();
-				double s							= rtRect.Width / PrevBut.Width;
-				sct.ScaleX							= s;
-				sct.ScaleY							= s;
+				double Scale							= rtRect.Width / PrevBut.Width;
+				sct.ScaleX							= Scale;
+				sct.ScaleY							= Scale;
 				_MIDIPreview.LayoutTransform		= sct;
 			}
 			grid.Children.Add(_MIDIPreview);
@@ -1642,9 +1641,9 @@ namespace MilkDropUI
 		/// </summary>
 		public void AddSettingCapture(SettingCapture Thumb)
 		{
-			int dx									= (int)Thumb.Type-1;
-			if (SetCaps[dx] != null)
-				grid.Children.Remove(SetCaps[dx]);
+			int Slot									= (int)Thumb.Type-1;
+			if (SetCaps[Slot] != null)
+				grid.Children.Remove(SetCaps[Slot]);
 			if (!ContainsSettingCapture || SetCapEff == null)
 				SetCapEff							= new double[43];
 			var s									= new SettingCapture(Thumb);
@@ -1700,7 +1699,7 @@ namespace MilkDropUI
 			}
 			s.Margin								= m;
 			grid.Children.Add(s);
-			SetCaps[dx]								= s;
+			SetCaps[Slot]								= s;
 			ContainsSettingCapture					= true;
 		}
 		#endregion MyButtonOnOff
@@ -2882,23 +2881,23 @@ namespace MilkDropUI
 		/// </summary>
 		public	void OscSendValue(int Deck, bool Overlay = false)
 		{
-			var mes				= "/Deck" + Deck;
-			string pres;
+			var DeckAddress				= "/Deck" + Deck;
+			string IdPath;
 			if (FavWindow?.Presets.Contains(this) ?? false)
-				pres			= "/PresetID/" + FavWindow.Osctitle + "/" + Id;
+				IdPath			= "/PresetID/" + FavWindow.Osctitle + "/" + Id;
 			else
-				pres			= "/PresetID/" + Id;
+				IdPath			= "/PresetID/" + Id;
 			if (Type == PRESET)
 			{ 
-				_MainWindow.OscSend(new Rug.Osc.OscMessage(mes + "/Preset", pres, PresetName, (Active[Deck] ? 1 : 0), PlayCount, (float)AnimSpeed));
+				_MainWindow.OscSend(new Rug.Osc.OscMessage(DeckAddress + "/Preset", IdPath, PresetName, (Active[Deck] ? 1 : 0), PlayCount, (float)AnimSpeed));
 			}
 			else if (Type == SPRITE || Type == SPOUTSPRITE || Type == NDISPRITE)
 			{ 
-				_MainWindow.OscSend(new Rug.Osc.OscMessage(mes + "/Sprite", pres, PresetName, (Active[Deck] ? 1 : 0), Overlay ? "Overlay" : "Nested", Effects, SpriteInstancesOverlay[Deck], SpriteInstancesNested[Deck]));
+				_MainWindow.OscSend(new Rug.Osc.OscMessage(DeckAddress + "/Sprite", IdPath, PresetName, (Active[Deck] ? 1 : 0), Overlay ? "Overlay" : "Nested", Effects, SpriteInstancesOverlay[Deck], SpriteInstancesNested[Deck]));
 			}
 			else if (Type == TEXT)
 			{
-				_MainWindow.OscSend(new Rug.Osc.OscMessage(mes + "/Text", pres, PresetName, (Active[Deck] ? 1 : 0), Effects));
+				_MainWindow.OscSend(new Rug.Osc.OscMessage(DeckAddress + "/Text", IdPath, PresetName, (Active[Deck] ? 1 : 0), Effects));
 			}
 		}
 		/// <summary>
@@ -3192,10 +3191,10 @@ namespace MilkDropUI
 				return;
 			if (PresetParent == null || sender == PresetParent)
 			{
-				var f						= new string[] { "===" };
+				var Separator						= new string[] { "===" };
 				try
 				{
-					PresetName				= System.IO.Path.GetFileNameWithoutExtension(FileName).Split(f, StringSplitOptions.None)[0];
+					PresetName				= System.IO.Path.GetFileNameWithoutExtension(FileName).Split(Separator, StringSplitOptions.None)[0];
 				}
 				catch
 				{
