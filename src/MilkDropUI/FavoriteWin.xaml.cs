@@ -93,12 +93,12 @@ namespace MilkDropUI
 						// Counts other folder windows on the same path so titles stay distinct:
 						// the first window on a folder named Set is titled <Set>, and a second one
 						// <Set_2>.
-						int Num = 1;
+						int SamePathCount = 1;
 						foreach (FavoriteWin FavWin in _MainWindow.FavoriteWinList)
 						{
-							if (FavWin != this && FavWin.IsFileExplorer && FavWin.FileExplorerPath == FileExplorerPath) Num++;
+							if (FavWin != this && FavWin.IsFileExplorer && FavWin.FileExplorerPath == FileExplorerPath) SamePathCount++;
 						}
-						title = "<" + Path.GetFileNameWithoutExtension(FileExplorerPath) + (Num > 1 ? "_" + Num : "") + ">";
+						title = "<" + Path.GetFileNameWithoutExtension(FileExplorerPath) + (SamePathCount > 1 ? "_" + SamePathCount : "") + ">";
 						// In folder mode the shuffle button becomes a refresh button, and
 						// btnShuffle_Click then calls UpdateFolder instead of shuffling.
 						btnShuffleImg.Source = new ImageSourceConverter().ConvertFromString("pack://application:,,,/NestDrop;component/image/refresh.png") as ImageSource;
@@ -629,15 +629,15 @@ namespace MilkDropUI
 		/// </summary>
 		public enum MagPos { TOP_LEFT, TOP_RIGHT, RIGHT_TOP, RIGHT_BOTTOM, BOTTOM_RIGHT, BOTTOM_LEFT, LEFT_BOTTOM, LEFT_TOP }
 		/// <summary>
-		/// Tests whether FavWin sits in slot b of this window, within MagRange on both the touching
+		/// Tests whether FavWin sits in Slot of this window, within MagRange on both the touching
 		/// edge and the aligned side, and returns the mirror slot in Dest. Example: this window has
 		/// Left 100 and Top 300, and FavWin has Left 110 and bottom 290. Both gaps are 10, so
 		/// TOP_LEFT matches with Dest BOTTOM_LEFT, provided FavWin's BOTTOM_LEFT slot is free or
 		/// already holds this window.
 		/// </summary>
-		private bool MagnetLogic(FavoriteWin FavWin, int b, double MagRange, out MagPos Dest)
+		private bool MagnetLogic(FavoriteWin FavWin, int Slot, double MagRange, out MagPos Dest)
 		{
-			MagPos Pos = (MagPos)b;
+			MagPos Pos = (MagPos)Slot;
 			Dest = Pos;
 			double Left = this.Left;
 			double Right = this.Left + this.Width;
@@ -797,15 +797,15 @@ namespace MilkDropUI
 		/// <summary>
 		/// Hidden windows skip everything. _BeatMul is first re-derived from the whole-beat count,
 		/// so the cycle length stays put when the global Beats value changes. For example, Beats 8
-		/// with _BeatMul 2 keeps 4 beats; if Beats then becomes 16, OldBeat is 8 and BeatMul is
+		/// with _BeatMul 2 keeps 4 beats; if Beats then becomes 16, CycleBeats is 8 and BeatMul is
 		/// reapplied to refresh Beat and its label.
 		/// </summary>
 		public void SetBeat(double BpmCnt, double Beats, double _1_Beats) //BpmCnt -> ever higher number
 		{
 			if (Visibility != Visibility.Visible) return;
-			double OldBeat = Math.Max(Math.Round(Beats / _BeatMul), 1);
-			_BeatMul = Beats / OldBeat;
-			if (OldBeat != Beat) BeatMul = _BeatMul;
+			double CycleBeats = Math.Max(Math.Round(Beats / _BeatMul), 1);
+			_BeatMul = Beats / CycleBeats;
+			if (CycleBeats != Beat) BeatMul = _BeatMul;
 			// The phase for this count and the one before are compared with sBeat, which is the
 			// offset but at least one step, so the queue advances once per cycle as the phase
 			// crosses it. With Beats 8, _BeatMul 1 and _1_Beats 0.125, at BpmCnt 3 the phase goes
@@ -814,35 +814,35 @@ namespace MilkDropUI
 			if (spBeatOffset.Visibility == Visibility.Visible && Beats > 0 && _BeatMul > 0)
 			{
 				_1_Beats *= _BeatMul;
-				OldBeat = Beats / _BeatMul;
-				double Beat = (BpmCnt % OldBeat + 1) * _1_Beats;
+				CycleBeats = Beats / _BeatMul;
+				double Beat = (BpmCnt % CycleBeats + 1) * _1_Beats;
 				if (pgBeat != null) pgBeat.Value = Beat;
 				pgBeat.Foreground = (_MainWindow.Manual ? BrushGray : BrushGreen);
 				// In Manual mode only the progress bar is updated.
 				if (_MainWindow.Manual) { return; }
 				if (_active && Visibility == Visibility.Visible)
 				{
-					double lBeat = BpmCnt % OldBeat * _1_Beats;
+					double lBeat = BpmCnt % CycleBeats * _1_Beats;
 					double sBeat = Math.Max(_BeatOffset, _1_Beats);
 					if (Beat >= sBeat && lBeat < sBeat)
 					{
-						PresetButton PresetButton = null;
+						PresetButton NextPreset = null;
 						bool First = false;
 						// The next item follows the deck's current preset or its latest sprite, so
 						// play continues from whatever the deck shows now. Settings have no
 						// current item and continue from PlayIndex.
-						if (Type == PRESET) PresetButton = PlayNext(_MainWindow.Decks[_Deck].ActivePreset != null ? _MainWindow.Decks[_Deck].ActivePreset.Id : -1, _MainWindow.random);
-						else if (Type == SPRITE) { PresetButton = PlayNext((_MainWindow.Decks[_Deck].SpriteHistory.Count > 0 ? _MainWindow.Decks[_Deck].SpriteHistory.Last().Id : -1), _MainWindow.random); }
-						else if (Type == SETTING) PresetButton = PlayNext(-1, _MainWindow.random);
-						if (Type != SETTING && PresetButton != null)
+						if (Type == PRESET) NextPreset = PlayNext(_MainWindow.Decks[_Deck].ActivePreset != null ? _MainWindow.Decks[_Deck].ActivePreset.Id : -1, _MainWindow.random);
+						else if (Type == SPRITE) { NextPreset = PlayNext((_MainWindow.Decks[_Deck].SpriteHistory.Count > 0 ? _MainWindow.Decks[_Deck].SpriteHistory.Last().Id : -1), _MainWindow.random); }
+						else if (Type == SETTING) NextPreset = PlayNext(-1, _MainWindow.random);
+						if (Type != SETTING && NextPreset != null)
 						{
 							// The main window's AutochangeInstant value is put on the deck only
 							// for this beat-driven change and set back to true afterwards.
 							_MainWindow.Decks[_Deck].AutochangeInstant = _MainWindow.AutochangeInstant;
-							_MainWindow.SetActivePreset(PresetButton, _Deck, 4, First, true, false);
+							_MainWindow.SetActivePreset(NextPreset, _Deck, 4, First, true, false);
 							_MainWindow.Decks[_Deck].AutochangeInstant = true;
 						}
-						else PresetButton?.SettingActive(-1, true, First);
+						else NextPreset?.SettingActive(-1, true, First);
 					}
 				}
 			}
@@ -968,12 +968,12 @@ namespace MilkDropUI
 			_Mags.Add(brdMag4);
 			Magnetic = _Magnetic; // Set Order
 
-			int Num = 1;
+			int DeckNum = 1;
 			foreach (Button Spout in _SpoutBut)
 			{
 				Spout.Click += new RoutedEventHandler(btnSpout_Click);
-				Spout.BorderBrush = new SolidColorBrush(_MainWindow.FavFilter[Num].f);
-				Spout.Tag = Num++;
+				Spout.BorderBrush = new SolidColorBrush(_MainWindow.FavFilter[DeckNum].f);
+				Spout.Tag = DeckNum++;
 			}
 			_SpoutBut[_Deck - 1].Background = _SpoutBut[_Deck - 1].BorderBrush;
 		}
@@ -1232,16 +1232,16 @@ namespace MilkDropUI
 					if (PresetComments.Length > 1 && e.Data.GetDataPresent("PresetTargetId"))
 					{
 						int TargetId = (int)e.Data.GetData("PresetTargetId");
-						int num = 0;
+						int CharIndex = 0;
 						foreach (PresetButton Preset in Presets)
 						{
-							if (Preset.Id == TargetId || num > 0)
+							if (Preset.Id == TargetId || CharIndex > 0)
 							{
-								while (!Char.IsLetterOrDigit(PresetComments, num) && (PresetComments[num] != '*') && (PresetComments[num] != ' ') && num < PresetComments.Length - 1) num++;
-								if (PresetComments[num] == ' ') Preset.SetComments(" ");
-								else Preset.SetHotKey(PresetComments.Substring(num, 1).ToUpper());
-								num++;
-								if (num >= PresetComments.Length) break;
+								while (!Char.IsLetterOrDigit(PresetComments, CharIndex) && (PresetComments[CharIndex] != '*') && (PresetComments[CharIndex] != ' ') && CharIndex < PresetComments.Length - 1) CharIndex++;
+								if (PresetComments[CharIndex] == ' ') Preset.SetComments(" ");
+								else Preset.SetHotKey(PresetComments.Substring(CharIndex, 1).ToUpper());
+								CharIndex++;
+								if (CharIndex >= PresetComments.Length) break;
 							}
 						}
 
