@@ -1326,29 +1326,29 @@ namespace MilkDropUI
 			string SourceDir = FileExplorerPath;
 			try
 			{
-				List<string> FoundFolders = new List<string>();
-				FoundFolders = Directory.GetFiles(SourceDir, "*.milk?", SearchOption.AllDirectories).ToList();
-				if (FoundFolders.Count() == 0)
+				List<string> FoundFiles = new List<string>();
+				FoundFiles = Directory.GetFiles(SourceDir, "*.milk?", SearchOption.AllDirectories).ToList();
+				if (FoundFiles.Count() == 0)
 				{
-					FoundFolders = Directory.GetFiles(SourceDir, "*.jpg", SearchOption.AllDirectories).ToList();
-					FoundFolders.AddRange(Directory.GetFiles(SourceDir, "*.png", SearchOption.AllDirectories).ToList());
+					FoundFiles = Directory.GetFiles(SourceDir, "*.jpg", SearchOption.AllDirectories).ToList();
+					FoundFiles.AddRange(Directory.GetFiles(SourceDir, "*.png", SearchOption.AllDirectories).ToList());
 				}
 
-				if (FoundFolders.Count() == 0) return;
+				if (FoundFiles.Count() == 0) return;
 
-				string Ext = Path.GetExtension(FoundFolders[0]).ToLower();
+				string Ext = Path.GetExtension(FoundFiles[0]).ToLower();
 				if (Ext.Contains("milk")) ChangeType(PRESET);
 				else if (Ext == ".jpg" || Ext == ".png") ChangeType(SPRITE);
 
 				var rootPathLength = SourceDir.TrimEnd(Path.DirectorySeparatorChar).Length;
 
-				var rootFolders = FoundFolders.Where(f => Path.GetDirectoryName(f).Length == rootPathLength)
+				var rootFiles = FoundFiles.Where(f => Path.GetDirectoryName(f).Length == rootPathLength)
 											  .OrderBy(f => f, StringComparer.OrdinalIgnoreCase);
 
-				var childFolders = FoundFolders.Where(f => Path.GetDirectoryName(f).Length > rootPathLength)
+				var childFiles = FoundFiles.Where(f => Path.GetDirectoryName(f).Length > rootPathLength)
 											   .OrderBy(f => f, StringComparer.OrdinalIgnoreCase);
 
-				FolderContent = rootFolders.Concat(childFolders).ToList();
+				FolderContent = rootFiles.Concat(childFiles).ToList();
 			}
 			catch
 			{
@@ -1381,45 +1381,45 @@ namespace MilkDropUI
 		{
 			if (FileExplorerPath == "" || !Directory.Exists(FileExplorerPath)) return;
 			string SourceDir = FileExplorerPath;
-			List<string> FoundFolders = new List<string>();
+			List<string> FoundFiles = new List<string>();
 			try
 			{
-				FoundFolders = new List<string>();
-				if (Type == NONE || Type == PRESET) FoundFolders = Directory.GetFiles(SourceDir, "*.milk?", SearchOption.AllDirectories).ToList();
-				if (FoundFolders.Count() == 0 || Type == SPRITE)
+				FoundFiles = new List<string>();
+				if (Type == NONE || Type == PRESET) FoundFiles = Directory.GetFiles(SourceDir, "*.milk?", SearchOption.AllDirectories).ToList();
+				if (FoundFiles.Count() == 0 || Type == SPRITE)
 				{
-					FoundFolders = Directory.GetFiles(SourceDir, "*.jpg", SearchOption.AllDirectories).ToList();
-					FoundFolders.AddRange(Directory.GetFiles(SourceDir, "*.png", SearchOption.AllDirectories).ToList());
+					FoundFiles = Directory.GetFiles(SourceDir, "*.jpg", SearchOption.AllDirectories).ToList();
+					FoundFiles.AddRange(Directory.GetFiles(SourceDir, "*.png", SearchOption.AllDirectories).ToList());
 				}
-				if (Type == NONE && FoundFolders.Count() > 0)
+				if (Type == NONE && FoundFiles.Count() > 0)
 				{
-					string Ext = Path.GetExtension(FoundFolders[0]).ToLower();
+					string Ext = Path.GetExtension(FoundFiles[0]).ToLower();
 					if (Ext.Contains("milk")) ChangeType(PRESET);
 					else if (Ext == ".jpg" || Ext == ".png") ChangeType(SPRITE);
 				}
 
 				var rootPathLength = SourceDir.TrimEnd(Path.DirectorySeparatorChar).Length;
 
-				var rootFolders = FoundFolders.Where(f => Path.GetDirectoryName(f).Length == rootPathLength)
+				var rootFiles = FoundFiles.Where(f => Path.GetDirectoryName(f).Length == rootPathLength)
 											  .OrderBy(f => f, StringComparer.OrdinalIgnoreCase);
 
-				var childFolders = FoundFolders.Where(f => Path.GetDirectoryName(f).Length > rootPathLength)
+				var childFiles = FoundFiles.Where(f => Path.GetDirectoryName(f).Length > rootPathLength)
 											   .OrderBy(f => f, StringComparer.OrdinalIgnoreCase);
 
-				FoundFolders = rootFolders.Concat(childFolders).ToList();
+				FoundFiles = rootFiles.Concat(childFiles).ToList();
 			}
 			catch
 			{
 				return;
 			}
 			bool Update = false;
-			if (FoundFolders.Except(FolderContent).Any())
+			if (FoundFiles.Except(FolderContent).Any())
 			{
-				foreach (string s in FoundFolders)
+				foreach (string s in FoundFiles)
 				{
 					if (!FolderContent.Contains(s))
 					{
-						int idx = FoundFolders.IndexOf(s);
+						int idx = FoundFiles.IndexOf(s);
 						PresetButton PreviewButton = new PresetButton(s, ++_MaxId, Type, _MainWindow);
 						if (Type == SPRITE) PreviewButton.DefaultOverlay = true;
 						PreviewButton.FavWindow = this;
@@ -1433,7 +1433,7 @@ namespace MilkDropUI
 			}
 			// Files gone from disk are removed from both lists. OSC and the layout are refreshed
 			// only when something changed.
-			foreach (string s in FolderContent.Except(FoundFolders).ToArray())
+			foreach (string s in FolderContent.Except(FoundFiles).ToArray())
 			{
                 FolderContent.Remove(s);
                 PresetButton btn = GetPreset(s);
@@ -2485,8 +2485,7 @@ namespace MilkDropUI
 			// Right-click on the header opens an inline editor over the title. The trash and
 			// folder windows keep their generated titles.
 			if (Type == TRASH || IsFileExplorer || FloatEditor != null) return;
-			TextBlock TitleTextBox = tbTitle;
-			FloatEditor = new FloatingEditor(TitleTextBox, TitleTextBox.Text, FloatingEditor.FormatType.Text, 60);
+			FloatEditor = new FloatingEditor(tbTitle, tbTitle.Text, FloatingEditor.FormatType.Text, 60);
 			FloatEditor.ProcessCompleted += new EventHandler(EditPlaylistLabelClosing);
 			e.Handled = true;
 		}
