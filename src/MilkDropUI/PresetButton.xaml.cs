@@ -1021,7 +1021,7 @@ namespace MilkDropUI
 			RenderingEventArgs rr = e as RenderingEventArgs;
 			if (_lastRender == rr.RenderingTime)
 				return;
-			_RenderTimer_Tick(rr.RenderingTime - _lastRender);
+			RenderFrame(rr.RenderingTime - _lastRender);
 			_lastRender = rr.RenderingTime;
 		}
 		/// <summary>
@@ -1031,7 +1031,7 @@ namespace MilkDropUI
 		/// 250 ms, the stroke moves to the next deck brush, so a tile active on several decks
 		/// cycles colors.
 		/// </summary>
-		public	void _RenderTimer_Tick(TimeSpan FramePeriod)
+		public	void RenderFrame(TimeSpan FramePeriod)
 		{
 			if (Type != SETTING)
 			{
@@ -1921,7 +1921,7 @@ namespace MilkDropUI
 		/// StartFullNDI clear them, and a thread exits once it sees its flag set.
 		/// </summary>
 		private bool _exitNDIPrevThread			= true;
-		private bool _exitNDI_Thread			= true;
+		private bool _exitNDIFullThread			= true;
 		private nint _recvInstancePrevPtr		= IntPtr.Zero;
 		private nint _recvInstanceFullPtr		= IntPtr.Zero;
 		private Thread NDIReceverPrevThread;
@@ -1939,7 +1939,7 @@ namespace MilkDropUI
 			lock (recvVarExch)
 			{ 
 				_exitNDIPrevThread		= true;
-				_exitNDI_Thread			= true;
+				_exitNDIFullThread			= true;
 			}
 			Thread.Sleep(100);
 			StopPrevNDI();
@@ -1994,12 +1994,12 @@ namespace MilkDropUI
 				SharedTexture			= SharedPrevTexture;
 				NdiW					= NdiPrevW;
 				NdiH					= NdiPrevH;
-				AlreadyExiting						= _exitNDI_Thread;
+				AlreadyExiting						= _exitNDIFullThread;
 			}
 			if (!AlreadyExiting)
 			{
 				lock (recvVarExch)
-					_exitNDI_Thread		= true;
+					_exitNDIFullThread		= true;
 				// give threads a chance to exit gracefully
 				System.Threading.Thread.Sleep(100);
 			}
@@ -2095,7 +2095,7 @@ namespace MilkDropUI
 
 				if (_recvInstanceFullPtr != IntPtr.Zero)
 				{
-					_exitNDI_Thread		= false;
+					_exitNDIFullThread		= false;
 
 					NDIReceverFullThread	= new Thread(() => { NDIReceiveFullThreadProc(); })
 					{
@@ -2325,7 +2325,7 @@ namespace MilkDropUI
 				lock (recvVarExch)
 				{
 					RecAnimation	= AnimationActive;
-					Exit				= _exitNDI_Thread;
+					Exit				= _exitNDIFullThread;
 				}
 				lock (recvFullInstance)
 				{
@@ -2341,7 +2341,7 @@ namespace MilkDropUI
 									NdiW				= NdiPrevW;
 									NdiH				= NdiPrevH;
 									SharedTexture		= SharedPrevTexture;
-									_exitNDI_Thread		= true;
+									_exitNDIFullThread		= true;
 									Exit					= true;
 									recvFullRunning		= false;
 								}
@@ -2371,7 +2371,7 @@ namespace MilkDropUI
 										NdiW					= NdiPrevW;
 										NdiH					= NdiPrevH;
 										SharedTexture			= SharedPrevTexture;
-										_exitNDI_Thread			= true;
+										_exitNDIFullThread			= true;
 										Exit						= true;
 									}
 									else
@@ -2406,7 +2406,7 @@ namespace MilkDropUI
 										NdiW				= NdiPrevW;
 										NdiH				= NdiPrevH;
 										SharedTexture		= SharedPrevTexture;
-										_exitNDI_Thread		= true;
+										_exitNDIFullThread		= true;
 										Exit					= true;
 										recvFullRunning		= false;
 									}
@@ -2662,7 +2662,7 @@ namespace MilkDropUI
 					lock (recvVarExch)
 					{ 
 						_exitNDIPrevThread = true;
-						_exitNDI_Thread = true;
+						_exitNDIFullThread = true;
 					}
 				}
 				foreach (PresetButton pt in PresetChild)
