@@ -2212,13 +2212,13 @@ namespace MilkDropUI
 								// calls accept them beyond the usual path length limit.
 								if (SourceFile.Length >= 258) SourceFile = @"\\?\" + SourceFile;
 								string JpgFile = Path.ChangeExtension((SourceFile), ".jpg");
-								string comp = Path.ChangeExtension((SourceFile), ".comp");
+								string CompanionFile = Path.ChangeExtension((SourceFile), ".comp");
 								// The file's .comp and .warp companions are deleted. The file
 								// itself and its .jpg preview are copied into Deleted, overwriting
 								// any existing copy, and then removed.
-								if (File.Exists(comp)) File.Delete(comp);
-								comp = Path.ChangeExtension(SourceFile, ".warp");
-								if (File.Exists(comp)) File.Delete(comp);
+								if (File.Exists(CompanionFile)) File.Delete(CompanionFile);
+								CompanionFile = Path.ChangeExtension(SourceFile, ".warp");
+								if (File.Exists(CompanionFile)) File.Delete(CompanionFile);
 								if (File.Exists(SourceFile))
 								{
 									string DestinationFile = Path.GetFullPath(Path.Combine(DestFolder, Path.GetFileName(SourceFile)));
