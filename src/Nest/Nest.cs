@@ -295,14 +295,14 @@ namespace Nest
         public static string FrameToTime(long frame, double dFrameRate)
         {
             if (dFrameRate == 0) return "";
-            int ms = (int)(frame % dFrameRate);
+            int frameInSecond = (int)(frame % dFrameRate);
             double TotSeconds = frame / dFrameRate;
             int Hours = (int)(TotSeconds / 3600);
             TotSeconds -= Hours * 3600;
             int Minutes = (int)(TotSeconds / 60);
             TotSeconds -= Minutes * 60;
 
-            string res = Hours.ToString("D2") + ":" + Minutes.ToString("D2") + ":" + ((int)TotSeconds).ToString("D2") + "." + ms.ToString("D2");
+            string res = Hours.ToString("D2") + ":" + Minutes.ToString("D2") + ":" + ((int)TotSeconds).ToString("D2") + "." + frameInSecond.ToString("D2");
             // A negative count puts signs into several fields, for example "00:00:-02.-30" for
             // -150; every sign is stripped and one is put in front, giving "-00:00:02.30".
             if (res.Contains('-'))
@@ -321,15 +321,15 @@ namespace Nest
         public static string FrameToTime(double dSeconds, double dFrameRate)
         {
             if (dFrameRate == 0) return "";
-            int ms = (int)Math.Round((dSeconds % 1) * dFrameRate);
+            int frameInSecond = (int)Math.Round((dSeconds % 1) * dFrameRate);
             // A fraction that rounds up to a whole second counts as the next second.
-            if (Math.Abs(ms) >= dFrameRate) { dSeconds = Math.Round(dSeconds); ms = 0; }
+            if (Math.Abs(frameInSecond) >= dFrameRate) { dSeconds = Math.Round(dSeconds); frameInSecond = 0; }
             int Hours = (int)(dSeconds / 3600);
             dSeconds -= Hours * 3600;
             int Minutes = (int)(dSeconds / 60);
             dSeconds -= Minutes * 60;
 
-            string res = Hours.ToString("D2") + ":" + Minutes.ToString("D2") + ":" + ((int)dSeconds).ToString("D2") + "." + ms.ToString("D2");
+            string res = Hours.ToString("D2") + ":" + Minutes.ToString("D2") + ":" + ((int)dSeconds).ToString("D2") + "." + frameInSecond.ToString("D2");
             if (res.Contains('-'))
             {
                 res = res.Replace("-", "");
