@@ -559,9 +559,9 @@ namespace Nest
                 {
                     try
                     {
-                        long d = Convert.ToInt64(Text) + val;
-                        if (d < 0 && _Type == FormatType.DigitPos) d = 0;
-                        Text = d.ToString();
+                        long newValue = Convert.ToInt64(Text) + val;
+                        if (newValue < 0 && _Type == FormatType.DigitPos) newValue = 0;
+                        Text = newValue.ToString();
                     }
                     catch { return; }
                 }
@@ -569,9 +569,9 @@ namespace Nest
                 {
                     try
                     {
-                        long d = TimeToFrame(Text, _FrameRate) + val;
-                        if (d < 0 && _Type == FormatType.TimePos) d = 0;
-                        Text = FrameToTime(d, _FrameRate);
+                        long newValue = TimeToFrame(Text, _FrameRate) + val;
+                        if (newValue < 0 && _Type == FormatType.TimePos) newValue = 0;
+                        Text = FrameToTime(newValue, _FrameRate);
                     }
                     catch { return; }
                 }
