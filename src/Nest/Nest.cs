@@ -462,7 +462,7 @@ namespace Nest
                 // Leaving the editor commits, the same as Enter.
                 LostFocus += TextBox_Leave;
                 PreviewMouseRightButtonUp += FloatingEditor_PreviewMouseRightButtonUp;
-                PreviewMouseRightButtonDown += FloatingEditor_MouseRightButtonDown;
+                PreviewMouseRightButtonDown += FloatingEditor_PreviewMouseRightButtonDown;
                 Focus();
 
             }
@@ -471,7 +471,7 @@ namespace Nest
             {
             }
 
-            private void FloatingEditor_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
+            private void FloatingEditor_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
             {
                 RightClicked = true;
             }
