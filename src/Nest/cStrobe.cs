@@ -477,12 +477,12 @@ namespace Nest
 			_DeckId = Deck.Id;
 			Enable = false;
 			//some housekeeping
-			var appKey2 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
+			var deckKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
 			// Writes -1 as the trigger source at construction, so the deck's strobe starts as off
 			// in the registry regardless of any value already stored there.
-			appKey2.SetValue("StrobeTriggerSource", -1, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+			deckKey.SetValue("StrobeTriggerSource", -1, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 		}
 
 		/// <summary>
@@ -519,13 +519,13 @@ namespace Nest
 			if (Enable == true) return;
 			Enable = true;
 			EnableByPreset = ActivedByPreset;
-			var appKey2 =
+			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
 			// Writing the real trigger source is what switches the strobe on; the timing and
 			// effect keys are left as they were.
-			appKey2.SetValue("StrobeTriggerSource", (int)_TriggerSource, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+			deckKey.SetValue("StrobeTriggerSource", (int)_TriggerSource, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 			var Effect = DeckInfo.cDeckInfo.Effects.cStrobeOn;
 			if (_Deck.StrobeButtons.ContainsKey(Effect)) _Deck.StrobeButtons[Effect].Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Green);
 			_Deck.OscSendValue(Effect, 1); 
@@ -537,11 +537,11 @@ namespace Nest
 			// even when the strobe is already stopped. The button and OSC updates happen only on a
 			// real transition.
 			EnableByPreset = false;
-			var appKey2 =
+			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
-			appKey2.SetValue("StrobeTriggerSource", -1, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+			deckKey.SetValue("StrobeTriggerSource", -1, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 			if (Enable == false) return;
 			Enable = false;
 			var Effect = DeckInfo.cDeckInfo.Effects.cStrobeOn;
@@ -645,16 +645,16 @@ namespace Nest
 
 		private void SendStrobeTime()
 		{
-			var appKey2 =
+			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
-			appKey2.SetValue("StrobeTon", _StrobeTOn, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeToff", _StrobeTOff, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeTon", _StrobeTOn, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeToff", _StrobeTOff, Microsoft.Win32.RegistryValueKind.DWord);
 			// While stopped, the trigger key is left at -1, so timing edits do not switch the
 			// strobe on.
 			if (Enable == true)
-				appKey2.SetValue("StrobeTriggerSource", (int)_TriggerSource, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+				deckKey.SetValue("StrobeTriggerSource", (int)_TriggerSource, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 		}
 
 		private void SendStrobeEffect()
@@ -663,17 +663,17 @@ namespace Nest
 			// the range -0.5 to 0.5, so span min 0.25 gives -0.25 and writes -250; Contrast at
 			// span max 1 writes 1500.
 			var rangeOffset = (_EffectRangeMax - _EffectRangeMin);
-			var appKey2 =
+			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
-			appKey2.SetValue("StrobeEffect", (int)_Effect, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffect", (int)_Effect, Microsoft.Win32.RegistryValueKind.DWord);
 			// ToArgb includes alpha 255, so this DWORD holds the full ARGB value, unlike the
 			// 24-bit color in StrobeEffects.
-			appKey2.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+			deckKey.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 		}
 
 		/// <summary>
@@ -684,17 +684,17 @@ namespace Nest
 		private void SendExternalValue() //send all key strobe
 		{
 			var rangeOffset = (_EffectRangeMax - _EffectRangeMin);
-			var appKey2 =
+			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
-			appKey2.SetValue("StrobeTon", _StrobeTOn, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeToff", _StrobeTOff, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeEffect", (int)_Effect, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
-			appKey2.Close();
+			deckKey.SetValue("StrobeTon", _StrobeTOn, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeToff", _StrobeTOff, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffect", (int)_Effect, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.Close();
 		}
 	}
 }
