@@ -513,12 +513,12 @@ namespace Nest
 			}
 		}
 
-		public void StartStrobe(bool ActivedByPreset = false)
+		public void StartStrobe(bool ActivatedByPreset = false)
 		{
 			// Repeated starts are ignored, so EnableByPreset keeps the value from the first start.
 			if (Enable == true) return;
 			Enable = true;
-			EnableByPreset = ActivedByPreset;
+			EnableByPreset = ActivatedByPreset;
 			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
