@@ -662,7 +662,7 @@ namespace Nest
 			// Span fractions become effect values times 1000, stored as integers. Brightness has
 			// the range -0.5 to 0.5, so span min 0.25 gives -0.25 and writes -250; Contrast at
 			// span max 1 writes 1500.
-			var rangeOffset = (_EffectRangeMax - _EffectRangeMin);
+			var rangeSize = (_EffectRangeMax - _EffectRangeMin);
 			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
@@ -670,8 +670,8 @@ namespace Nest
 			// ToArgb includes alpha 255, so this DWORD holds the full ARGB value, unlike the
 			// 24-bit color in StrobeEffects.
 			deckKey.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
-			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeSize) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeSize) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.Close();
 		}
@@ -683,7 +683,7 @@ namespace Nest
 		/// </summary>
 		private void SendExternalValue() //send all key strobe
 		{
-			var rangeOffset = (_EffectRangeMax - _EffectRangeMin);
+			var rangeSize = (_EffectRangeMax - _EffectRangeMin);
 			var deckKey =
 					Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
 					@"SOFTWARE\NI\BDN\Deck" + _DeckId);
@@ -691,8 +691,8 @@ namespace Nest
 			deckKey.SetValue("StrobeToff", _StrobeTOff, Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.SetValue("StrobeEffect", (int)_Effect, Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.SetValue("StrobeColor", _StrobeColor.ToArgb(), Microsoft.Win32.RegistryValueKind.DWord);
-			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
-			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeOffset) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMin", (int)((_EffectRangeMin + _EffectSpanMin * rangeSize) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
+			deckKey.SetValue("StrobeEffectSpanMax", (int)((_EffectRangeMin + _EffectSpanMax * rangeSize) * 1000), Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.SetValue("StrobeRamp", (int)_Ramp, Microsoft.Win32.RegistryValueKind.DWord);
 			deckKey.Close();
 		}
