@@ -108,15 +108,15 @@ namespace Nest
 		}
 
 		/// <summary>
-		/// Skips while the thumb is being dragged unless update is true, so a property echo during
+		/// Skips while the thumb is being dragged unless force is true, so a property echo during
 		/// a drag neither moves the thumb nor raises the event twice. Example: a range of 0 to 1 on
 		/// a 200-pixel canvas puts the value 0.25 at left 50.
 		/// </summary>
-		public void UpdateMinThumb(double min, bool update = false)
+		public void UpdateMinThumb(double min, bool force = false)
 		{
 			if (ContainerCanvas != null)
 			{
-				if (update == true || MinThumb.IsDragging == false)
+				if (force == true || MinThumb.IsDragging == false)
 				{
 					var left = (min - Minimum) / (Maximum - Minimum) * ContainerCanvas.ActualWidth;
 					Canvas.SetLeft(MinThumb, left);
@@ -125,11 +125,11 @@ namespace Nest
 			}
 		}
 
-		public void UpdateMaxThumb(double max, bool update = false)
+		public void UpdateMaxThumb(double max, bool force = false)
 		{
 			if (ContainerCanvas != null)
 			{
-				if (update == true || MaxThumb.IsDragging == false)
+				if (force == true || MaxThumb.IsDragging == false)
 				{
 					var left = (max - Minimum) / (Maximum - Minimum) * ContainerCanvas.ActualWidth;
 					Canvas.SetLeft(MaxThumb, left);
