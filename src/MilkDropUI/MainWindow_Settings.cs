@@ -268,8 +268,8 @@ namespace MilkDropUI
 							try { Decks[DeckId].Strobe.Effect = (Nest.cStrobe.Effects)Convert.ToInt32(node.Attributes["Effect"].Value); } catch { }
 							try
 							{
-								uint ChromaKeyColor = Convert.ToUInt32(node.Attributes["Color"].Value);
-								Decks[DeckId].Strobe.StrobeColor = System.Drawing.Color.FromArgb(255, (byte)(ChromaKeyColor >> 16), (byte)(ChromaKeyColor >> 8), (byte)(ChromaKeyColor));
+								uint StrobeColor = Convert.ToUInt32(node.Attributes["Color"].Value);
+								Decks[DeckId].Strobe.StrobeColor = System.Drawing.Color.FromArgb(255, (byte)(StrobeColor >> 16), (byte)(StrobeColor >> 8), (byte)(StrobeColor));
 							}
 							catch { }
 							try { Decks[DeckId].Strobe.EffectSpanMin = Convert.ToDouble(node.Attributes["EffectSpanMin"].Value.Replace(',', '.'), culture); } catch { }
@@ -386,18 +386,18 @@ namespace MilkDropUI
 			XmlNode node = xmlDoc.CreateElement("Settings_Deck" + DeckId.ToString());
 
 			// Deck Panels IsOpen
-			string PanelsiS = "";
+			string PanelsIsOpenString = "";
 			bool[] PanelsIsOpen = Decks[DeckId].PanelsVisible;
 			// Needs at least one panel: with none the string stays empty and the Substring below
 			// throws ArgumentOutOfRangeException. PanelsVisible must be at least as long as
 			// Panels.
 			for (int i = 0; i < Decks[DeckId].Panels.Length; ++i)
 			{
-				PanelsiS += PanelsIsOpen[i] ? "1," : "0,";
+				PanelsIsOpenString += PanelsIsOpen[i] ? "1," : "0,";
 			}
 			// Drops the trailing comma, so three panels open, closed, open become "1,0,1".
-			PanelsiS = PanelsiS.Substring(0, PanelsiS.Length - 1);
-			node.AppendChild(NewNode(xmlDoc, "DeckPanelsIsOpen", PanelsiS));
+			PanelsIsOpenString = PanelsIsOpenString.Substring(0, PanelsIsOpenString.Length - 1);
+			node.AppendChild(NewNode(xmlDoc, "DeckPanelsIsOpen", PanelsIsOpenString));
 
 			// Transit Time
 			node.AppendChild(NewNode(xmlDoc, "TransitTime", Decks[DeckId].TransitTime.ToString(culture)));
