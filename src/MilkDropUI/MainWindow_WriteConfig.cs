@@ -172,9 +172,9 @@ namespace MilkDropUI
 			//Windows
 			XmlNode Qnode = dom.CreateElement("QueueWindows");
 			Root.AppendChild(Qnode);
-			// l counts only windows that pass the filter below, so saved elements run Queue1,
+			// queueCount counts only windows that pass the filter below, so saved elements run Queue1,
 			// Queue2 and on with no gaps, even when windows in between are skipped.
-			int l = 0;
+			int queueCount = 0;
 
 			foreach (FavoriteWin fw in FavoriteWinList)
 			{
@@ -184,8 +184,8 @@ namespace MilkDropUI
 					// A window is kept when it is Visible or Hidden, or when it holds queued
 					// presets or MIDI buttons. Collapsed windows with neither are left out of the
 					// file.
-					l++;
-					XmlNode QueueX = dom.CreateElement("Queue" + l.ToString());
+					queueCount++;
+					XmlNode QueueX = dom.CreateElement("Queue" + queueCount.ToString());
 					QueueX.Attributes.Append(CreateAttribute(dom, "Name", fw.title));
 					QueueX.Attributes.Append(CreateAttribute(dom, "Top", fw.Top));
 					QueueX.Attributes.Append(CreateAttribute(dom, "Left", fw.Left));
@@ -480,10 +480,10 @@ namespace MilkDropUI
 
 			//Create Favorite List (Deprecated). This is for backup compatibility 1.9 and earlier
 			XmlNode Favlist = dom.CreateElement("FavoriteList");
-			XmlNode Favlist1 = dom.CreateElement("HotKeyList");
-			XmlNode Favlist2 = dom.CreateElement("CommentsList");
-			XmlNode Favlist3 = dom.CreateElement("EffectsList");
-			XmlNode Favlist4 = dom.CreateElement("AnimSpeedList");
+			XmlNode HotKeyList = dom.CreateElement("HotKeyList");
+			XmlNode CommentsList = dom.CreateElement("CommentsList");
+			XmlNode EffectsList = dom.CreateElement("EffectsList");
+			XmlNode AnimSpeedList = dom.CreateElement("AnimSpeedList");
 			// Flist[i] is the Favorite(i+1) node, so a preset matching FavFilter[3] goes under
 			// Favorite3.
 			XmlNode[] Flist = new XmlNode[5];
@@ -498,11 +498,11 @@ namespace MilkDropUI
 			Favlist.AppendChild(Flist[3]);
 			Favlist.AppendChild(Flist[4]);
 			Root.AppendChild(Favlist);
-			Root.AppendChild(Favlist1);
-			Root.AppendChild(Favlist2);
-			Root.AppendChild(Favlist3);
-			Root.AppendChild(Favlist4);
-			Color c0 = Color.FromRgb(0, 0, 0);
+			Root.AppendChild(HotKeyList);
+			Root.AppendChild(CommentsList);
+			Root.AppendChild(EffectsList);
+			Root.AppendChild(AnimSpeedList);
+			Color black = Color.FromRgb(0, 0, 0);
 			// The legacy lists come from the whole preset library rather than from queue windows,
 			// and only from entries whose PresetParent is null. Each list entry pairs a value with
 			// the full FileNamePath.
@@ -511,7 +511,7 @@ namespace MilkDropUI
 				if (val.PresetParent == null)
 				{
 					string path = val.FileNamePath;					
-					if (val.GetFavorite() != c0)
+					if (val.GetFavorite() != black)
 					{
 						for (int i = 0; i < 5; i++)
 						{
@@ -529,7 +529,7 @@ namespace MilkDropUI
 						XmlNode Preset = dom.CreateElement("HotKey");
 						Preset.Attributes.Append(CreateAttribute(dom, "Key", val.GetHotKey()));
 						Preset.Attributes.Append(CreateAttribute(dom, "Name", path));
-						Favlist1.AppendChild(Preset);
+						HotKeyList.AppendChild(Preset);
 					}
 
 					// Comments and effects are skipped for slideshow and trash entries. Favorites,
@@ -541,14 +541,14 @@ namespace MilkDropUI
 							XmlNode Preset = dom.CreateElement("Comments");
 							Preset.Attributes.Append(CreateAttribute(dom, "Comments", val.GetComments()));
 							Preset.Attributes.Append(CreateAttribute(dom, "Name", path));
-							Favlist2.AppendChild(Preset);
+							CommentsList.AppendChild(Preset);
 						}
 						if (val.Effects > 0)
 						{
 							XmlNode Preset = dom.CreateElement("Effects");
 							Preset.Attributes.Append(CreateAttribute(dom, "Effects", val.Effects));
 							Preset.Attributes.Append(CreateAttribute(dom, "Name", path));
-							Favlist3.AppendChild(Preset);
+							EffectsList.AppendChild(Preset);
 						}
 					}
 					if (val.AnimSpeed != 1)
@@ -556,7 +556,7 @@ namespace MilkDropUI
 						XmlNode Preset = dom.CreateElement("AnimSpeed");
 						Preset.Attributes.Append(CreateAttribute(dom, "Speed", val.AnimSpeed));
 						Preset.Attributes.Append(CreateAttribute(dom, "Name", path));
-						Favlist4.AppendChild(Preset);
+						AnimSpeedList.AppendChild(Preset);
 					}
 				}
 			}
@@ -698,17 +698,17 @@ namespace MilkDropUI
 		{
 			int count = 0;
 			if (MidiBut.MiDi.Action == Midi.Actions.PresetActivate && MidiBut.MiDi.Preset.Type != Midi.MidiPreset.PresetType.SELECTION) {
-				PresetButton w = MidiBut.MiDi.Preset.Pt;
-				if (w != null) {
+				PresetButton target = MidiBut.MiDi.Preset.Pt;
+				if (target != null) {
 					foreach (FavoriteWin f in FavoriteWinList) {
-						if (f.Presets.Contains(w)) {
+						if (f.Presets.Contains(target)) {
 							foreach (PresetButton p in f.Presets) {
-								if (p.FileNamePath == w.FileNamePath) count++;
-								if (p == w) return f.title + "/" + count.ToString() + "/" + w.FileNamePath;
+								if (p.FileNamePath == target.FileNamePath) count++;
+								if (p == target) return f.title + "/" + count.ToString() + "/" + target.FileNamePath;
 							}
 						}
 					}
-					return w.FileNamePath;
+					return target.FileNamePath;
 				}
 			}
 			else {
