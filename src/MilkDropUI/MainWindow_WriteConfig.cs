@@ -193,7 +193,7 @@ namespace MilkDropUI
 					QueueX.Attributes.Append(CreateAttribute(dom, "Height", Math.Max(fw.Height, fw.ActualHeight)));
 					QueueX.Attributes.Append(CreateAttribute(dom, "Type", fw.Type));
 					// Windows of type 4 save their MIDI device name in place of a deck number.
-					if (fw.Type != 4)
+					if (fw.Type != MIDI)
 					{
 						QueueX.Attributes.Append(CreateAttribute(dom, "Deck", fw.GetDeck()));
 					}
@@ -233,20 +233,20 @@ namespace MilkDropUI
 							if (p.HaveComments()) Preset.Attributes.Append(CreateAttribute(dom, "Comments", p.GetComments()));
 							// Effects is left out when zero, and for presets of type 4 even when
 							// they carry a value.
-							if (p.Effects > 0 && (int)p.Type != 4) Preset.Attributes.Append(CreateAttribute(dom, "Effects", p.Effects));
+							if (p.Effects > 0 && p.Type != MIDI) Preset.Attributes.Append(CreateAttribute(dom, "Effects", p.Effects));
 
 							//Only for text and md2 presets
-							if (((int)p.Type % 10) == 2) Preset.Attributes.Append(CreateAttribute(dom, "Overlay", p._DefaultOverlay));
+							if ((p.Type % 10) == 2) Preset.Attributes.Append(CreateAttribute(dom, "Overlay", p._DefaultOverlay));
 							// The Overlay test above keys on the last decimal digit of the type
 							// value, so 2 and 12 both match. AnimSpeed is written only when it
 							// differs from 1.
 							if (p.AnimSpeed != 1) Preset.Attributes.Append(CreateAttribute(dom, "AnimSpeed", p.AnimSpeed));
-							Preset.Attributes.Append(CreateAttribute(dom, "Type", (int)p.Type));
+							Preset.Attributes.Append(CreateAttribute(dom, "Type", p.Type));
 
 
 
 							//Midi section
-							if (fw.Type == 4)
+							if (fw.Type == MIDI)
 							{
 								// MidiId repeats the button's own Id. The following attributes
 								// copy the MIDI mapping's action, mode, deck and target preset,
@@ -255,7 +255,7 @@ namespace MilkDropUI
 								Preset.Attributes.Append(CreateAttribute(dom, "MidiAction", (int)p.MiDi.Action));
 								Preset.Attributes.Append(CreateAttribute(dom, "MidiMode", p.MiDi.Mode));
 								Preset.Attributes.Append(CreateAttribute(dom, "MidiDeck", p.MiDi.Deck));
-								Preset.Attributes.Append(CreateAttribute(dom, "MidiPresetType", (int)p.MiDi.Preset.Type));
+								Preset.Attributes.Append(CreateAttribute(dom, "MidiPresetType", p.MiDi.Preset.Type));
 								Preset.Attributes.Append(CreateAttribute(dom, "MidiPresetId", p.MiDi.Preset.Id));
                                 // MidiPresetQueue stores the target's queue window Title, and only
                                 // when the target has a FavWindow.
@@ -278,7 +278,7 @@ namespace MilkDropUI
 							}
 
 							//Sprites
-							if ((int)p.Type == 1)
+							if (p.Type == 1)
 							{
 								// Sprite slots are saved only for presets of type 1. Each non-null
 								// slot i yields Sprite, SpriteType and SpriteFx attributes
@@ -333,7 +333,7 @@ namespace MilkDropUI
 
 								}
 							}
-                            else if ((int)p.Type == 5)
+                            else if (p.Type == 5)
                             {
                                 if (p.ContainsSettingCapture == true)
                                 {
@@ -369,7 +369,7 @@ namespace MilkDropUI
 							// Type 4 presets store the composite name from
 							// GetMIDITargetFavWindowName. Every other type stores its full
 							// FileNamePath, whether or not its parent window is a file explorer.
-							if ((int)p.Type == 4)
+							if (p.Type == MIDI)
 							{
 								name.Value = GetMIDITargetFavWindowName(p);
 							}
@@ -763,7 +763,7 @@ namespace MilkDropUI
 			String preset = Path.GetFileNameWithoutExtension(FileName).Split(sep, StringSplitOptions.None)[0];
 			foreach (var val in Presets)
 			{
-				if ((string)(val.Value.PresetName) == preset)
+				if (val.Value.PresetName == preset)
 				{
 					// The first library entry whose PresetName matches is returned, and its Id is
 					// cached under the full name, so the next lookup of that string hits the
