@@ -136,21 +136,21 @@ namespace MilkDropUI
                     SettingWindow.cbAudioDevices.ItemsSource = AudioDevices;
                     SettingWindow.cbAudioDevices.SelectedIndex = audioIndex;
 
-                    var gradientTmp2 = new LinearGradientBrush(Colors.Black, Color.FromRgb(0, 0, 0), 90.0);
+                    var settingsBackground = new LinearGradientBrush(Colors.Black, Color.FromRgb(0, 0, 0), 90.0);
                     // Loop starts at 1 because slot 0 of DeckControls is the null placeholder.
                     for (int d = 1; d <= 4; d++)
                     {
                         if (DeckControls[d] != null)
                         {
-                            ((System.Windows.Controls.Border)DeckControls[d]).Background = gradientTmp2;
+                            ((System.Windows.Controls.Border)DeckControls[d]).Background = settingsBackground;
                         }
                     }
 
-                    SettingWindow.grid.Background = gradientTmp2;
-                    SettingWindow.lbGeneralSetting.Background = gradientTmp2;
-                    SettingWindow.lbMIDIDevices.Background = gradientTmp2;
-                    SettingWindow.lbMIDISettings.Background = gradientTmp2;
-                    SettingWindow.lbMIDISettings2.Background = gradientTmp2;
+                    SettingWindow.grid.Background = settingsBackground;
+                    SettingWindow.lbGeneralSetting.Background = settingsBackground;
+                    SettingWindow.lbMIDIDevices.Background = settingsBackground;
+                    SettingWindow.lbMIDISettings.Background = settingsBackground;
+                    SettingWindow.lbMIDISettings2.Background = settingsBackground;
 
                     // Mode 1 also shows a second link on a new line of the credits text.
                     if (ProMode == 1)
@@ -500,7 +500,7 @@ namespace MilkDropUI
                 // preset buttons.
                 foreach (FavoriteWin win in FavoriteWinList)
                 {
-                    if (win.Type == 4)
+                    if (win.Type == MIDI)
                     {
                         foreach (PresetButton btn in win.MidiButtons.Values)
                         {
@@ -560,7 +560,6 @@ namespace MilkDropUI
         {
             Button button = (Button)sender;
             SolidColorBrush? bc = button?.Background as SolidColorBrush;
-            SolidColorBrush? brdc = button?.BorderBrush as SolidColorBrush;
 
             if (bc is not null)
             {
@@ -674,16 +673,16 @@ namespace MilkDropUI
 
                     if (pb.Type != 3 && !pb.IsTrashed)
                     {
-                        var tmp = pb.GetFavorite();
+                        var favorite = pb.GetFavorite();
 
                         // A button stays visible when its favourite value equals the value f of
                         // any active filter; for example, with only filter 2 on, just the buttons
                         // whose favourite equals FavFilter[2].f stay visible.
-                        if ((tmp == FavFilter[1].f && FavFilter[1].Active)
-                                || (tmp == FavFilter[2].f && FavFilter[2].Active)
-                                || (tmp == FavFilter[3].f && FavFilter[3].Active)
-                                || (tmp == FavFilter[4].f && FavFilter[4].Active)
-                                || (tmp == FavFilter[5].f && FavFilter[5].Active))
+                        if ((favorite == FavFilter[1].f && FavFilter[1].Active)
+                                || (favorite == FavFilter[2].f && FavFilter[2].Active)
+                                || (favorite == FavFilter[3].f && FavFilter[3].Active)
+                                || (favorite == FavFilter[4].f && FavFilter[4].Active)
+                                || (favorite == FavFilter[5].f && FavFilter[5].Active))
                         {
                             pb.Visibility = Visibility.Visible;
                         }
