@@ -500,7 +500,7 @@ namespace MilkDropUI
 							string LiveCodingCompShader = System.IO.Path.ChangeExtension(LiveCoding, ".comp");
 							string LiveCodingWarpShader = System.IO.Path.ChangeExtension(LiveCoding, ".warp");
 							string[] LiveCodingFiles = { LiveCoding, LiveCodingImage, LiveCodingCompShader, LiveCodingWarpShader };
-							string DestinationExt = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
+							string DestinationBaseName = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
 
 							// Each existing companion is copied with overwrite and, on a move,
 							// deleted afterward. Any exception silently ends the copying, yet the
@@ -511,7 +511,7 @@ namespace MilkDropUI
 								{
 									if (File.Exists(SourceFileName))
 									{
-										string DestFileName = System.IO.Path.GetFullPath(System.IO.Path.Combine(PresetDir, DestinationExt + System.IO.Path.GetExtension(SourceFileName)));
+										string DestFileName = System.IO.Path.GetFullPath(System.IO.Path.Combine(PresetDir, DestinationBaseName + System.IO.Path.GetExtension(SourceFileName)));
 										if (DestFileName.Length >= 258) DestFileName = @"\\?\" + DestFileName;
 										File.Copy(SourceFileName, DestFileName, true);
 										if (!IsClone)
@@ -709,9 +709,9 @@ namespace MilkDropUI
 							int PresetId = Presets.Keys.Max() + 1;
 							PresetButton Preset = new PresetButton(DestinationFileName, PresetId, 2, this);
 							Presets.Add(PresetId, Preset);
-							string LowerFileNamePath = Preset.FileNamePath;
-							if (!PresetDic.ContainsKey(LowerFileNamePath))
-								PresetDic.Add(LowerFileNamePath, PresetId);
+							string PresetFileNamePath = Preset.FileNamePath;
+							if (!PresetDic.ContainsKey(PresetFileNamePath))
+								PresetDic.Add(PresetFileNamePath, PresetId);
 
 							int index = TargetList.BinarySearch(Preset, ButtonComparer);
 							if (index < 0)
@@ -754,14 +754,14 @@ namespace MilkDropUI
 							string LiveCodingCompShader = System.IO.Path.ChangeExtension(LiveCoding, ".comp");
 							string LiveCodingWarpShader = System.IO.Path.ChangeExtension(LiveCoding, ".warp");
 							string[] LiveCodingFiles = { LiveCoding, LiveCodingImage, LiveCodingCompShader, LiveCodingWarpShader };
-							string DestinationExt = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
+							string DestinationBaseName = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
 							try
 							{
 								foreach (string SourceFileName in LiveCodingFiles)
 								{
 									if (File.Exists(SourceFileName))
 									{
-										string DestFileName = System.IO.Path.GetFullPath(System.IO.Path.Combine(PresetDir, DestinationExt + System.IO.Path.GetExtension(SourceFileName)));
+										string DestFileName = System.IO.Path.GetFullPath(System.IO.Path.Combine(PresetDir, DestinationBaseName + System.IO.Path.GetExtension(SourceFileName)));
 										if (DestFileName.Length >= 258) DestFileName = @"\\?\" + DestFileName;
 										File.Copy(SourceFileName, DestFileName, true);
 									}
@@ -775,9 +775,9 @@ namespace MilkDropUI
 							Preset.ShowPreview(LoadPreview);
 							Preset.ShowName(true);
 							Presets.Add(PresetId, Preset);
-							string LowerFileNamePath = Preset.FileNamePath;
-							if (!PresetDic.ContainsKey(LowerFileNamePath))
-								PresetDic.Add(LowerFileNamePath, PresetId);
+							string PresetFileNamePath = Preset.FileNamePath;
+							if (!PresetDic.ContainsKey(PresetFileNamePath))
+								PresetDic.Add(PresetFileNamePath, PresetId);
 
 							int index = TargetList.BinarySearch(Preset, ButtonComparer);
 							if (index < 0)
@@ -1010,11 +1010,11 @@ namespace MilkDropUI
 						{
 							code = sr.ReadToEnd();
 						}
-						var Fax = code.IndexOf("fRating=");
-						if (Fax >= 0 && int.TryParse(code.Substring(Fax + 8, 1), out Fax))
+						var rating = code.IndexOf("fRating=");
+						if (rating >= 0 && int.TryParse(code.Substring(rating + 8, 1), out rating))
 						{
-							if (Fax > 0 && Fax < Fav.Length && Fav[Fax])
-								IdFav.Add(Preset.Id, Fax);
+							if (rating > 0 && rating < Fav.Length && Fav[rating])
+								IdFav.Add(Preset.Id, rating);
 						}
 					}
 				}
