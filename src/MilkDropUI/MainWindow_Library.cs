@@ -494,12 +494,12 @@ namespace MilkDropUI
 							// and .warp together. Paths of 258 characters or more get the \\?\
 							// prefix so long paths are accepted.
 							DestinationFileName = GetUniqueFileName(DestinationFileName);
-							string LiveCoding = System.IO.Path.GetFullPath(Button.FileNamePath);
-							if (LiveCoding.Length >= 258) LiveCoding = @"\\?\" + LiveCoding;
-							string LiveCodingImage = System.IO.Path.ChangeExtension(LiveCoding, ".jpg");
-							string LiveCodingCompShader = System.IO.Path.ChangeExtension(LiveCoding, ".comp");
-							string LiveCodingWarpShader = System.IO.Path.ChangeExtension(LiveCoding, ".warp");
-							string[] LiveCodingFiles = { LiveCoding, LiveCodingImage, LiveCodingCompShader, LiveCodingWarpShader };
+							string SourcePath = System.IO.Path.GetFullPath(Button.FileNamePath);
+							if (SourcePath.Length >= 258) SourcePath = @"\\?\" + SourcePath;
+							string SourceImage = System.IO.Path.ChangeExtension(SourcePath, ".jpg");
+							string SourceCompShader = System.IO.Path.ChangeExtension(SourcePath, ".comp");
+							string SourceWarpShader = System.IO.Path.ChangeExtension(SourcePath, ".warp");
+							string[] SourceFiles = { SourcePath, SourceImage, SourceCompShader, SourceWarpShader };
 							string DestinationBaseName = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
 
 							// Each existing companion is copied with overwrite and, on a move,
@@ -507,7 +507,7 @@ namespace MilkDropUI
 							// button is still renamed and inserted below.
 							try
 							{
-								foreach (string SourceFileName in LiveCodingFiles)
+								foreach (string SourceFileName in SourceFiles)
 								{
 									if (File.Exists(SourceFileName))
 									{
@@ -597,16 +597,16 @@ namespace MilkDropUI
 							// Here the unique name itself is the copy target, already long-path
 							// prefixed when needed.
 							DestinationFileName = GetUniqueFileName(DestinationFileName);
-							string LiveCoding = System.IO.Path.GetFullPath(Button.FileNamePath);
-							if (LiveCoding.Length >= 258) LiveCoding = @"\\?\" + LiveCoding;
+							string SourcePath = System.IO.Path.GetFullPath(Button.FileNamePath);
+							if (SourcePath.Length >= 258) SourcePath = @"\\?\" + SourcePath;
 
 							try
 							{
-								if (File.Exists(LiveCoding))
+								if (File.Exists(SourcePath))
 								{
-									File.Copy(LiveCoding, DestinationFileName, true);
+									File.Copy(SourcePath, DestinationFileName, true);
 									if (!IsClone)
-										File.Delete(LiveCoding);
+										File.Delete(SourcePath);
 								}
 							}
 							catch
@@ -692,13 +692,13 @@ namespace MilkDropUI
 
 
 							DestinationFileName = GetUniqueFileName(DestinationFileName);
-							string LiveCoding = System.IO.Path.GetFullPath(DroppedFile);
-							if (LiveCoding.Length >= 258) LiveCoding = @"\\?\" + LiveCoding;
+							string SourcePath = System.IO.Path.GetFullPath(DroppedFile);
+							if (SourcePath.Length >= 258) SourcePath = @"\\?\" + SourcePath;
 
 							try
 							{
-								if (File.Exists(LiveCoding))
-									File.Copy(LiveCoding, DestinationFileName, true);
+								if (File.Exists(SourcePath))
+									File.Copy(SourcePath, DestinationFileName, true);
 							}
 							catch
 							{ }
@@ -748,16 +748,16 @@ namespace MilkDropUI
 							}
 
 							DestinationFileName = GetUniqueFileName(DestinationFileName);
-							string LiveCoding = System.IO.Path.GetFullPath(DroppedFile);
-							if (LiveCoding.Length >= 258) LiveCoding = @"\\?\" + LiveCoding;
-							string LiveCodingImage = System.IO.Path.ChangeExtension(LiveCoding, ".jpg");
-							string LiveCodingCompShader = System.IO.Path.ChangeExtension(LiveCoding, ".comp");
-							string LiveCodingWarpShader = System.IO.Path.ChangeExtension(LiveCoding, ".warp");
-							string[] LiveCodingFiles = { LiveCoding, LiveCodingImage, LiveCodingCompShader, LiveCodingWarpShader };
+							string SourcePath = System.IO.Path.GetFullPath(DroppedFile);
+							if (SourcePath.Length >= 258) SourcePath = @"\\?\" + SourcePath;
+							string SourceImage = System.IO.Path.ChangeExtension(SourcePath, ".jpg");
+							string SourceCompShader = System.IO.Path.ChangeExtension(SourcePath, ".comp");
+							string SourceWarpShader = System.IO.Path.ChangeExtension(SourcePath, ".warp");
+							string[] SourceFiles = { SourcePath, SourceImage, SourceCompShader, SourceWarpShader };
 							string DestinationBaseName = System.IO.Path.GetFileNameWithoutExtension(DestinationFileName);
 							try
 							{
-								foreach (string SourceFileName in LiveCodingFiles)
+								foreach (string SourceFileName in SourceFiles)
 								{
 									if (File.Exists(SourceFileName))
 									{
