@@ -88,7 +88,7 @@ namespace MilkDropUI
                     string lastpath = PresetPath[..^1];
                     // Segments of the previous file's folder relative to the root. The starting
                     // value only has to differ from the first real folder name.
-                    string[] temppath = ["Base"];
+                    string[] lastdirs = ["Base"];
 
                     // The root category is registered before any folder category, so it comes
                     // first in PresetWrapCats.
@@ -103,22 +103,22 @@ namespace MilkDropUI
                         {
                             // For example, "C:\P\Cat\Sub" with PresetPath "C:\P\" gives ["Cat",
                             // "Sub"].
-                            string[] curtemppath = curpath[PresetPath.Length..].Split(Path.DirectorySeparatorChar);
+                            string[] curdirs = curpath[PresetPath.Length..].Split(Path.DirectorySeparatorChar);
                             // A different first segment means a new top-level folder, so a
                             // ">"-prefixed category is opened and becomes the target list.
-                            if (curtemppath[0] != temppath[0])
+                            if (curdirs[0] != lastdirs[0])
                             {
                                 // Capacity only: the number of presets anywhere under this
                                 // top-level folder.
-                                int buttons = Directory.EnumerateFiles(PresetPath + Path.DirectorySeparatorChar + curtemppath[0], "*.milk?", SearchOption.AllDirectories).Count();
-                                PresetWraps.Add(">" + curtemppath[0], LastPresetsList = new List<PresetButton>(buttons));
-                                PresetWrapCats.Add(">" + curtemppath[0]);//Added so categories order remained fixed
+                                int buttons = Directory.EnumerateFiles(PresetPath + Path.DirectorySeparatorChar + curdirs[0], "*.milk?", SearchOption.AllDirectories).Count();
+                                PresetWraps.Add(">" + curdirs[0], LastPresetsList = new List<PresetButton>(buttons));
+                                PresetWrapCats.Add(">" + curdirs[0]);//Added so categories order remained fixed
                                 // When the first folder reached in a category is nested, a folder
                                 // button built from its second segment comes before its files.
-                                if (curtemppath.Length > 1)
+                                if (curdirs.Length > 1)
                                 {
                                     // up level
-                                    PresetButton b = new(curpath + Path.DirectorySeparatorChar, null, curtemppath[1]);
+                                    PresetButton b = new(curpath + Path.DirectorySeparatorChar, null, curdirs[1]);
                                     b._MainWindow = this;
                                     b.Id = curbuttons;
                                     Presets.Add(curbuttons, b);
@@ -129,7 +129,7 @@ namespace MilkDropUI
                             else
                             {
                                 // up level
-                                PresetButton b = new(curpath + Path.DirectorySeparatorChar, temppath.Length > 1 ? temppath[^1] : null, curtemppath[^1]);
+                                PresetButton b = new(curpath + Path.DirectorySeparatorChar, lastdirs.Length > 1 ? lastdirs[^1] : null, curdirs[^1]);
                                 b._MainWindow = this;
                                 b.Id = curbuttons;
                                 Presets.Add(curbuttons, b);
@@ -138,7 +138,7 @@ namespace MilkDropUI
                             }
 
                             // Remembers this folder so the next file can be compared with it.
-                            temppath = (string[])curtemppath.Clone();
+                            lastdirs = (string[])curdirs.Clone();
                             lastpath = curpath;
                         }
                         // preset
@@ -188,7 +188,7 @@ namespace MilkDropUI
                 {
                     //SPRITES
                     string lastpath = SpritesPath[..^1];
-                    string[] temppath = ["Base"];
+                    string[] lastdirs = ["Base"];
 
                     // Unlike the Spout and NDI headers, this header is only added when at least
                     // one image was found.
@@ -199,21 +199,21 @@ namespace MilkDropUI
                         string curpath = Path.GetDirectoryName(ifile);
                         if ((curpath.Length > SpritesPath.Length) && (curpath != lastpath))
                         {
-                            string[] curtemppath = curpath[SpritesPath.Length..].Split(Path.DirectorySeparatorChar);
-                            if (curtemppath[0] != temppath[0])
+                            string[] curdirs = curpath[SpritesPath.Length..].Split(Path.DirectorySeparatorChar);
+                            if (curdirs[0] != lastdirs[0])
                             {
                                 // Capacity only. It counts every file under the folder, not just
                                 // images.
-                                int buttons = Directory.EnumerateFiles(SpritesPath + Path.DirectorySeparatorChar + curtemppath[0], "*.*", SearchOption.AllDirectories).Count();
+                                int buttons = Directory.EnumerateFiles(SpritesPath + Path.DirectorySeparatorChar + curdirs[0], "*.*", SearchOption.AllDirectories).Count();
                                 // The ">>" prefix keeps sprite folder names apart from preset
                                 // folders with the same name. Header labels strip every ">", so
                                 // both look alike on screen.
-                                PresetWraps.Add(">>" + curtemppath[0], LastPresetsList = new List<PresetButton>(buttons));
-                                PresetWrapCats.Add(">>" + curtemppath[0]);//Added so categories order remained fixed
-                                if (curtemppath.Length > 1)
+                                PresetWraps.Add(">>" + curdirs[0], LastPresetsList = new List<PresetButton>(buttons));
+                                PresetWrapCats.Add(">>" + curdirs[0]);//Added so categories order remained fixed
+                                if (curdirs.Length > 1)
                                 {
                                     // up level
-                                    PresetButton bb = new(curpath + Path.DirectorySeparatorChar, null, curtemppath[1]);
+                                    PresetButton bb = new(curpath + Path.DirectorySeparatorChar, null, curdirs[1]);
                                     bb._MainWindow = this;
                                     bb.Id = curbuttons;
                                     Presets.Add(curbuttons, bb);
@@ -224,7 +224,7 @@ namespace MilkDropUI
                             else
                             {
                                 // up level
-                                PresetButton bb = new(curpath + Path.DirectorySeparatorChar, temppath.Length > 1 ? temppath[^1] : null, curtemppath[^1]);
+                                PresetButton bb = new(curpath + Path.DirectorySeparatorChar, lastdirs.Length > 1 ? lastdirs[^1] : null, curdirs[^1]);
                                 bb._MainWindow = this;
                                 bb.Id = curbuttons;
                                 Presets.Add(curbuttons, bb);
@@ -232,7 +232,7 @@ namespace MilkDropUI
                                 curbuttons++;
                             }
 
-                            temppath = (string[])curtemppath.Clone();
+                            lastdirs = (string[])curdirs.Clone();
                             lastpath = curpath;
                         }
                         // preset
@@ -343,7 +343,7 @@ namespace MilkDropUI
             // in this dictionary.
             if (PresetCatButtons.Count == 0)      // create headers for each category
             {
-                Label l;
+                Label catLabel;
                 System.Windows.Controls.Image catImage;
                 StackPanel catPanel;
                 foreach (string c in PresetWraps.Keys)
@@ -353,7 +353,7 @@ namespace MilkDropUI
                     bool catHeader = c.Contains("--- ");
                     // The label drops ">" and "---": ">>Birds" shows as "Birds", and "--- Presets
                     // ---" shows as " Presets ".
-                    l = new()
+                    catLabel = new()
                     {
                         Content = c.Replace(">", "").Replace("---", ""),
                         Tag = c,
@@ -362,8 +362,8 @@ namespace MilkDropUI
                         FontStyle = catHeader ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal,
                         Foreground = new SolidColorBrush(System.Windows.Media.Colors.White)
                     };
-                    l.PreviewMouseDown += CatLabel_PreviewMouseDown;
-                    l.MouseMove += CatLabel_OnMouseMove;
+                    catLabel.PreviewMouseDown += CatLabel_PreviewMouseDown;
+                    catLabel.MouseMove += CatLabel_OnMouseMove;
 
                     catPanel = new()
                     {
@@ -375,17 +375,17 @@ namespace MilkDropUI
                     // The icon is square and matches the label's font size, so it is 25 for
                     // top-level headers and 22 for folder headers.
                     catImage.Source = new ImageSourceConverter().ConvertFromString(CatString) as ImageSource;
-                    catImage.Height = l.FontSize;
+                    catImage.Height = catLabel.FontSize;
                     catImage.Width = catImage.Height;
                     // Carries the category key, so the click handlers know which category was
                     // toggled.
-                    catImage.Tag = l.Tag;
+                    catImage.Tag = catLabel.Tag;
 
                     catImage.MouseLeftButtonUp += CatButton_Click;
                     catImage.MouseRightButtonUp += CatButton_RightClick;
 
                     catPanel.Children.Add(catImage);
-                    catPanel.Children.Add(l);
+                    catPanel.Children.Add(catLabel);
 
                     // Every category starts open. The row loop reads this Tag to decide whether to
                     // show the category's buttons.
@@ -399,7 +399,7 @@ namespace MilkDropUI
                         Button LockButton = new();
                         System.Windows.Controls.Image LockImage = new();
                         LockImage.Source = new BitmapImage(new Uri("pack://application:,,,/NestDrop;component/image/lock.png"));
-                        LockButton.Height = l.FontSize;
+                        LockButton.Height = catLabel.FontSize;
                         LockButton.Width = LockButton.Height;
                         // A green background marks the locked state; unlocked has no background.
                         LockButton.Background = bPresetsLock ? new SolidColorBrush(System.Windows.Media.Colors.Green) : null;
@@ -418,7 +418,7 @@ namespace MilkDropUI
                         Button LockButton = new();
                         System.Windows.Controls.Image LockImage = new();
                         LockImage.Source = new BitmapImage(new Uri("pack://application:,,,/NestDrop;component/image/lock.png"));
-                        LockButton.Height = l.FontSize;
+                        LockButton.Height = catLabel.FontSize;
                         LockButton.Width = LockButton.Height;
                         LockButton.Background = bSpritesLock ? new SolidColorBrush(System.Windows.Media.Colors.Green) : null;
                         LockButton.Content = LockImage;
@@ -629,9 +629,9 @@ namespace MilkDropUI
         {
             // The loop walks a copy, so it stays valid even if closing a window changes
             // FavoriteWinList.
-            FavoriteWin[] tmpar = new FavoriteWin[FavoriteWinList.Count];
-            FavoriteWinList.CopyTo(tmpar);
-            foreach (FavoriteWin fw in tmpar)
+            FavoriteWin[] queueWindows = new FavoriteWin[FavoriteWinList.Count];
+            FavoriteWinList.CopyTo(queueWindows);
+            foreach (FavoriteWin fw in queueWindows)
             {
                 fw.ClearAndClose(false);
             }
