@@ -556,7 +556,7 @@ namespace MilkDropUI
         /// becomes the negative image and the filter is turned on. A background that is not a
         /// SolidColorBrush leaves everything unchanged.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnFav_Click(object sender, RoutedEventArgs e)
         {
             Button button = (Button)sender;
             SolidColorBrush? bc = button?.Background as SolidColorBrush;
