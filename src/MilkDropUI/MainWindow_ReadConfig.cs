@@ -87,12 +87,12 @@ namespace MilkDropUI
             ApplyPresetFavFilter(true);
 
             #endregion
-            XmlDocument x = new XmlDocument();
+            XmlDocument doc = new XmlDocument();
             try
             {
                 // The reset above has already run when this load happens, so a file that fails to
                 // parse still leaves the presets cleared.
-                x.Load(FileName);
+                doc.Load(FileName);
             }
             catch (XmlException e)
             {
@@ -109,7 +109,7 @@ namespace MilkDropUI
 
             // Top-level children are matched by element name; unrecognised names are ignored, and
             // the per-preset lists are applied in whatever order they appear in the file.
-            foreach (XmlNode n in x.DocumentElement.ChildNodes)
+            foreach (XmlNode n in doc.DocumentElement.ChildNodes)
             {
                 if (n.Name == "MainWindow")
                 {
@@ -139,7 +139,7 @@ namespace MilkDropUI
                     {
                         if (cn.Name == "Settings_General")
                         {
-                            string LoadAudioDevice = "";
+                            string SavedAudioDevice = "";
                             int AsioChannel = 0;
                             try
                             {
@@ -190,7 +190,7 @@ namespace MilkDropUI
                             try { SettingWindowOnTop = Convert.ToBoolean(cn.Attributes["AlwaysOnTop"].Value); } catch { }
 
                             // These attributes are read only when ProMode is above zero; otherwise
-                            // LoadAudioDevice stays empty and no device is matched below.
+                            // SavedAudioDevice stays empty and no device is matched below.
                             if (ProMode > 0)
                             {
                                 try { SpoutFirst = Convert.ToBoolean(cn.Attributes["SpoutFirst"].Value); } catch { }
@@ -204,7 +204,7 @@ namespace MilkDropUI
                                 catch { }
 
                                 try { HardCutThreshold = Convert.ToInt32(cn.Attributes["HardCutThreshold"].Value, culture); } catch { }
-                                try { LoadAudioDevice = cn.Attributes["DefaultAudioDevice"].Value; } catch { }
+                                try { SavedAudioDevice = cn.Attributes["DefaultAudioDevice"].Value; } catch { }
                             }
                             if (ProMode == 2)
                             {
@@ -264,7 +264,7 @@ namespace MilkDropUI
                             // when nothing matches, DefaultAudioDevice keeps its previous value
                             // and the loaded input channel is discarded.
                             foreach (var device in AudioDevices)
-                                if (device.Name == LoadAudioDevice)
+                                if (device.Name == SavedAudioDevice)
                                 {
                                     DefaultAudioDevice = device;
                                     DefaultAudioDevice.StartChannelIN = AsioChannel;
