@@ -208,7 +208,7 @@ namespace Midi
         internal static extern int midiOutGetNumDevs();
 
         [DllImport("winmm.dll")]
-        internal static extern int midiOutClose(IntPtr hMidiIn);
+        internal static extern int midiOutClose(IntPtr hMidiOut);
 
         [DllImport("winmm.dll")]
         internal static extern int midiOutOpen(out IntPtr lphMidiOut, int uDeviceID, MidiOutProc dwCallback, IntPtr dwCallbackInstance, int dwFlags);
