@@ -1773,13 +1773,13 @@ namespace DeckInfo
     /// </summary>
     private void _RenderTimer_Tick(object sender, EventArgs e)
     {
-      TimeSpan E = DateTime.Now - _Start;
+      TimeSpan elapsed = DateTime.Now - _Start;
       double nBlend = 1f;
       // A zero duration leaves nBlend at 1, so a hard cut completes in one tick; longer
       // transitions are clamped to 1 once the time has passed.
       if (_Duration.TotalSeconds > 0f)
       {
-        nBlend = E.TotalSeconds / _Duration.TotalSeconds;
+        nBlend = elapsed.TotalSeconds / _Duration.TotalSeconds;
       }
       if (nBlend > 1f)
       {
@@ -1869,16 +1869,16 @@ namespace DeckInfo
               //cChromaKeyColor: Set at midway point.
               if (nBlend > 0.5)
               {
-                Effects key = Effects.cChromaKeyColor;
-                _CurrentEffects[(int)key] = _preset.SetCapEff[(int)key];
+                Effects E = Effects.cChromaKeyColor;
+                _CurrentEffects[(int)E] = _preset.SetCapEff[(int)E];
                 // _BackupEffects for this slot is brought up to the current value when the hold is
                 // released and by the copy at the end of each tick, so the setter runs only on the
                 // first tick where the colour differs.
-                if (_CurrentEffects[(int)key] != _BackupEffects[(int)key])
+                if (_CurrentEffects[(int)E] != _BackupEffects[(int)E])
                 {
                   // The 24-bit RGB value is split into bytes, for example 0x00FF00 gives R 0, G
                   // 255, B 0, and the alpha is forced to FF.
-                  uint color = (uint)_preset.SetCapEff[(int)key];
+                  uint color = (uint)_preset.SetCapEff[(int)E];
                   byte R = (byte)(color >> 16),
                     G = (byte)(color >> 8),
                     B = (byte)color;
