@@ -1758,7 +1758,7 @@ namespace DeckInfo
       {
         _StrobeEffStart = (double[])Strobe.StrobeEffects.Clone();
         _StrobeEffTransit = (double[])_StrobeEffStart.Clone();
-        Strobe.StartStrobe(preset.Type != 5);
+        Strobe.StartStrobe(preset.Type != SETTING);
       }
 
       // _Start was reset above, so starting while a transition runs restarts the blend from the
