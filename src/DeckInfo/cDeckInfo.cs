@@ -1733,13 +1733,13 @@ namespace DeckInfo
 
       // A hard cut gives a zero duration, which makes the first tick jump straight to the targets.
       // Otherwise the deck's own transit time applies unless the preset captured a time group.
-      double val = HardCut ? 0f : _CurrentEffectsStart[(int)Effects.cTransitTime];
+      double seconds = HardCut ? 0f : _CurrentEffectsStart[(int)Effects.cTransitTime];
       if (preset.SetCaps[(int)SettingCapture.Types.Time - 1] != null && !HardCut)
       {
-        val = preset.SetCapEff[(int)Effects.cTransitTime];
+        seconds = preset.SetCapEff[(int)Effects.cTransitTime];
       }
       // Seconds become whole milliseconds, for example 2.5 s gives a 2500 ms duration.
-      _Duration = new TimeSpan(0, 0, 0, 0, (int)(val * 1000f));
+      _Duration = new TimeSpan(0, 0, 0, 0, (int)(seconds * 1000f));
       _preset = preset;
       _Start = DateTime.Now;
 
