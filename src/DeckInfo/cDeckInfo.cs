@@ -393,7 +393,7 @@ namespace DeckInfo
     /// <summary>Holds the buttons for the current set of running sprites (main monitor).</summary>
     public stSpriteSlot[] SpriteSlots;
     public int TextMsgCnt = 0;
-    public bool InTranstion = false;
+    public bool InTransition = false;
     public bool TopMost = false;
     public bool OutputTopMost = false;
     private int _SpoutWidth = 1920;
@@ -1860,10 +1860,10 @@ namespace DeckInfo
                 // example 0 to 1 at nBlend 0.6 gives 0.6, rounded to 1. The setter runs only if
                 // the state actually changes.
                 double val = Math.Round(nBlend * (_preset.SetCapEff[index] - _CurrentEffectsStart[index]) + _CurrentEffectsStart[index]);
-                bool boolVal = val != 0;
-                if (boolVal != OverlaySprites)
+                bool overlayOn = val != 0;
+                if (overlayOn != OverlaySprites)
                 {
-                  OverlaySprites = boolVal;
+                  OverlaySprites = overlayOn;
                 }
               }
               //cChromaKeyColor: Set at midway point.
