@@ -1572,8 +1572,7 @@ namespace DeckInfo
           {
             if (_CurrentEffects[i] != _BackupEffects[i] || forced)
             {
-              double val = _CurrentEffects[i];
-              _BackupEffects[i] = val;
+              _BackupEffects[i] = _CurrentEffects[i];
               // The comparison uses the packed RGB slot, but the registry gets the full ARGB
               // integer from _ChromaKeyColor.
               key.SetValue(KeyName[i], _ChromaKeyColor.ToArgb(), RegistryValueKind.DWord);
