@@ -182,7 +182,7 @@ namespace MilkDropUI
 				UpdateTitle(value);
 			}
 		}
-		public string Osctitle { get { return _OscTitle; } }
+		public string OscTitle { get { return _OscTitle; } }
 
 		/// <summary>
 		/// Custom maximize state: btnMax_Click stretches the window over the screen's working area
@@ -256,11 +256,11 @@ namespace MilkDropUI
 					if (Preset.Type != TEXT && !Preset.IsTrashed)
 					{
 						Color Favorite = Preset.GetFavorite();
-						if (Favorite == _MainWindow.FavFilter[1].f && _MainWindow.FavFilter[1].Active ||
-							Favorite == _MainWindow.FavFilter[2].f && _MainWindow.FavFilter[2].Active ||
-							Favorite == _MainWindow.FavFilter[3].f && _MainWindow.FavFilter[3].Active ||
-							Favorite == _MainWindow.FavFilter[4].f && _MainWindow.FavFilter[4].Active ||
-							Favorite == _MainWindow.FavFilter[5].f && _MainWindow.FavFilter[5].Active) Preset.Visibility = Visibility.Visible;
+						if (Favorite == _MainWindow.FavFilter[1].Color && _MainWindow.FavFilter[1].Active ||
+							Favorite == _MainWindow.FavFilter[2].Color && _MainWindow.FavFilter[2].Active ||
+							Favorite == _MainWindow.FavFilter[3].Color && _MainWindow.FavFilter[3].Active ||
+							Favorite == _MainWindow.FavFilter[4].Color && _MainWindow.FavFilter[4].Active ||
+							Favorite == _MainWindow.FavFilter[5].Color && _MainWindow.FavFilter[5].Active) Preset.Visibility = Visibility.Visible;
 						else Preset.Visibility = Visibility.Collapsed;
 					}
 				}
@@ -972,7 +972,7 @@ namespace MilkDropUI
 			foreach (Button Spout in _SpoutBut)
 			{
 				Spout.Click += new RoutedEventHandler(btnSpout_Click);
-				Spout.BorderBrush = new SolidColorBrush(_MainWindow.FavFilter[DeckNum].f);
+				Spout.BorderBrush = new SolidColorBrush(_MainWindow.FavFilter[DeckNum].Color);
 				Spout.Tag = DeckNum++;
 			}
 			_SpoutBut[_Deck - 1].Background = _SpoutBut[_Deck - 1].BorderBrush;
@@ -998,7 +998,7 @@ namespace MilkDropUI
 			foreach (Button Spout in _SpoutBut) { Spout.Background = null; }
 			_Deck = Deck;
 			_SpoutBut[_Deck - 1].Background = _SpoutBut[_Deck - 1].BorderBrush;
-			_SpoutColor = _MainWindow.FavFilter[_Deck].f;
+			_SpoutColor = _MainWindow.FavFilter[_Deck].Color;
 			bool IsEnabled = Type != TEXT && Type != NONE && !(Type == DECK_SETTINGS);
 			foreach (FavoriteWin FavWin in _MainWindow.FavoriteWinList)
 			{
@@ -2364,8 +2364,8 @@ namespace MilkDropUI
 			{
 				var child = VisualTreeHelper.GetChild(parent, i);
 				// If the child is not of the request child type child
-				T childType = child as T;
-				if (childType == null)
+				T typedChild = child as T;
+				if (typedChild == null)
 				{
 					// recursively drill down the tree
 					foundChild = FindChild<T>(child, childName);

@@ -401,9 +401,9 @@ namespace MilkDropUI
                             {
                                 // Pressing the colour the preset already has resets it to black,
                                 // so the same shortcut toggles the tag.
-                                if (Decks[1].ActivePreset.GetFavorite() != FavFilter[val].f)
+                                if (Decks[1].ActivePreset.GetFavorite() != FavFilter[val].Color)
                                 {
-                                    Decks[1].ActivePreset.SetFavorite(FavFilter[val].f);
+                                    Decks[1].ActivePreset.SetFavorite(FavFilter[val].Color);
                                 }
                                 else
                                 {

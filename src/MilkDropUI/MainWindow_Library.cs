@@ -953,7 +953,7 @@ namespace MilkDropUI
 		/// Fills in favourites from ratings stored in preset files. One task per open category
 		/// scans its list into its own dictionary, indexed in the order of PresetWraps.Keys, so no
 		/// two tasks share one, and closed categories keep empty dictionaries. After Task.WaitAll,
-		/// with task exceptions swallowed, each found Id gets FavFilter[rating].f. UpdatePresetFav
+		/// with task exceptions swallowed, each found Id gets FavFilter[rating].Color. UpdatePresetFav
 		/// is 1 while this runs and -1 afterward.
 		/// </summary>
 		public void StartFavoriteCapture(bool[] Fav)
@@ -983,7 +983,7 @@ namespace MilkDropUI
 					{
 						if (Presets.ContainsKey(Pair.Key))
 						{
-							Presets[Pair.Key].SetFavorite(FavFilter[Pair.Value].f, null);
+							Presets[Pair.Key].SetFavorite(FavFilter[Pair.Value].Color, null);
 						}
 					}
 				}
@@ -992,7 +992,7 @@ namespace MilkDropUI
 			UpdatePresetFav = -1;
 		}
 		/// <summary>
-		/// Only visible Type 1 presets whose favourite is still FavFilter[0].f are read. Only the
+		/// Only visible Type 1 presets whose favourite is still FavFilter[0].Color are read. Only the
 		/// single character after fRating= is parsed, so fRating=3.5 gives 3. A rating is kept only
 		/// when it is above 0, below Fav.Length and enabled in Fav. The scan stops at the first
 		/// button with Type above 1, so it relies on presets coming first in each list.
@@ -1001,7 +1001,7 @@ namespace MilkDropUI
 		{
 			foreach (var Preset in presetButtons)
 			{
-				if (Preset.Type == 1 && Preset.Visibility == Visibility.Visible && Preset.GetFavorite() == FavFilter[0].f)
+				if (Preset.Type == 1 && Preset.Visibility == Visibility.Visible && Preset.GetFavorite() == FavFilter[0].Color)
 				{
 					if (File.Exists(Preset.FileNamePath))
 					{

@@ -1068,10 +1068,10 @@ namespace MilkDropUI {
                         bool Overlay = Decks[i].SpriteSlots[slot].IsOverlay;
                         string Id;
                         // A sprite whose button is listed in its favorite window gets an address
-                        // that includes that window's Osctitle; otherwise only its Id is used.
+                        // that includes that window's OscTitle; otherwise only its Id is used.
                         if (P.FavWindow != null && P.FavWindow.Presets.Contains(P))
                         {
-                            Id = "/PresetID/" + P.FavWindow.Osctitle + "/" + P.Id.ToString();
+                            Id = "/PresetID/" + P.FavWindow.OscTitle + "/" + P.Id.ToString();
                         }
                         else
                         {

@@ -388,7 +388,7 @@ namespace MilkDropUI
                     {
                         foreach (var FW in FavoriteWinList)
                         {
-                            if ((FW.Osctitle == SubAdd[IdxBase + 1]) && (int.TryParse(SubAdd[IdxBase + 2], out int IdList)))
+                            if ((FW.OscTitle == SubAdd[IdxBase + 1]) && (int.TryParse(SubAdd[IdxBase + 2], out int IdList)))
                             {
                                 PresetButton NPB = FW.GetPreset(IdList);
                                 if (NPB != null)
@@ -412,7 +412,7 @@ namespace MilkDropUI
                     {
                         foreach (var FW in FavoriteWinList)
                         {
-                            if ((FW.Visibility != Visibility.Collapsed) && ((FW.Osctitle == SubAdd[IdxBase + 1])))
+                            if ((FW.Visibility != Visibility.Collapsed) && ((FW.OscTitle == SubAdd[IdxBase + 1])))
                             {
                                 if (SubAdd.Length == IdxBase + 2)
                                 {

@@ -125,7 +125,7 @@ namespace MilkDropUI
                         if (PAtt("Overlay") != null) p._DefaultOverlay = Convert.ToInt32(PAtt("Overlay"), culture);
                         if (PAtt("AnimSpeed") != null) p.AnimSpeed = Convert.ToDouble(PAtt("AnimSpeed"), culture);
                         if (PAtt("Favorite") != null)
-                            try { p.SetFavorite(FavFilter[Convert.ToInt32(PAtt("Favorite"), culture)].f); } catch { }
+                            try { p.SetFavorite(FavFilter[Convert.ToInt32(PAtt("Favorite"), culture)].Color); } catch { }
                         for (int i = 0; i < p.Sprites.Length; i++)
                         {
                             if (PAtt("Sprite" + i) == null) continue;

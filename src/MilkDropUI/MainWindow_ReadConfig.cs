@@ -341,7 +341,7 @@ namespace MilkDropUI
                             // A preset name that cannot be found is skipped silently.
                             PresetButton pc = FindPresetbyName(s, 1);
                             if (pc != null)
-                                try { pc.SetFavorite(FavFilter[Convert.ToInt32(xn.Name.Substring(xn.Name.Length - 1))].f, null); } catch { }
+                                try { pc.SetFavorite(FavFilter[Convert.ToInt32(xn.Name.Substring(xn.Name.Length - 1))].Color, null); } catch { }
                         }
                     }
                 }

@@ -677,12 +677,12 @@ namespace MilkDropUI
 
                         // A button stays visible when its favourite value equals the value f of
                         // any active filter; for example, with only filter 2 on, just the buttons
-                        // whose favourite equals FavFilter[2].f stay visible.
-                        if ((favorite == FavFilter[1].f && FavFilter[1].Active)
-                                || (favorite == FavFilter[2].f && FavFilter[2].Active)
-                                || (favorite == FavFilter[3].f && FavFilter[3].Active)
-                                || (favorite == FavFilter[4].f && FavFilter[4].Active)
-                                || (favorite == FavFilter[5].f && FavFilter[5].Active))
+                        // whose favourite equals FavFilter[2].Color stay visible.
+                        if ((favorite == FavFilter[1].Color && FavFilter[1].Active)
+                                || (favorite == FavFilter[2].Color && FavFilter[2].Active)
+                                || (favorite == FavFilter[3].Color && FavFilter[3].Active)
+                                || (favorite == FavFilter[4].Color && FavFilter[4].Active)
+                                || (favorite == FavFilter[5].Color && FavFilter[5].Active))
                         {
                             pb.Visibility = Visibility.Visible;
                         }

@@ -164,7 +164,7 @@ namespace MilkDropUI
             Button[] favButtons = [btnFav0, btnFav1, btnFav2, btnFav3, btnFav4, btnFav5];
             for (int i = 0; i < favButtons.Length; i++)
             {
-                FavFilter[i] = new stFav { Active = false, f = ((SolidColorBrush)favButtons[i].BorderBrush).Color };
+                FavFilter[i] = new stFav { Active = false, Color = ((SolidColorBrush)favButtons[i].BorderBrush).Color };
                 FavButtonImage[i] = favButtons[i].Content as Image;
             }
             for (int i = 0; i < Decks.Length; i++)

@@ -269,7 +269,7 @@ namespace MilkDropUI
 								{
 									for (int i = 1; i <= 5; i++)
 									{
-										if (p.GetFavorite() == FavFilter[i].f)
+										if (p.GetFavorite() == FavFilter[i].Color)
 										{
 											Preset.Attributes.Append(CreateAttribute(dom, "Favorite", i));
 										}
@@ -433,7 +433,7 @@ namespace MilkDropUI
 									// so at most one Favorite attribute is added here.
 									for (int i = 1; i <= 5; i++)
 									{
-										if (p.GetFavorite() == FavFilter[i].f)
+										if (p.GetFavorite() == FavFilter[i].Color)
 										{
 											Preset.Attributes.Append(CreateAttribute(dom, "Favorite", i));
 											break;
@@ -515,7 +515,7 @@ namespace MilkDropUI
 					{
 						for (int i = 0; i < 5; i++)
 						{
-							if (val.GetFavorite() == FavFilter[i + 1].f)
+							if (val.GetFavorite() == FavFilter[i + 1].Color)
 							{
 								XmlNode Preset = dom.CreateElement("Preset");
 								Preset.Attributes.Append(CreateAttribute(dom, "Name", path));

@@ -14,7 +14,7 @@ namespace MilkDropUI
     public struct stFav
     {
         public bool Active;
-        public System.Windows.Media.Color f;
+        public System.Windows.Media.Color Color;
     }
 
     /// <summary>

@@ -1225,7 +1225,7 @@ namespace MilkDropUI
 						Desc = "0/1=Overlay/Nested single, 10/11 multiple, Int.";
 					string OscPath;
 					if (FavWindow?.Presets.Contains(this) ?? false)
-						OscPath			= "/PresetID/" + FavWindow.Osctitle + "/" + Id + " or /Queue/" + FavWindow.Osctitle + "/ActIdx/" + FavWindow.Presets.IndexOf(this);
+						OscPath			= "/PresetID/" + FavWindow.OscTitle + "/" + Id + " or /Queue/" + FavWindow.OscTitle + "/ActIdx/" + FavWindow.Presets.IndexOf(this);
 					else
 						OscPath			= "/PresetID/" + Id;
 					_MainWindow.ShowOscPath(OscPath, Desc);
@@ -2733,7 +2733,7 @@ namespace MilkDropUI
 				{
 					if (_MainWindow != null)
 					{
-						var DeckBrush					= new SolidColorBrush(_MainWindow.FavFilter[Deck].f);
+						var DeckBrush					= new SolidColorBrush(_MainWindow.FavFilter[Deck].Color);
 						DeckActive.Add(DeckBrush);
 						rtRect.Stroke			= DeckBrush;
 					}
@@ -2807,7 +2807,7 @@ namespace MilkDropUI
 					{ 
 						var BrushIndex						= -1;
 						foreach (SolidColorBrush b in DeckActive)
-							if (b.Color == _MainWindow.FavFilter[Deck].f)
+							if (b.Color == _MainWindow.FavFilter[Deck].Color)
 								BrushIndex					= DeckActive.IndexOf(b);
 						if (BrushIndex != -1)
 							DeckActive.RemoveAt(BrushIndex);
@@ -2884,7 +2884,7 @@ namespace MilkDropUI
 			var DeckAddress				= "/Deck" + Deck;
 			string IdPath;
 			if (FavWindow?.Presets.Contains(this) ?? false)
-				IdPath			= "/PresetID/" + FavWindow.Osctitle + "/" + Id;
+				IdPath			= "/PresetID/" + FavWindow.OscTitle + "/" + Id;
 			else
 				IdPath			= "/PresetID/" + Id;
 			if (Type == PRESET)
@@ -2928,7 +2928,7 @@ namespace MilkDropUI
 					else
 						Deck							= 1;
 				}
-				rtRect.Stroke							= new SolidColorBrush(_MainWindow.FavFilter[Deck].f);
+				rtRect.Stroke							= new SolidColorBrush(_MainWindow.FavFilter[Deck].Color);
 				rtRect.StrokeThickness					= 4;
 				rtRect.StrokeDashArray					= new DoubleCollection() { 24, 0 };
 				if (!AnimationActive)

@@ -354,8 +354,8 @@ namespace MilkDropUI
 			{
 				var child = VisualTreeHelper.GetChild(parent, i);
 				// If the child is not of the request child type child
-				T childType = child as T;
-				if (childType == null)
+				T typedChild = child as T;
+				if (typedChild == null)
 				{
 					// recursively drill down the tree
 					foundChild = FindChild<T>(child, childName);
