@@ -374,7 +374,7 @@ namespace MilkDropUI
 			{
 				foreach (var win in FavoriteWinList)
 				{
-					if (win != Win && win.Type != 3 && win.Type != 4 && win.Visibility != Visibility.Collapsed && win.GetDeck() == Win.GetDeck())
+					if (win != Win && win.Type != 3 && win.Type != MIDI && win.Visibility != Visibility.Collapsed && win.GetDeck() == Win.GetDeck())
 					{
 						win.Active = true;
 						win.Activate();

@@ -846,7 +846,7 @@ namespace MilkDropUI
             bool savedSetupChanged = SetupChanged;
             foreach (FavoriteWin favWin in FavoriteWinList)
             {
-                if (favWin.Type == 4)
+                if (favWin.Type == MIDI)
                 {
                     foreach (PresetButton midiButton in favWin.MidiButtons.Values)
                     {
@@ -880,7 +880,7 @@ namespace MilkDropUI
                 {
                     foreach (PresetButton pres in midis)
                     {
-                        if (pres.Id == 65536 && e.AllowedEffects.HasFlag(DragDropEffects.Move))
+                        if (pres.Id == Constants.CLOCK && e.AllowedEffects.HasFlag(DragDropEffects.Move))
                         {
                             LinkMidiBpm(true);
                             pres.MiDi.Action = Midi.Actions.Clock;
@@ -922,7 +922,7 @@ namespace MilkDropUI
 
             // Only the first dropped mapping is used. Entries with Id 65536 are ignored, and any
             // other becomes the beat threshold control.
-            if (midis[0].Id != 65536)
+            if (midis[0].Id != Constants.CLOCK)
             {
                 string name = "Beat Threshold";
                 midis[0].MiDi.Action = Midi.Actions.BeatSlider;

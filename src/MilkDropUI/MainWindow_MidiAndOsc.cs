@@ -163,7 +163,7 @@ namespace MilkDropUI {
                             // Clock tasks use key 0x10000 and carry the averaged BPM as their
                             // value. They are queued here because the general enqueue below skips
                             // status 0xF.
-                            task.Note_Ch = 0x10000;
+                            task.Note_Ch = Constants.CLOCK;
                             task.Value = bpmMidi;
                             MidiTasks.Add(task);
                             _MidiTimer.Start();
@@ -200,7 +200,7 @@ namespace MilkDropUI {
                 // The task goes to the favorite window of type 4 bound to its device; if several
                 // match, the last one in FavoriteWinList wins.
                 foreach (FavoriteWin f in FavoriteWinList) {
-                    if (f.Type == 4 && f.MidiDevice == task.DeviceId) { FavWindow = f; }
+                    if (f.Type == MIDI && f.MidiDevice == task.DeviceId) { FavWindow = f; }
                 }
                 // With no matching window the tick ends without removing the task, so it stays at
                 // the head and is tried again on the next tick.
@@ -862,7 +862,7 @@ namespace MilkDropUI {
                         // Scans every type-4 window bound to a device for a button mapped to
                         // AutoChangeOFF; the inner break only ends the scan of that window.
                         foreach (FavoriteWin FavWindow in FavoriteWinList) {
-                            if (FavWindow.Type == 4 && FavWindow.MidiDevice >= 0) {
+                            if (FavWindow.Type == MIDI && FavWindow.MidiDevice >= 0) {
                                 foreach (PresetButton PB in FavWindow.MidiButtons.Values) {
                                     if (PB.MiDi.Action == Midi.Actions.AutoChangeOFF) {
                                         noOffButton = false;

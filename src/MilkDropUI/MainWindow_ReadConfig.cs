@@ -72,14 +72,14 @@ namespace MilkDropUI
                 preset.Effects = 0;
 
                 // MIDI-type presets also drop their linked preset and mode and get a black fill;
-                // their name is cleared for every Id except 0x10000.
+                // their name is cleared for every Id except the clock's.
                 if (preset.Type == MIDI)
                 {
                     preset.MiDi.Preset.Id = -1;
                     preset.MiDi.Preset.Pt = null;
                     preset.MiDi.Mode = 0;
                     preset.rtRect.Fill = new SolidColorBrush(Colors.Black);
-                    if (preset.Id != 0x10000) preset.Name = "";
+                    if (preset.Id != Constants.CLOCK) preset.Name = "";
                 }
             }
 

@@ -740,7 +740,7 @@ namespace MilkDropUI
 					// Labels the MIDI source from the Id. Above 65536 the prefix is 'C:', below it
 					// 'N:', followed by bits 8–15 and the low four bits. So 0x13C05 gives 'C:60
 					// ch5' and 0x03C05 gives 'N:60 ch5'; exactly 65536 is labeled 'Clock'.
-					if (Id != 65536)
+					if (Id != Constants.CLOCK)
 						SetHotKey((Id > 65536 ? "C:":"N:") + ((Id & 0x0FF00) >> 8) + " ch" + (Id & 0x0F), null);
 					else
 						SetHotKey("Clock", null);
@@ -1472,7 +1472,7 @@ namespace MilkDropUI
 		{
 			if (Type == MIDI)
 			{
-				if (Id != 65536 && (Data.GetDataPresent("Settings") || Data.GetDataPresent("Presets") || Data.GetDataPresent("Sprites") || Data.GetDataPresent("Texts")))
+				if (Id != Constants.CLOCK && (Data.GetDataPresent("Settings") || Data.GetDataPresent("Presets") || Data.GetDataPresent("Sprites") || Data.GetDataPresent("Texts")))
 				{
 					List<PresetButton> PresetsDropped = null;
 					var useOverlay = false;
